@@ -1,0 +1,7 @@
+namespace Bars.Gameplay
+{
+
+    public sealed partial class CareerSession
+    {
+    }
+}
