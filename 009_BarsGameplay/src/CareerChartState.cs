@@ -1,5 +1,4 @@
 using System.Linq;
-using Asl.Engine.Medical;
 
 namespace Bars.Gameplay
 {

@@ -1,8 +1,3 @@
-using Asl.Engine.Finance;
-using Asl.Engine.Medical;
-using Asl.Engine.Organization;
-using Asl.Engine.Save;
-
 namespace Bars.Gameplay
 {
     /// <summary>A named family and friend contact carried into this run.</summary>

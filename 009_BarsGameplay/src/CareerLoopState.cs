@@ -1,15 +1,5 @@
 using System;
 using System.Linq;
-using Zendador.Engine.Catalog.Npcs;
-using Zendador.Engine.Catalog.Rooms;
-using Zendador.Engine.Clock;
-using Zendador.Engine.Clock.Careers.Loop;
-using Zendador.Engine.Clock.Routines;
-using Zendador.Engine.Game;
-using Zendador.Engine.Persona;
-using Zendador.Engine.Persona.Organizations;
-using Zendador.Engine.Persona.Populations;
-using Zendador.Engine.Property;
 
 namespace Bars.Gameplay
 {

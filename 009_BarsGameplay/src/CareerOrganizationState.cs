@@ -1,8 +1,3 @@
-using Asl.Engine.Organization;
-using Asl.Engine.Persona;
-using Asl.Engine.Save;
-using Asl.Engine.Text;
-
 namespace Bars.Gameplay
 {
     /// <summary>

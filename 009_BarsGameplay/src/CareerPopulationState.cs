@@ -1,11 +1,5 @@
 using System;
 using System.Linq;
-using Zendador.Engine.Character;
-using Zendador.Engine.Persona.Abilities;
-using Zendador.Engine.Persona.Populations;
-using Zendador.Engine.Persona.Populations.Lifecycle;
-using Zendador.Engine.Persona.Populations.Knowledge;
-using Zendador.Engine.Save;
 
 namespace Bars.Gameplay
 {

@@ -1,5 +1,4 @@
 using System;
-using Zendador.Engine.Persona.Pregnancy;
 
 namespace Bars.Gameplay
 {

@@ -1,23 +1,5 @@
 using System;
 using System.Linq;
-using Zendador.Engine.Catalog.Items;
-using Zendador.Engine.Persona.Items;
-using Zendador.Engine.Natural;
-using Zendador.Engine.Natural.Substances;
-using Zendador.Engine.Property.Inspections;
-using Zendador.Engine.Persona.Money;
-using Zendador.Engine.Property.Stashes;
-using Zendador.Engine.Clock.Routines;
-using Zendador.Engine.Game.Work.Hustles;
-using Zendador.Engine.Persona.Intoxicants;
-using Zendador.Engine.Persona.Kinship;
-using Zendador.Engine.Persona.Favours;
-using Zendador.Engine.Persona.Favours.Loans;
-using Zendador.Engine.Persona.Organizations;
-using Zendador.Engine.Game.Work.Hobbies;
-using Zendador.Engine.Corrections;
-using Zendador.Engine.Text.Rhetoric.Seduction;
-using Zendador.Engine.Clock.Perceptions;
 
 namespace Bars.Gameplay
 {

@@ -1,22 +1,5 @@
 using System;
 using System.Linq;
-using Zendador.Engine.Combat.Conflict;
-using Zendador.Engine.Text.Reactions;
-using Zendador.Engine.Save;
-using Zendador.Engine.Clock.Perceptions;
-using Zendador.Engine.Catalog.Npcs;
-using Zendador.Engine.Catalog.Rooms;
-using Zendador.Engine.Catalog.Topics;
-using Zendador.Engine.Natural.Moods;
-using Zendador.Engine.Persona.Drives;
-using Zendador.Engine.Persona.Feelings;
-using Zendador.Engine.Persona.Populations.Knowledge;
-using Zendador.Engine.Text.Authority.Enforcement;
-using Zendador.Engine.Text.Authority.Incidents;
-using Zendador.Engine.Text.Authority.Rooms;
-using Zendador.Engine.Text.Communication.Utterances;
-using Zendador.Engine.Game;
-using Zendador.Engine.Game.Games;
 
 namespace Bars.Gameplay
 {

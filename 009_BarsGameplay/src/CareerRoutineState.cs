@@ -1,9 +1,5 @@
 using System;
 using System.Linq;
-using Zendador.Engine.Clock;
-using Zendador.Engine.Clock.Routines;
-using Zendador.Engine.Catalog.Commissaries;
-using Zendador.Engine.Catalog.Routines;
 
 namespace Bars.Gameplay
 {

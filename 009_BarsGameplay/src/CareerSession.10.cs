@@ -1,6 +1,5 @@
 namespace Bars.Gameplay
 {
-    using Asl.Engine.Catalog;
     using System;
     using System.Linq;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Asl.Engine.Text;
 
 namespace Bars.Gameplay
 {

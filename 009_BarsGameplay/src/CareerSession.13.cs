@@ -1,12 +1,5 @@
 using System;
 using System.Linq;
-using Zendador.Engine.Catalog;
-using Zendador.Engine.Character;
-using Zendador.Engine.Persona;
-using Zendador.Engine.Clock;
-using Zendador.Engine.Combat;
-using Zendador.Engine.Save;
-using Zendador.Engine.Text;
 namespace Bars.Gameplay;
 public sealed partial class CareerSession
 {

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Asl.Engine.Combat;
-using Asl.Engine.Save;
-using Asl.Engine.Text;
 
 namespace Bars.Gameplay
 {

@@ -1,13 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Asl.Engine.Character;
-using Asl.Engine.Clock;
-using Asl.Engine.Catalog;
-using Asl.Engine.Combat;
-using Asl.Engine.Persona;
-using Asl.Engine.Save;
-using Asl.Engine.Text;
 
 namespace Bars.Gameplay
 {

@@ -1,7 +1,5 @@
 using System;
 using System.Globalization;
-using Asl.Engine.Text;
-using Bars.Interfaces;
 
 namespace Bars.Gameplay
 {

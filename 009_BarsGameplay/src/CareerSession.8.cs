@@ -1,7 +1,3 @@
-using Asl.Engine.Catalog;
-using Asl.Engine.Character;
-using Asl.Engine.Persona;
-using Asl.Engine.Save;
 using System;
 using System.Globalization;
 using System.Linq;

@@ -3,10 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
-using Asl.Engine;
-using Asl.Engine.Character;
-using Asl.Engine.Combat;
-using Asl.Engine.Persona;
 
 namespace Bars.Gameplay
 {

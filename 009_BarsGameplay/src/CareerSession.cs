@@ -1,5 +1,3 @@
-using Asl.Engine.Character;
-using Asl.Engine.Save;
 using System;
 using System.Linq;
 using System.Collections.Generic;

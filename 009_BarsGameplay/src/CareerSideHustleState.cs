@@ -1,17 +1,4 @@
 using System;
-using Zendador.Engine.Persona.Items;
-using Zendador.Engine.Property.Stashes;
-using Zendador.Engine.Persona.Money;
-using Zendador.Engine.Natural;
-using Zendador.Engine.Corrections;
-using Zendador.Engine.Catalog.Locations;
-using Zendador.Engine.Game.Work.Sabotage;
-using Zendador.Engine.Game.Work.Hustles;
-using Zendador.Engine.Persona.Intoxicants;
-using Zendador.Engine.Persona.Favours;
-using Zendador.Engine.Persona.Favours.Loans;
-using Zendador.Engine.Persona.Organizations;
-using Zendador.Engine.Game.Work.Hobbies;
 
 namespace Bars.Gameplay
 {

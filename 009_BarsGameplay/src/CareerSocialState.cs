@@ -1,16 +1,5 @@
 using System;
 using System.Linq;
-using Zendador.Engine.Catalog.Npcs;
-using Zendador.Engine.Catalog.Rooms;
-using Zendador.Engine.Catalog.Topics;
-using Zendador.Engine.Natural.Moods;
-using Zendador.Engine.Persona.Drives;
-using Zendador.Engine.Persona.Feelings;
-using Zendador.Engine.Persona.Populations.Knowledge;
-using Zendador.Engine.Persona.Social;
-using Zendador.Engine.Character;
-using Zendador.Engine.Text.Communication.Utterances;
-using Zendador.Engine.Save;
 
 namespace Bars.Gameplay
 {

@@ -4,10 +4,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
-using Asl.Engine.Catalog;
-using Asl.Engine.Character;
-using Asl.Engine.Persona;
-using Asl.Engine.Save;
 
 namespace Bars.Gameplay
 {

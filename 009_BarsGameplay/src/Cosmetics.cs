@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using AslEngine.Save;
 
 namespace Bars.Gameplay {
 /// <summary>One takeable thing from the cosmetics catalog.</summary>

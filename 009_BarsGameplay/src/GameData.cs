@@ -1,5 +1,3 @@
-using Asl.Engine.Catalog;
-using Asl.Engine.Character;
 using System.Linq;
 using System.Text;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Asl.Engine.Catalog;
 
 namespace Bars.Gameplay;
 

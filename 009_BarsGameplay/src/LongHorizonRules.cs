@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using AslEngine.Save;
 
 namespace Bars.Gameplay {
 /// <summary>

@@ -1,8 +1,5 @@
 using System;
 using System.Linq;
-using Asl.Engine.Catalog;
-using Asl.Engine.Character;
-using Asl.Engine.Persona;
 
 namespace Bars.Gameplay
 {

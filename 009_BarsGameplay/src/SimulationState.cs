@@ -1,5 +1,3 @@
-using Asl.Engine.Clock;
-using Asl.Engine.Save;
 using System;
 
 namespace Bars.Gameplay

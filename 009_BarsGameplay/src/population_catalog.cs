@@ -1,10 +1,6 @@
 using System;
 using System.Linq;
 using System.Security.Cryptography;
-using Zendador.Engine.Clock;
-using Zendador.Engine.Character;
-using Zendador.Engine.Combat;
-using Zendador.Engine.Persona;
 
 namespace Bars.Gameplay
 {

@@ -1,4 +1,3 @@
-using Asl.Engine.Wire;
 using System;
 using System.Linq;
 
