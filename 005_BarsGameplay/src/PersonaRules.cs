@@ -108,7 +108,7 @@ public static partial class PersonaRules
         var weights = values.Select(v =>
         {
             var w = 10;
-            w += 12 * v.compatibility.Intersect(tags).Count();
+            w += 12 * v.favoredTags.Intersect(tags).Count();
             if (preferred != null && preferred.Contains(v.id)) w += 8;
             if (extra != null) w += extra(v);
             return w;

@@ -200,7 +200,7 @@ namespace Bars.Gameplay
 
                 int Selected(string category)
                 {
-                    return selected.Count(id => rules.Food(id)?.category == category);
+                    return selected.Count(id => rules.Food(id)?.group == category);
                 }
             }
             else

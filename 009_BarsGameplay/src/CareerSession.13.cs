@@ -207,7 +207,7 @@ public sealed partial class CareerSession
  state=next;
  return new CommandResult{status=CommandStatus.Applied,message=message,receipt=CopyReceipt(receipt),fight=fight,sounds=sounds,haptics=haptics};
  }
- static CommandResult Result(CommandStatus status,string message)=>new(){status=status,message=message};
+ CommandResult Result(CommandStatus status,string message)=>new(){status=status,message=message};
  static CommandReceipt CopyReceipt(CommandReceipt r)=>new(){commandId=r.commandId,kind=r.kind,argument=r.argument,message=r.message,revision=r.revision};
  /// <summary>
  /// Sub-states introduced at schema 7 or later are dropped when the save's schema predates them, so

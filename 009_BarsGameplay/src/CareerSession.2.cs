@@ -158,7 +158,7 @@ namespace Bars.Gameplay
             CommissaryOutcome outcome = CommissaryRules.Purchase(catalog.commissary, argument, s.meters, s.credits, s.person.ownedItemIds);
             if (outcome.refused)
             {
-                return Result(outcome.unknownItem ? CommandStatus.NotFound : CommandStatus.Conflict, outcome.message);
+                return Result(outcome.unknownItem ? CommandStatus.Invalid : CommandStatus.Forbidden, outcome.message);
             }
             // The new property list is checked against the cap before any field is written. A
             // refused purchase keeps the old meters, credits and items.
@@ -325,7 +325,7 @@ namespace Bars.Gameplay
             {
                 // The checked add throws on overflow instead of wrapping, and the floor keeps
                 // credits at zero or above when a delta takes more than the player holds.
-                s.credits = Math.Max(0L, checked(s.credits + outcome.creditsDelta));
+                s.credits = Math.Max(0, checked(s.credits + outcome.creditsDelta));
             }
             if (outcome.respectDelta != 0 || outcome.heatDelta != 0)
             {
@@ -552,7 +552,7 @@ namespace Bars.Gameplay
             s.crewCommand.lastNotice = CrewNotice(outcome.notice);
             if (outcome.creditsDelta != 0)
             {
-                s.credits = Math.Max(0L, checked(s.credits + outcome.creditsDelta));
+                s.credits = Math.Max(0, checked(s.credits + outcome.creditsDelta));
             }
             if (outcome.respectDelta != 0 || outcome.heatDelta != 0)
             {

@@ -20,7 +20,7 @@ public sealed partial class CareerSession
       deceased = Ended(catalog, state), escaped = escaped, closed = estate.closed, name = state.name,
       age = LifeRules.AgeAt(life, birthday, 1, state.day), day = state.day,
       presumedDeadOnDay = escaped ? state.day + 150 : 0,
-      carriedNames = escaped ? Law.CarriedNameRules.Options(state.name) : Array.Empty<string>(),
+      carriedNames = escaped ? CarriedNameRules.Options(state.name) : Array.Empty<string>(),
       dayOfDeath = LifeRules.DayOfDeath(life, birthday, 1),
       daysToNextBirthday = LifeRules.DaysToNextBirthday(life, birthday, 1, state.day),
       stage = LifeRules.StageLabel(LifeRules.AgeAt(life, birthday, 1, state.day)),
@@ -40,25 +40,25 @@ public sealed partial class CareerSession
   private static CareerFamilyState CreateFamily(GameplayCatalog c, CareerState s) =>
     new() {
       familyDigest = c.family.contentDigest, startedAtRevision = s.revision,
-      book = Family.FamilyRules.Initial(s.worldId, s.name) };
+      book = FamilyRules.Initial(s.worldId, s.name) };
   private static void ValidateFamily(GameplayCatalog c, CareerState s)
   {
     CareerFamilyState f = s.family;
     if (!c.HasFamilyRules || f is null || f.familyDigest != c.family.contentDigest)
       throw new UnsupportedSaveVersionException();
     var family = c.family; var book = f.book;
-    FamilyContact[] defaults = Family.FamilyRules.Initial(s.worldId, s.name).contacts;
+    FamilyContact[] defaults = FamilyRules.Initial(s.worldId, s.name).contacts;
     var residents = s.population?.lifecycle?.records?.Select(static r => r.residentId)
       .ToHashSet(StringComparer.Ordinal) ?? new HashSet<string>();
     if (f.startedAtRevision < 0 || f.startedAtRevision > s.revision ||
-        !Key(f.lastNotice, MaxCrewNotice, false) || book is null || book.contacts is null ||
+        !BoundedLabel(f.lastNotice, MaxCrewNotice, false) || book is null || book.contacts is null ||
         book.letters is null || book.contacts.Length > family.maxContacts || book.letters.Length > family.maxLetters ||
         book.creditsReceived < 0 || book.callsMade < 0 || book.refusals < 0 || book.visitsHeld != 0 ||
         book.contacts.Select(x => x?.id).Distinct(StringComparer.Ordinal).Count() != book.contacts.Length)
       throw new ArgumentException("Invalid family ledger");
     foreach (FamilyContact x in book.contacts)
     {
-      if (x is null || !Key(x.id, 160, true) || !Key(x.name, 160, true) || !Key(x.note, 160, false) || x.closeness is < 0 or > MaxOwnedItems ||
+      if (x is null || !BoundedLabel(x.id, 160, true) || !BoundedLabel(x.name, 160, true) || !BoundedLabel(x.note, 160, false) || x.closeness is < 0 or > MaxOwnedItems ||
           x.lastContactDay is < 0 || x.lastContactDay > s.day) throw new ArgumentException("Invalid family contact");
       FamilyContact permanent = defaults.FirstOrDefault(d => d.id == x.id);
       // A contact outside the walls is valid only if it matches one of the default contacts seeded
@@ -73,8 +73,8 @@ public sealed partial class CareerSession
       if (!(kin || admitted)) throw new ArgumentException("Invalid family contact");
     }
     foreach (FamilyLetter l in book.letters)
-      if (l is null || !Key(l.id, MaxStaffLabel, true) || !l.id.StartsWith("mail_", StringComparison.Ordinal) ||
-          !Key(l.contactId, 160, true) || !Key(l.text, MaxOrganizationArgument, true) || l.day <= 0 ||
+      if (l is null || !BoundedLabel(l.id, MaxStaffLabel, true) || !l.id.StartsWith("mail_", StringComparison.Ordinal) ||
+          !BoundedLabel(l.contactId, 160, true) || !BoundedLabel(l.text, MaxOrganizationArgument, true) || l.day <= 0 ||
           l.day > s.day + (l.fromThem ? 4 : 0))
         throw new ArgumentException("Invalid family letter");
   }
@@ -85,7 +85,7 @@ public sealed partial class CareerSession
   /// The book is replaced with the reconciled copy for the new day, and all other family state is
   /// left as it was.
   /// </summary>
-  private static void FamilyTurn(CareerState s) => s.family.book = Family.FamilyRules.Reconcile(s.family.book, s.day);
+  private static void FamilyTurn(CareerState s) => s.family.book = FamilyRules.Reconcile(s.family.book, s.day);
   private OfflinePopulationResident[] FamilyAddable(CareerState s) =>
     FavourResidentsHere(s).Where(r => r.role == "Inmate" && s.family.book.contacts.All(x => x.id != r.id)).Take(6).ToArray();
   private CommandResult ApplyFamily(CareerState s, string argument)
@@ -99,11 +99,11 @@ public sealed partial class CareerSession
         action is not ("call" or "money" or "write" or "add" or "remove"))
       return Result(CommandStatus.Invalid, "Call, write, ask for money, add somebody from this room, or remove somebody from your list.");
     var c = catalog.family; var e = s.family; FamilyOutcome o;
-    if (action == "call") { string reason = DisciplineRules.RestrictionReason(s.person.discipline, "PHONE", s.day); if (reason != null) return Result(CommandStatus.Forbidden, CrewNotice("Phone suspended. " + reason)); o = Family.FamilyRules.Call(c, e.book, target, s.worldId, s.day, s.credits, FamilySegregated(s), s.stamina); }
-    else if (action == "money") o = Family.FamilyRules.RequestMoney(e.book, target, s.worldId, s.day, FamilySegregated(s));
-    else if (action == "write") o = Family.FamilyRules.SendLetter(c, e.book, target, p[2], s.worldId, s.day, s.credits, FamilyWritingSupplies(s), FamilySegregated(s));
-    else if (action == "add") { var r = FamilyAddable(s).FirstOrDefault(x => x.id == target); if (r is null) return Result(CommandStatus.Forbidden, "Nobody by that name is here to add."); o = Family.FamilyRules.AddResident(c, e.book, r.id, r.displayName, s.day); }
-    else o = Family.FamilyRules.RemoveContact(e.book, target);
+    if (action == "call") { string reason = DisciplineRules.RestrictionReason(s.person.discipline, "PHONE", s.day); if (reason != null) return Result(CommandStatus.Forbidden, CrewNotice("Phone suspended. " + reason)); o = FamilyRules.Call(c, e.book, target, s.worldId, s.day, s.credits, FamilySegregated(s), s.stamina); }
+    else if (action == "money") o = FamilyRules.RequestMoney(e.book, target, s.worldId, s.day, FamilySegregated(s));
+    else if (action == "write") o = FamilyRules.SendLetter(c, e.book, target, p[2], s.worldId, s.day, s.credits, FamilyWritingSupplies(s), FamilySegregated(s));
+    else if (action == "add") { var r = FamilyAddable(s).FirstOrDefault(x => x.id == target); if (r is null) return Result(CommandStatus.Forbidden, "Nobody by that name is here to add."); o = FamilyRules.AddResident(c, e.book, r.id, r.displayName, s.day); }
+    else o = FamilyRules.RemoveContact(e.book, target);
     // A refused action leaves the book, credits and stamina untouched, and the refusal text is not
     // stored as the last notice.
     if (!o.applied) return Result(CommandStatus.Forbidden, CrewNotice(o.headline + ". " + o.notice));
@@ -122,12 +122,12 @@ public sealed partial class CareerSession
     var book = f.book; bool cut = FamilySegregated(state); bool paper = FamilyWritingSupplies(state);
     return new() { day = state.day, creditsReceived = book.creditsReceived, callsMade = book.callsMade, letterCount = book.letters.Length,
       refusals = book.refusals, visitsHeld = book.visitsHeld, hasWritingSupplies = paper, segregated = cut,
-      summary = Family.FamilyRules.Summary(book), lastNotice = f.lastNotice,
+      summary = FamilyRules.Summary(book), lastNotice = f.lastNotice,
       phoneSuspended = DisciplineRules.RestrictionReason(state.person.discipline, "PHONE", state.day) ?? "",
       contacts = book.contacts.Select(x => new FamilyContactView { id = x.id, name = x.name, relation = x.relation, note = x.note,
-        closeness = x.closeness, inside = x.inside, callReason = x.inside ? "" : Family.FamilyRules.CallReason(catalog.family, x, state.credits, cut, state.stamina),
-        moneyReason = x.inside ? "" : Family.FamilyRules.MoneyReason(x, state.day, cut),
-        mailReason = Family.FamilyRules.MailReason(catalog.family, x, state.credits, paper, cut) }).ToArray(),
+        closeness = x.closeness, inside = x.inside, callReason = x.inside ? "" : FamilyRules.CallReason(catalog.family, x, state.credits, cut, state.stamina),
+        moneyReason = x.inside ? "" : FamilyRules.MoneyReason(x, state.day, cut),
+        mailReason = FamilyRules.MailReason(catalog.family, x, state.credits, paper, cut) }).ToArray(),
       mail = book.letters.Reverse().Take(6).Select(l => new FamilyLetterView { heading = "Day " + l.day + " • " + (l.fromThem ? "from " : "to ") + (book.contacts.FirstOrDefault(x => x.id == l.contactId)?.name ?? "Somebody"), text = l.text }).ToArray(),
       addable = FamilyAddable(state).Select(r => new FamilyAddableView { id = r.id, label = r.displayName, occupation = r.occupation }).ToArray() };
   }
@@ -225,12 +225,12 @@ public sealed partial class CareerSession
     FavourCatalog rules = c.favour; LoanBook book = f.book;
     var residents = s.population?.lifecycle?.records?.Select(static r => r.residentId).ToHashSet(StringComparer.Ordinal) ?? [];
     int tick = NpcLifecycleRules.TickFor(s.day, s.momentIndex);
-    if (f.startedAtRevision < 0 || f.startedAtRevision > s.revision || !FavourKey(f.lastNotice, MaxCrewNotice, false) || book is null || book.loans is null || f.bumConsumed is null || f.unnamedItemIds is null ||
+    if (f.startedAtRevision < 0 || f.startedAtRevision > s.revision || !BoundedField(f.lastNotice, MaxCrewNotice, false) || book is null || book.loans is null || f.bumConsumed is null || f.unnamedItemIds is null ||
         book.loans.Length > 30 || book.lentTotal < 0 || book.collectedTotal < 0 || book.writtenOff < 0 ||
-        book.loans.Any(l => l is null || !FavourKey(l.id, MaxStaffLabel, true) || !l.id.StartsWith("loan_", StringComparison.Ordinal) ||
-          !residents.Contains(l.residentId ?? "") || !FavourKey(l.residentName, 160, true) || l.principal < rules.minLoan || l.principal > rules.maxLoan ||
+        book.loans.Any(l => l is null || !BoundedField(l.id, MaxStaffLabel, true) || !l.id.StartsWith("loan_", StringComparison.Ordinal) ||
+          !residents.Contains(l.residentId ?? "") || !BoundedField(l.residentName, 160, true) || l.principal < rules.minLoan || l.principal > rules.maxLoan ||
           l.owed != LoanRules.OwedFor(rules, l.principal) || l.dueTick < rules.termTicks || l.dueTick > tick + rules.termTicks ||
-          !LoanRules.Statuses.Contains(l.status) || l.excuses is < 0 or > 3 || !FavourKey(l.lastWord, MaxCrewNotice, false) ||
+          !LoanRules.Statuses.Contains(l.status) || l.excuses is < 0 or > 3 || !BoundedField(l.lastWord, MaxCrewNotice, false) ||
           (l.status == "OPEN" && l.excuses != 0) || (l.status == "LATE" && l.excuses is < 1 or > 2) ||
           (l.status == "DEFAULTED" && l.excuses != 3)) ||
         book.OpenLoans().Length > rules.maxOpenLoans || book.OpenLoans().Select(l => l.residentId).Distinct().Count() != book.OpenLoans().Length ||

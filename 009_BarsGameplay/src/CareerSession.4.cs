@@ -122,7 +122,7 @@ namespace Bars.Gameplay
 
             if (o.staminaDelta != 0)
             {
-                CharacterVitals vitals = ShiftRules.NormalizeVitals(s.role, s.health, s.stamina + o.staminaDelta, s.discipline);
+                CareerVitals vitals = ShiftRules.NormalizeVitals(s.role, s.health, s.stamina + o.staminaDelta, s.discipline);
                 s.stamina = vitals.stamina;
             }
 
@@ -278,7 +278,7 @@ namespace Bars.Gameplay
             HobbyCraftCatalog rules = c.hobbyCraft;
             HobbyCraftState x = cf.craft;
             if (cf.startedAtRevision < 0 || cf.startedAtRevision > s.revision ||
-                !BoundedNotice(cf.lastNotice, CareerSession.MaxCrewNotice, false) || x == null ||
+                !BoundedNote(cf.lastNotice, CareerSession.MaxCrewNotice, false) || x == null ||
                 x.materials == null || x.skills == null || x.project == null || x.commissions == null ||
                 x.pieces == null || x.log == null)
             {
@@ -306,7 +306,7 @@ namespace Bars.Gameplay
             bool project = x.hasProject
                 ? active != null && p.sessionsDone >= 1 && p.sessionsDone < active.sessions &&
                   p.qualityPoints >= 28 * p.sessionsDone && p.qualityPoints <= CareerSession.MaxOwnedItems * p.sessionsDone &&
-                  BoundedNotice(p.commissionId, 200, false) && p.startedDay >= 1 && p.startedDay <= s.day
+                  BoundedNote(p.commissionId, 200, false) && p.startedDay >= 1 && p.startedDay <= s.day
                 : p.disciplineId == "" && p.commissionId == "" && p.sessionsDone == 0 && p.qualityPoints == 0 &&
                   p.startedDay == 0;
             // Every check here throws the same exception, so a save that breaks any one rule is
@@ -320,20 +320,20 @@ namespace Bars.Gameplay
                 !project ||
                 x.commissions.Length > 3 ||
                 x.commissions.Select(m => m?.id).Distinct(StringComparer.Ordinal).Count() != x.commissions.Length ||
-                x.commissions.Any(m => !(m != null && BoundedNotice(m.id, 200, true) &&
+                x.commissions.Any(m => !(m != null && BoundedNote(m.id, 200, true) &&
                     m.id.StartsWith("commission-", StringComparison.Ordinal) &&
                     rules.Discipline(m.disciplineId ?? "") != null &&
                     residents.Contains(m.residentId ?? "") &&
-                    BoundedNotice(m.residentName, 160, true) &&
-                    BoundedNotice(m.subject, 160, true) && m.agreedPrice >= 6 &&
+                    BoundedNote(m.residentName, 160, true) &&
+                    BoundedNote(m.subject, 160, true) && m.agreedPrice >= 6 &&
                     m.dueDay >= 1)) ||
                 x.pieces.Length > rules.pieceLimit ||
                 x.pieces.Select(m => m?.id).Distinct(StringComparer.Ordinal).Count() != x.pieces.Length ||
-                x.pieces.Any(m => !(m != null && BoundedNotice(m.id, CareerSession.MaxStaffLabel, true) &&
+                x.pieces.Any(m => !(m != null && BoundedNote(m.id, CareerSession.MaxStaffLabel, true) &&
                     m.id.StartsWith("piece-", StringComparison.Ordinal) &&
                     rules.Discipline(m.disciplineId ?? "") != null &&
-                    BoundedNotice(m.name, 160, true) && m.quality >= 0 &&
-                    m.quality <= CareerSession.MaxOwnedItems && BoundedNotice(m.commissionId, 200, false) &&
+                    BoundedNote(m.name, 160, true) && m.quality >= 0 &&
+                    m.quality <= CareerSession.MaxOwnedItems && BoundedNote(m.commissionId, 200, false) &&
                     m.madeOnDay >= 1 && m.madeOnDay <= s.day)) ||
                 new[]
                 {

@@ -197,14 +197,14 @@ namespace Bars.Gameplay
             // tick of 10 requires a due tick of 12. Its created tick may not lie after the current
             // tick.
             foreach (DutyObligation o in d.obligations)
-                if (!Text(o.id, 160) || o.kind != "respond" || !Text(o.label, 180) ||
-                    !Text(o.detail, MaxStaffRelations) || c.Room(o.locationId) == null ||
-                    !Text(o.locationName, 180) || !new[] { "OPEN", "COMPLETED", "MISSED" }.Contains(o.status) ||
-                    !Text(o.resolvedBy, 80, false) || o.createdTick < 0 || o.createdTick > now ||
+                if (!BoundedText(o.id, 160) || o.kind != "respond" || !BoundedText(o.label, 180) ||
+                    !BoundedText(o.detail, MaxStaffRelations) || c.Room(o.locationId) == null ||
+                    !BoundedText(o.locationName, 180) || !new[] { "OPEN", "COMPLETED", "MISSED" }.Contains(o.status) ||
+                    !BoundedText(o.resolvedBy, 80, false) || o.createdTick < 0 || o.createdTick > now ||
                     o.dueTick != o.createdTick + 2)
                     throw new ArgumentException("Invalid response obligation");
             foreach (DutyHistoryEntry h in d.history)
-                if (!Text(h.label, MaxStaffLogLine) || h.tick < 0 || h.tick > now)
+                if (!BoundedText(h.label, MaxStaffLogLine) || h.tick < 0 || h.tick > now)
                     throw new ArgumentException("Invalid duty history");
             if (d.hasAssignment)
             {
@@ -213,12 +213,12 @@ namespace Bars.Gameplay
                 // stops. An OPEN route must keep completedTick at -1 and still have at least one
                 // unvisited stop. A COMPLETED route must have every stop visited, and any closed
                 // route cannot finish before it was created.
-                if (!Text(a.id, 160) || !Text(a.label, 180) || a.day < 1 || a.day > s.day ||
+                if (!BoundedText(a.id, 160) || !BoundedText(a.label, 180) || a.day < 1 || a.day > s.day ||
                     a.createdTick < 0 || a.createdTick > now ||
                     a.dueTick != a.createdTick + 4 || a.completedTick < -1 || a.completedTick > now ||
                     !new[] { "OPEN", "COMPLETED", "MISSED" }.Contains(a.status) ||
                     a.stops == null || a.stops.Length is < 1 or > 3 ||
-                    a.stops.Any(s0 => s0 == null || c.Room(s0.locationId) == null || !Text(s0.locationName, 180)) ||
+                    a.stops.Any(s0 => s0 == null || c.Room(s0.locationId) == null || !BoundedText(s0.locationName, 180)) ||
                     a.stops.Select(s0 => s0.locationId).Distinct().Count() != a.stops.Length ||
                     (a.status == "OPEN" && (a.completedTick != -1 || a.stops.All(s0 => s0.visited))) ||
                     (a.status != "OPEN" && a.completedTick < a.createdTick) ||
@@ -232,10 +232,10 @@ namespace Bars.Gameplay
             // within 0 to 3. The rooms in heardIn must be distinct and can never include the
             // rumor's own location.
             foreach (RoomRumor r in i.rumors)
-                if (!Text(r.id, 160) || r.day < 1 || r.day > s.day || r.momentIndex < 0 || r.momentIndex > 5 ||
+                if (!BoundedText(r.id, 160) || r.day < 1 || r.day > s.day || r.momentIndex < 0 || r.momentIndex > 5 ||
                     NpcLifecycleRules.TickFor(r.day, r.momentIndex) > now ||
-                    c.Room(r.locationId) == null || !Text(r.locationName, 180) ||
-                    !Text(r.kind, 48) || !Text(r.detail, MaxStaffRelations) || !Text(r.learnedVia, 48) ||
+                    c.Room(r.locationId) == null || !BoundedText(r.locationName, 180) ||
+                    !BoundedText(r.kind, 48) || !BoundedText(r.detail, MaxStaffRelations) || !BoundedText(r.learnedVia, 48) ||
                     r.distortion is < 0 or > 3 || r.participantIds == null || r.participantIds.Length > 8 ||
                     r.participantIds.Any(id => !residentIds.Contains(id)) ||
                     r.heardIn == null || r.heardIn.Length > 6 ||
@@ -274,7 +274,7 @@ namespace Bars.Gameplay
                     text = RumorRules.Text(r, id => {
                         OfflinePopulationResident p = roster.FirstOrDefault(a => a.id == id);
                         if (p == null) return "Unknown resident";
-                        KnowledgeView v = KnowledgeRules.View(catalog.knowledge, catalog.personas, p,
+                        KnownResidentView v = KnowledgeRules.View(catalog.knowledge, catalog.personas, p,
                             KnowledgeRules.RecordFor(state.population.knowledge, p), state.locationId,
                             state.social.relationships.FirstOrDefault(c => c.residentId == id));
                         return v.label;

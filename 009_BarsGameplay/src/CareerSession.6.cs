@@ -74,8 +74,8 @@ namespace Bars.Gameplay
             // The write-up is marked as observed and carries the world and command ids. The record
             // is replaced only when the discipline rules report it as applied.
             var written = DisciplineRules.WriteOccurrence(catalog.discipline, s.person.discipline,
-                outcome.shotCode, s.day, s.momentIndex, room.shortName, markObserved: true,
-                worldId: s.worldId, commandId: commandId);
+                outcome.shotCode, s.day, s.momentIndex, room.shortName, strong: true,
+                seed: s.worldId, commandId: commandId);
             if (written.applied) s.person.discipline = written.record;
             // The advance notice, if any, comes before the outcome headline, separated by one
             // space, and the sentence ends with a full stop.
@@ -201,13 +201,13 @@ namespace Bars.Gameplay
             var residents = (s.population?.lifecycle?.records ?? Array.Empty<NpcLifecycleRecord>())
                 .Select(a => a.residentId).ToHashSet(StringComparer.Ordinal);
             if (k.startedAtRevision < 0 || k.startedAtRevision > s.revision
-                || !Visible(k.lastNotice, MaxCrewNotice, false)
+                || !BoundedVisibleText(k.lastNotice, MaxCrewNotice, false)
                 || f == null || f.members == null || f.openRequest == null
                 || f.members.Length > rules.maxMembers
                 || f.members.Select(m => m == null ? null : m.residentId).Distinct(StringComparer.Ordinal).Count() != f.members.Length
                 || rules.Role(f.playerRole) == null || f.interventions < 0 || f.refusals < 0 || f.kept < 0
                 || f.lastActDay < 0 || f.lastActDay > s.day
-                || f.members.Any(m => m == null || !residents.Contains(m.residentId) || !Visible(m.name, 160, true)
+                || f.members.Any(m => m == null || !residents.Contains(m.residentId) || !BoundedVisibleText(m.name, 160, true)
                     || rules.Role(m.role) == null || m.closeness < 0 || m.closeness > MaxOwnedItems
                     || m.joinedDay < rules.daysBeforeAnyoneReadsYou || m.joinedDay > s.day)
                 || (f.members.Length == 0 && (f.lastActDay != 0 || f.hasRequest
@@ -224,7 +224,7 @@ namespace Bars.Gameplay
             var asking = f.hasRequest && who != null && r.fromName == who.name
                 && (r.credits == 10 || r.credits == 15 || r.credits == 20 || r.credits == 25)
                 && r.askedDay >= rules.daysBeforeAnyoneReadsYou && r.askedDay <= s.day
-                && Visible(r.id, MaxStaffLabel, true) && r.id.StartsWith("kin_ask_" + r.askedDay + "_", StringComparison.Ordinal)
+                && BoundedVisibleText(r.id, MaxStaffLabel, true) && r.id.StartsWith("kin_ask_" + r.askedDay + "_", StringComparison.Ordinal)
                 && r.detail == r.fromName + " needs " + r.credits + " credits and did not want to ask.";
             // The request must be entirely empty or entirely consistent with an existing member;
             // anything in between is rejected.
@@ -496,10 +496,10 @@ namespace Bars.Gameplay
             // The rules result is computed first but written only after the window is marked as
             // filed, so a failed filing leaves the goals unchanged.
             var act = FixedClock.MarkActed(s.window, time.now, id, time.expectedRound);
-            if (act.status != ActStatus.Filed)
+            if (act.status != ActStatus.Applied)
                 return Result(CommandStatus.Forbidden,
-                    act.status == ActStatus.WindowClosed ? ClosedWindow :
-                    act.status == ActStatus.InvalidIdentifier ? "Lifetime action not filed. The action identifier was invalid. Nothing changed." :
+                    act.status == ActStatus.StaleRound ? ClosedWindow :
+                    act.status == ActStatus.InvalidActionId ? "Lifetime action not filed. The action identifier was invalid. Nothing changed." :
                     FiledWindow);
             s.window = act.state;
             s.longHorizon.goals = result.state;

@@ -161,13 +161,13 @@ namespace Bars.Gameplay
                 }).ToArray(),
                 recipes = !inmate ? Array.Empty<PropertyRecipeView>() : propertyCatalog.recipes.Select(recipe => new PropertyRecipeView
                 {
-                    id = recipe.recipeId,
-                    produces = recipe.producesItemId,
-                    tools = recipe.toolItemIds,
+                    id = recipe.id,
+                    produces = recipe.outputItemId,
+                    tools = recipe.requiredItemIds,
                     consumes = recipe.consumedMaterialItemIds,
-                    minutes = recipe.minimumMinutes,
+                    minutes = recipe.durationMinutes,
                     fatigue = recipe.fatigueCost,
-                    discovered = held.Contains(recipe.recipeId)
+                    discovered = held.Contains(recipe.id)
                 }).ToArray()
             };
         }

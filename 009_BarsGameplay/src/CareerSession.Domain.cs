@@ -8,10 +8,10 @@ public sealed partial class CareerSession
     private CareerOrganizationView OrganizationView()
     {
         CareerPersonState p = state.person;
-        OrganizationRules rules = catalog.organization;
+        OrganizationCatalog rules = catalog.organization;
         // A career without a person ledger or without organization rules has no organization view.
         if (p is null || !catalog.HasOrganizationRules) return null;
-        CrewState crew = p.crew;
+        ConflictCrew crew = p.crew;
         int level = catalog.LevelForXp(state.xp);
         var view = new CareerOrganizationView
         {
@@ -56,7 +56,7 @@ public sealed partial class CareerSession
         {
             view.greenLightTargets = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
                 System.Linq.Enumerable.Where(roster, r => ConflictRules.CanMark(catalog.conflict, people, r.id, state.locationId, stamp)),
-                r => new CareerGreenLightTargetView { residentId = r.id, name = Public(r) }));
+                r => new CareerGreenLightTargetView { id = r.id, label = Public(r) }));
         }
         return view;
     }
@@ -86,15 +86,15 @@ public sealed partial class CareerSession
         // day. A pending shot code of 0 and an empty camera room both mean "none". A camera
         // sequence of -1 also means "none".
         if (p.startedAtRevision < 0 || p.startedAtRevision > s.revision || p.crew is null
-            || !Text(p.crew.name, 80, false) || p.crew.members is null || p.crew.members.Length > 200
-            || System.Linq.Enumerable.Any(p.crew.members, m => !Text(m, 160)) || System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(p.crew.members)) != p.crew.members.Length
+            || !BoundedText(p.crew.name, 80, false) || p.crew.members is null || p.crew.members.Length > 200
+            || System.Linq.Enumerable.Any(p.crew.members, m => !BoundedText(m, 160)) || System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(p.crew.members)) != p.crew.members.Length
             || p.crew.memberRanks is null || p.crew.memberRanks.Length > 200
-            || System.Linq.Enumerable.Any(p.crew.memberRanks, r => r is null || !Text(r.id, 160))
+            || System.Linq.Enumerable.Any(p.crew.memberRanks, r => r is null || !BoundedText(r.id, 160))
             || System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(p.crew.memberRanks, r => r.id))) != p.crew.memberRanks.Length
             || p.crew.playerRankIndex < 0
             || p.greenLights is null || p.greenLights.Length > MaxGreenLights
-            || System.Linq.Enumerable.Any(p.greenLights, g => g is null || !Text(g.targetResidentId, 160, false)
-                || !Text(g.targetName, 160, false) || !Text(g.reason, MaxCrewNotice, false) || g.rewardCredits < 0)
+            || System.Linq.Enumerable.Any(p.greenLights, g => g is null || !BoundedText(g.targetResidentId, 160, false)
+                || !BoundedText(g.targetName, 160, false) || !BoundedText(g.reason, MaxCrewNotice, false) || g.rewardCredits < 0)
             || p.jacket is null || p.jacket.issuedOnDay < 0 || p.jacket.issuedOnDay > s.day || p.jacket.hitsBlunted < 0
             || p.jacket.damagePrevented < 0 || p.fightsWon < 0 || p.fightsLost < 0 || p.fightTechnique < 0
             || p.extortions < 0 || p.robberies < 0 || p.shakedowns < 0 || p.jumps < 0
@@ -103,22 +103,22 @@ public sealed partial class CareerSession
             || System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(p.ownedItemIds)) != p.ownedItemIds.Length
             // At most one chart exists for a resident id and its condition ids are unique.
             || p.residentMarks is null || p.residentMarks.Length > 200
-            || System.Linq.Enumerable.Any(p.residentMarks, m => m is null || !Text(m.residentId, 160)
+            || System.Linq.Enumerable.Any(p.residentMarks, m => m is null || !BoundedText(m.residentId, 160)
                 || m.conditions is null || m.conditions.Length == 0 || m.conditions.Length > c.conditions.conditions.Length
                 || System.Linq.Enumerable.Any(m.conditions, v => v is null)
                 || System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(m.conditions, v => v.id))) != m.conditions.Length)
             || System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(p.residentMarks, m => m.residentId))) != p.residentMarks.Length
             || p.discipline is null || p.discipline.shots is null || p.discipline.shots.Length > 40
             || p.discipline.goodTimeDaysLost < 0
-            || System.Linq.Enumerable.Any(p.discipline.shots, sh => sh is null || !Text(sh.id, 320) || c.discipline.Code(sh.code) is null
-                || sh.day < 1 || sh.day > s.day || sh.momentIndex < 0 || sh.momentIndex > 5 || !Text(sh.locationName, 180, false)
-                || !Text(sh.stage, 32) || !Text(sh.finding, MaxCrewNotice, false) || !Text(sh.nativeId, 160, false)
+            || System.Linq.Enumerable.Any(p.discipline.shots, sh => sh is null || !BoundedText(sh.id, 320) || c.discipline.Code(sh.code) is null
+                || sh.day < 1 || sh.day > s.day || sh.momentIndex < 0 || sh.momentIndex > 5 || !BoundedText(sh.locationName, 180, false)
+                || !BoundedText(sh.stage, 32) || !BoundedText(sh.finding, MaxCrewNotice, false) || !BoundedText(sh.nativeId, 160, false)
                 || sh.privilegesLost is null || sh.privilegesLost.Length > 16 || sh.sanctionUntilDay < 0
                 || sh.segregationDays < 0 || sh.goodTimeDaysLost < 0)
             || System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(p.discipline.shots, sh => sh.id))) != p.discipline.shots.Length
             || p.development is null
-            || !Text(p.pendingCameraReviewRoomId, 160, false)
-            || !Text(p.pendingCameraReviewDetail, MaxCrewNotice, false)
+            || !BoundedText(p.pendingCameraReviewRoomId, 160, false)
+            || !BoundedText(p.pendingCameraReviewDetail, MaxCrewNotice, false)
             || p.pendingCameraReviewSequence < -1
             || p.staffInterventions < 0
             || p.pendingShotCode < 0

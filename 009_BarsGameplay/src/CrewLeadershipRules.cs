@@ -128,7 +128,7 @@ namespace Bars.Gameplay
         public CrewCommand command;
         public string headline = "";
         public string notice = "";
-        public CrewChange[] changes = Array.Empty<CrewChange>();
+        public FavourChange[] changes = Array.Empty<FavourChange>();
         public int creditsDelta;
         public int heatDelta;
         public int respectDelta;
@@ -180,9 +180,9 @@ namespace Bars.Gameplay
         /// A null value means a change with only a label and detail. hasValue tells the two cases
         /// apart, since value is then 0.
         /// </summary>
-        static CrewChange Change(string label, int? value, string detail = "")
+        static FavourChange Change(string label, int? value, string detail = "")
         {
-            return new CrewChange { label = label, detail = detail, hasValue = value.HasValue, value = value ?? 0 };
+            return new FavourChange { label = label, detail = detail, hasValue = value.HasValue, value = value ?? 0 };
         }
 
         static CrewCommandOutcome Refused(CrewCommand command, string headline, string notice)

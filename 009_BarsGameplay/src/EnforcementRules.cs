@@ -172,7 +172,7 @@ namespace Bars.Gameplay {
             int code=(detected||recorded)?(operation=="jump"?(output.vitals.health>=55?224:101):operation=="room-fight"?201:operation=="rob"?219:operation=="extort"?204:0):0;
             string incidentText=code==0?"an incident report":"incident report "+code;
             string restrictedText=inRecovery?" Medical treatment takes priority; discipline can follow after clearance.":(segregate?" "+(fight?"You started it. ":"")+"You were searched, your equipped contraband was confiscated, and you were escorted to segregation for a 60-minute lock. Staff wrote "+incidentText+".":detected?" You were searched and staff wrote "+incidentText+", but you remained in the unit.":(code>0?" No officer stopped it, but staff wrote "+incidentText+" off the recording.":""));
-            string churchText=worship?" You did it inside "+room.shortName+". Everyone at the service saw it, the room emptied around you, and staff treat violence in the chapel as its own aggravated incident.":"";
+            string inmateChurchText=worship?" You did it inside "+room.shortName+". Everyone at the service saw it, the room emptied around you, and staff treat violence in the chapel as its own aggravated incident.":"";
             // Only detection confiscates equipped items; a recording alone does not.
             if(detected && !string.IsNullOrWhiteSpace(world.equippedItemId))world.inventoryItemIds=world.inventoryItemIds.Where(id=>id!=world.equippedItemId).ToArray();
             if(detected)world.equippedItemId="";
@@ -186,7 +186,7 @@ namespace Bars.Gameplay {
             world.pendingCameraReviewRoomId=recorded && !detected?room.id:(review?"":before.pendingCameraReviewRoomId);
             world.pendingCameraReviewDetail=recorded && !detected?operation+" in "+room.shortName:(review?"":before.pendingCameraReviewDetail);
             world.pendingCameraReviewSequence=recorded && !detected?before.actionSequence:(review?-1:before.pendingCameraReviewSequence);
-            world.lastEnforcementNotice=(observerText+restrictedText+churchText).Trim();world.pendingShotCode=code;world.pendingShotEvidenceStrong=detected;world.notice=output.notice+" "+observerText+restrictedText+churchText;output.notice=world.notice;
+            world.lastEnforcementNotice=(observerText+restrictedText+inmateChurchText).Trim();world.pendingShotCode=code;world.pendingShotEvidenceStrong=detected;world.notice=output.notice+" "+observerText+restrictedText+inmateChurchText;output.notice=world.notice;
             // Because of operator precedence, an undetected act in worship gives (0+1)*5 = 5 heat,
             // and a detected one 3*5 = 15.
             output.stats.heat=clamp(output.stats.heat+(detected?3:0+(worship?1:0))*(worship?ChurchHeatMultiplier:1),99);output.stats.respect=clamp(output.stats.respect-(worship?2:0),20);

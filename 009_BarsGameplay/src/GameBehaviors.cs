@@ -143,7 +143,7 @@ namespace Bars.Gameplay
         /// truncated, but at least 1 and never so much that the hit drops below 1. For example, 10
         /// becomes 8, 3 becomes 2 and 2 becomes 1.
         /// </summary>
-        public static (int damage,int prevented) Blunt(int damage,JacketState jacket,bool weapon){if(!jacket.worn||!weapon||damage<=1)return(damage,0);var prevented=Math.Max(1,Math.Min(damage-1,(int)(damage*0.25f)));return(damage-prevented,prevented);}
+        public static (int dealt,int credited) Blunt(int damage,JacketState jacket,bool armed){if(!jacket.worn||!armed||damage<=1)return(damage,0);var prevented=Math.Max(1,Math.Min(damage-1,(int)(damage*0.25f)));return(damage-prevented,prevented);}
         public static JacketState Credit(JacketState jacket,int prevented){var u=jacket.Copy();if(prevented>0){u.hitsBlunted++;u.damagePrevented+=prevented;}return u;}
         /// <summary>
         /// Room-name keywords are checked before the zone type, and outdoor words win over indoor

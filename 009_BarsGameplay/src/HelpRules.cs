@@ -108,7 +108,7 @@ public static partial class HelpRules
             if (i > start)
             {
                 string token = value.Substring(start, i - start);
-                if (!IsBlank(token)) result.Add(token);
+                if (!FamilyRules.KotlinBlank(token)) result.Add(token);
             }
             start = i + 1;
         }

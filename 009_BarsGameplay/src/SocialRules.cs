@@ -132,16 +132,16 @@ namespace Bars.Gameplay
                     // Damage is 9–17 on a win and 24–43 on a loss before the jacket absorbs part
                     // of it; the payout is 45–99 credits on a win and zero on a loss.
                     var damage = JacketRules.Blunt(won ? 9 + (int)(roll % 9) : 24 + (int)(roll % 20), w.jacket, true); int payout = won ? 45 + (int)(roll % 55) : 0;
-                    string summary = won ? $"{crew.name} defeated {rivalName} in {game.Room(w.locationId).shortName}. The group secured {payout} earned credits, but the institution is watching." : $"{rivalName} defeated {crew.name}. You took {damage.damage} health damage, and your group lost influence.";
+                    string summary = won ? $"{crew.name} defeated {rivalName} in {game.Room(w.locationId).shortName}. The group secured {payout} earned credits, but the institution is watching." : $"{rivalName} defeated {crew.name}. You took {damage.dealt} health damage, and your group lost influence.";
                     // Half the payout goes to the crew treasury. A loss costs up to 12 treasury
                     // and 4 influence, and both stay at zero or above.
                     var d = crew.Copy(); d.influence = Math.Max(0, crew.influence + (won ? 5 : -4)); d.treasury = Math.Max(0, crew.treasury + (won ? payout / 2 : -Math.Min(crew.treasury, 12))); w.crew = d;
-                    w.fightsWon += won ? 1 : 0; w.fightsLost += won ? 0 : 1; w.fightTechnique = Math.Min(100, w.fightTechnique + 2); w.jacket = JacketRules.Credit(w.jacket, damage.credit); w.actionSequence++;
+                    w.fightsWon += won ? 1 : 0; w.fightsLost += won ? 0 : 1; w.fightTechnique = Math.Min(100, w.fightTechnique + 2); w.jacket = JacketRules.Credit(w.jacket, damage.credited); w.actionSequence++;
                     s.respect += won ? 3 : -2; s.heat += 5; s.resolve += won ? 2 : 0; s.integrity--; ConflictRules.ClampStats(s);
                     p.xp += won ? 48 : 14; p.commissaryCredits += payout; p.decisions++;
                     // Vitals are rebuilt through NormalizeVitals, so health is compared after its
                     // clamping; only zero or less sends the player through medical stabilization.
-                    v = ShiftRules.NormalizeVitals(role, v.health - damage.damage, v.stamina - 28, v.discipline + 3);
+                    v = ShiftRules.NormalizeVitals(role, v.health - damage.dealt, v.stamina - 28, v.discipline + 3);
                     if (v.health > 0) return Com(summary);
                     // Stabilization takes the already-updated stats, progress and vitals, so the
                     // clash rewards and penalties stand even when the player is hospitalized.
@@ -193,7 +193,7 @@ namespace Bars.Gameplay
             };
             // Standoffs and cutscenes are computed only for accepted commands; rejected ones keep
             // the default empty values.
-            if (prepared.Result.status == CommandStatus.Accepted)
+            if (prepared.Result.status == CommandStatus.Applied)
             {
                 bool cuffed = prepared.Result.fight is not null && PrisonCombat.CuffedThePlayer(catalog.combatMoves, prepared.Result.fight);
                 // The view from before the command supplies role, name, origin and time, while the
@@ -213,7 +213,7 @@ namespace Bars.Gameplay
             // Marked consumed before any check, so even a stale or expired attempt cannot be
             // retried with the same object.
             prepared.consumed = true;
-            if (prepared.Result.status != CommandStatus.Accepted) return prepared.Result;
+            if (prepared.Result.status != CommandStatus.Applied) return prepared.Result;
             // Another command committed after this one was prepared, so its candidate was built
             // from an older state.
             if (session!.View().revision != prepared.expectedRevision) return new CommandResult { status = CommandStatus.StaleRevision, message = "The career changed during destination preparation." };
@@ -255,7 +255,7 @@ namespace Bars.Gameplay
             if (session is null) throw new InvalidOperationException("Create or resume a career first.");
             var candidate = Fresh(session.Snapshot());      // never mutate a runtime session until after persistence succeeds
             var result = candidate.Execute(id, expectedRevision, kind, argument, time);
-            if (result.status == CommandStatus.Accepted)
+            if (result.status == CommandStatus.Applied)
             {
                 store.Save(candidate.Snapshot(), expectedRevision);
                 session = candidate;

@@ -1,4 +1,5 @@
 using System;
+using Bars.Gameplay;
 using UnityEngine;
 
 namespace Bars
@@ -81,6 +82,6 @@ namespace Bars
 
         /// <summary>Where the player stands when the gate opens, in the bedroom or out at the car.</summary>
         public (Vector3 at, Quaternion facing) Arrival(HomeWindow window, bool droveHome)
-            => window == HomeWindow.Wake ? Wake : droveHome ? DroveHome : Evening;
+            => window == HomeWindow.Morning ? Wake : droveHome ? DroveHome : Evening;
     }
 }
