@@ -474,6 +474,12 @@ namespace Bars.Gameplay
             };
         }
 
+        /// <summary>A colour in the "#rrggbb" form Rgb reads: a hash and three hex pairs.</summary>
+        internal static bool IsSrgb(string value)
+        {
+            return value != null && value.Length == 7 && value[0] == '#' && value.Skip(1).All(Uri.IsHexDigit);
+        }
+
         private static bool IsLowerHex(char c)
         {
             return c >= '0' && c <= '9' || c >= 'a' && c <= 'f';

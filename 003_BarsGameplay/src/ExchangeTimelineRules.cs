@@ -23,6 +23,11 @@ namespace Bars.Gameplay
         // instead of one animation cutting into the next.
         public const float Gap = 0.1f;
 
+        // How far into its own clip a movement lands: the catalog's contact
+        // point for the clip, never past the clip's end.
+        public static float TakeSeconds(CombatMoveCatalog catalog, string clip, float clipLength)
+            => Math.Min(catalog.ContactSeconds(clip), clipLength);
+
         // An answer lands as the hit does. This is how early the defender's
         // clip starts, relative to the clip that deserves it — a defence reads
         // as the reaction to what it meets, not as a second strike.
@@ -149,7 +154,7 @@ namespace Bars.Gameplay
                 // the catalog knows it per clip, and a projectile adds its
                 // flight. Every side glues to this from its own clip's start,
                 // so it is what keeps the two bodies moving together.
-                float contact = Math.Min(catalog.ContactSeconds(clip), own)
+                float contact = TakeSeconds(catalog, clip, own)
                                 + (move != null && move.projectile ? ThrowFlight : 0f);
                 segments.Add(new TimelineSegment
                 {

@@ -98,6 +98,13 @@ public static partial class PersonaRules
     }
 
     /// <summary>
+    /// How well a quirk fits a life event: 2 for a shared domain, plus 1 for each tag both favour.
+    /// Never negative.
+    /// </summary>
+    private static int Affinity(NpcQuirkDefinition quirk, NpcEventDefinition lifeEvent)
+        => (quirk.domain == lifeEvent.domain ? 2 : 0) + quirk.favoredTags.Intersect(lifeEvent.favoredTags).Count();
+
+    /// <summary>
     /// Every candidate starts at weight 10 and gains 12 per matching tag, plus 8 if preferred. For
     /// example, two shared tags and a preferred id give 10 + 24 + 8 = 42.
     /// </summary>

@@ -116,7 +116,9 @@ public static class BumRules
             // The same ChancePercent feeds both the screen and Ask, so the shown odds are the
             // rolled odds.
             int chance = ChancePercent(c, request, resident.persona.behaviorWeights, relationship, knowledgeLevel, inChurch, respect);
-            bool theyHaveIt = locker.Contains(request.itemId);
+            // The ask names a few items; the one they hold is what they would hand over.
+            string itemId = request.itemIds.FirstOrDefault(locker.Contains) ?? request.itemIds[0];
+            bool theyHaveIt = locker.Contains(itemId);
             string outcome = !theyHaveIt
                 ? "They do not have it on them right now."
                 : chance >= 82 ? "They would hand it over."
@@ -128,12 +130,12 @@ public static class BumRules
                 requestId = request.id,
                 label = request.label,
                 pitch = request.pitch,
-                itemId = request.itemId,
-                itemName = c.ItemName(request),
+                itemId = itemId,
+                itemName = c.Item(itemId).name,
                 cost = request.cost,
                 chancePercent = chance,
                 theyHaveIt = theyHaveIt,
-                outcome = outcome
+                reason = outcome
             };
         }).ToArray();
     }

@@ -25,6 +25,8 @@ namespace Bars.Gameplay
         public int searches;
         public int fixtureInspections;
         public int fixtureTampering;
+        /// <summary>Where each held item came from, as the property rules recorded it.</summary>
+        public PropertyOrigin[] itemOrigins = Array.Empty<PropertyOrigin>();
 
         /// <summary>
         /// The two key arrays are cloned so that marking a fixture in the copy does not mark it in
@@ -38,7 +40,8 @@ namespace Bars.Gameplay
             fixtureInspections = fixtureInspections,
             fixtureTampering = fixtureTampering,
             searchedFixtureKeys = (string[])searchedFixtureKeys.Clone(),
-            tamperedFixtureKeys = (string[])tamperedFixtureKeys.Clone()
+            tamperedFixtureKeys = (string[])tamperedFixtureKeys.Clone(),
+            itemOrigins = itemOrigins.Select(o => o.Copy()).ToArray()
         };
     }
 

@@ -332,6 +332,47 @@ namespace Bars.Gameplay
             return label.Length <= MaxStaffLabel ? label : label.Substring(0, MaxStaffLabel);
         }
 
+        /// <summary>
+        /// The officer in the room and the odds of each approach on them, and every officer far
+        /// enough in to carry something, with what each would carry at the catalog's tiers.
+        /// </summary>
+        CareerStaffConductView StaffConductView()
+        {
+            CareerStaffConductState v = state.staffConduct;
+            if (v is null || !catalog.HasStaffConductRules || state.person is null || state.population is null || state.social is null || state.world is null) return null;
+            StaffConductCatalog c = catalog.staffConduct; StaffConductState u = v.conduct;
+            OfflinePopulationResident officer = OfficerHere(state, StaffRoster(catalog, state));
+            StaffRelation relation = officer is null ? null : u.Relation(officer.id);
+            int persuasion = DevelopmentRules.Value(state.person.development.skills, "PERSUASION");
+            bool canApproach = state.role == "Inmate" && officer is not null && !v.hasOpenProposition && !u.reportOpen;
+            return new CareerStaffConductView
+            {
+                visible = state.role == "Inmate", propositionWaiting = v.hasOpenProposition, reportOpen = u.reportOpen,
+                officerPresent = officer is not null, officerBurned = relation?.burned ?? false,
+                summary = StaffConductRules.Summary(c, u), lastNotice = v.lastNotice, propositionOfficerLabel = v.propositionOfficerName,
+                officerId = officer?.id ?? "", officerLabel = officer is null ? "" : StaffLabel(state, officer),
+                credits = state.credits, persuasion = persuasion, heat = state.meters.heat, reportDays = c.reportDays,
+                reportDaysLeft = u.reportOpen ? Math.Max(0, c.reportDays - (state.day - u.reportOpenedDay)) : 0,
+                officerCompromise = relation?.compromise ?? 0, officerFavours = relation?.favoursTaken ?? 0,
+                propositionsReceived = u.propositionsReceived, propositionsRefused = u.propositionsRefused,
+                propositionsReported = u.propositionsReported, propositionsComplied = u.propositionsComplied,
+                approaches = !canApproach ? Array.Empty<StaffApproachView>() : StaffApproaches.Select(a => new StaffApproachView
+                    { id = a.id, label = a.label, odds = StaffConductRules.ApproachOdds(relation, a.id, persuasion, state.meters.heat) }).ToArray(),
+                usable = u.relations.Where(r => !r.burned && r.compromise >= c.compromiseToAsk).Select(r => new StaffRelationView
+                {
+                    officerId = r.officerId, label = r.officerName, compromise = r.compromise, deliveries = r.deliveries,
+                    standing = r.compromise >= c.compromiseToSmuggle ? "Will carry anything" : "Will carry ordinary items",
+                    items = c.deliverables.Select(d =>
+                    {
+                        int needed = d.price >= StaffConductRules.DearPrice ? c.compromiseToSmuggle : c.compromiseToAsk;
+                        return new StaffDeliveryView { itemId = d.id, name = catalog.worldRules.Item(d.id)?.name ?? d.id, price = d.price,
+                            needed = needed, reachable = r.compromise >= needed, held = state.world.inventoryItemIds.Contains(d.id) };
+                    }).ToArray()
+                }).ToArray(),
+                recentLog = u.log.Reverse().ToArray()
+            };
+        }
+
         string StaffConductDayTurn(CareerState s)
         {
             if (s.role != "Inmate") return "";

@@ -244,7 +244,7 @@ namespace Bars.Gameplay
         {
             return OrganizationPopulation(catalog, s).Where(r => r.locationId == s.locationId).ToArray();
         }
-        private string CrewDayTurn(CareerState s, string commandId)
+        private string CrewDayTurn(CareerState s, string commandId, CareerCommandTime time)
         {
             CrewStanding z = s.crew.standing;
             ConflictCrew crew = s.person == null ? null : s.person.crew;
@@ -299,7 +299,7 @@ namespace Bars.Gameplay
             {
                 return "";
             }
-            MergeCrew(s, o, commandId, null);
+            MergeCrew(s, o, commandId, time);
             return o.headline + ".";
         }
         private void MergeCrew(CareerState s, CrewOutcome outcome, string commandId, CareerCommandTime time)

@@ -55,35 +55,33 @@ namespace Bars.Gameplay
                 postage = rules.postage,
                 showNote = HobbyCraftRules.ShowOpen("") ? "Staff and visitors are buying, and a placing goes in your file as a positive, which is rare enough in here to be worth planning around. It needs " + rules.showMinimumQuality + " quality to make the table." : "",
                 shopNote = "Material is ordered through the shop and goes on your property card. You may hold " + rules.materialLimit + " units at a time, which is enough to work with and not enough to run a business out of a locker.",
-                commissions = x.commissions.Select(c => new CraftCommissionView { id = c.id, discipline = c.discipline,
-                    label = c.label, buyerResidentId = c.buyerResidentId,
-                    buyerName = CraftBuyerName(state, c.buyerResidentId), payment = c.payment, incentive = c.incentive,
-                    hidden = c.hidden, day = c.day, dueDay = c.dueDay, patterns = c.patterns,
-                    secondsPerPattern = c.secondsPerPattern, materialPerPattern = c.materialPerPattern,
-                    effortSeconds = c.effortSeconds, seedCost = c.seedCost, accessExpense = c.accessExpense,
-                    workedDay = HobbyCraftRules.WorkedDay(x, c.id, state.day),
-                    deliveryLocationId = c.deliveryLocationId,
-                    deliveryLocationName = (catalog.Room(c.deliveryLocationId) ?? new LocationDefinition()).name,
-                    deliveryAccess = HobbyCraftRules.DeliveryAccess(catalog, state.worldId, c, state.loop.plan, state.locationId, state.loop.segregationTurns),
-                    continuingCost = c.continuingCost,
-                    comeDay = c.comeDay, comeEvent = c.comeEvent,
-                    comeOffered = c.comeOffered, comeNotice = c.comeNotice,
-                    comeAccepted = c.comeAccepted }).ToArray(),
+                commissions = x.commissions.Select(c =>
+                {
+                    var ready = x.pieces.FirstOrDefault(p => p.commissionId == c.id);
+                    return new CraftCommissionView { id = c.id, disciplineId = c.disciplineId, residentName = c.residentName,
+                        detail = (rules.Discipline(c.disciplineId)?.name ?? c.disciplineId) + " • due day " + c.dueDay,
+                        subject = c.subject, readyPieceId = ready?.id ?? "", agreedPrice = c.agreedPrice,
+                        late = state.day > c.dueDay, canWork = access == null && ready == null };
+                }).ToArray(),
                 pieces = x.pieces.Where(p => string.IsNullOrWhiteSpace(p.commissionId)).Select(p => new CraftPieceView {
-                    id = p.id, discipline = p.discipline, label = p.label, day = p.day, effort = p.effort,
-                    actualSeconds = HobbyCraftRules.ActualSeconds(rules, x, state.day, p),
-                    overBudget = HobbyCraftRules.OverBudget(rules, x, state.day, p),
-                    reworked = p.reworked, grade = p.grade, placement = p.placement, sold = p.sold,
-                    value = p.value, presented = p.presented, reaction = p.reaction, standing = p.standing }).ToArray(),
-                bench = rules.disciplines.Select(d => new CraftBenchView { id = d.id, label = d.label,
-                    tools = HobbyCraftRules.Tools(x, d.id), owned = Owns(state, d.itemId),
-                    note = d.note, purchase = "Buy from staff when open (" + d.itemId + ")" }).ToArray(),
-                materials = rules.materials.Select(m => new CraftMaterialView { id = m.id, discipline = m.discipline,
-                    label = m.label, price = m.price, units = HobbyCraftRules.MaterialBalance(catalog, state)[m.id].balance,
-                    safe = m.safe }).ToArray(),
+                    id = p.id, name = p.name, quality = p.quality, value = HobbyCraftRules.PieceValue(rules, p, OfflineSeason),
+                    detail = HobbyCraftRules.QualityWord(p.quality) + " • made day " + p.madeOnDay }).ToArray(),
+                bench = rules.disciplines.Select(d =>
+                {
+                    bool onIt = x.hasProject && x.project.disciplineId == d.id;
+                    return new CraftBenchView { id = d.id, name = d.name, summary = d.summary,
+                        detail = d.sessions + " session" + (d.sessions == 1 ? "" : "s") + " • " + d.staminaCost + " stamina • skill " + HobbyCraftRules.Skill(x, d.id),
+                        onTheBench = onIt ? "On the bench: " + x.project.sessionsDone + " of " + d.sessions + " sessions done. The " + d.toolLabel + " is signed out to you." : "",
+                        held = "Material held: " + CraftUnits(x, d.materialId) + " " + (rules.Material(d.materialId)?.name ?? d.materialId),
+                        button = onIt ? "Another session" : "Start a piece", canWork = x.enrolled && access == null };
+                }).ToArray(),
+                materials = rules.materials.Select(m => new CraftMaterialView { id = m.id, name = m.name, price = m.price,
+                    held = CraftUnits(x, m.id), detail = m.price + " credits each • you hold " + CraftUnits(x, m.id) }).ToArray(),
                 buyers = CraftBuyers(state).Select(r => new CraftBuyerView { id = r.id, label = r.displayName }).ToArray(),
                 log = x.log.Skip(Math.Max(0, x.log.Length - 8)).Reverse().ToArray() };
         }
+
+        static int CraftUnits(HobbyCraftState x, string materialId) => x.materials.FirstOrDefault(m => m.id == materialId)?.value ?? 0;
 
         private static CareerInstitutionState CreateInstitution(GameplayCatalog c, CareerState s)
         {

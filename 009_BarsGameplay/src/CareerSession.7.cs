@@ -361,7 +361,7 @@ namespace Bars.Gameplay
                     ? LoanTurn(s)
                     : "";
 
-                var crewNews = s.crew != null ? CrewDayTurn(s, id) : "";
+                var crewNews = s.crew != null ? CrewDayTurn(s, id, time) : "";
                 var crewCommandNews = s.crewCommand != null
                     ? CrewCommandDayTurn(s, id)
                     : "";

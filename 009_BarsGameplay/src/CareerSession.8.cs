@@ -590,6 +590,7 @@ public sealed partial class CareerSession
         inventoryItemIds = (string[])s.world.inventoryItemIds.Clone(),
         searchedFixtureKeys = (string[])s.property.searchedFixtureKeys.Clone(),
         tamperedFixtureKeys = (string[])s.property.tamperedFixtureKeys.Clone(),
+        itemOrigins = s.property.itemOrigins.Select(o => o.Copy()).ToArray(),
         searches = s.property.searches,
         fixtureInspections = s.property.fixtureInspections,
         fixtureTampering = s.property.fixtureTampering,

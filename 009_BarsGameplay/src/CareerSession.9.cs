@@ -105,6 +105,7 @@ namespace Bars.Gameplay
             s.property.fixtureTampering = result.fixtureTampering;
             s.property.searchedFixtureKeys = result.searchedFixtureKeys;
             s.property.tamperedFixtureKeys = result.tamperedFixtureKeys;
+            s.property.itemOrigins = result.itemOrigins;
             s.meters = outcome.stats;
             s.xp = outcome.progress.xp;
             s.credits = outcome.progress.commissaryCredits;
@@ -143,31 +144,58 @@ namespace Bars.Gameplay
                 searches = propertyState.searches,
                 fixtureInspections = propertyState.fixtureInspections,
                 fixtureTampering = propertyState.fixtureTampering,
-                fixtures = propertyCatalog.Fixtures(state.locationId).Select(fixture => new PropertyFixtureView
+                fixtures = propertyCatalog.Fixtures(state.locationId).Select(fixture =>
                 {
-                    id = fixture.id,
-                    label = fixture.label,
-                    kind = fixture.kind,
-                    inspected = propertyState.searchedFixtureKeys.Contains(fixture.id),
-                    tampered = propertyState.tamperedFixtureKeys.Contains(fixture.id)
+                    var key = PropertyCatalog.FixtureKey(state.locationId, fixture.id);
+                    bool searched = propertyState.searchedFixtureKeys.Contains(key), tampered = propertyState.tamperedFixtureKeys.Contains(key);
+                    return new PropertyFixtureView
+                    {
+                        id = fixture.id,
+                        label = fixture.label,
+                        kind = fixture.kind,
+                        state = searched && tampered ? FixtureSearchedAndTampered : searched ? FixtureSearched : tampered ? FixtureTampered : FixtureUntouched,
+                        searchPrompt = fixture.searchPrompt,
+                        possibleFinds = fixture.possibleFinds,
+                        tamperPrompt = fixture.tamperPrompt,
+                        riskLabel = fixture.riskLabel,
+                        canSearch = allowed && !searched,
+                        canTamper = allowed && inmate && !tampered
+                    };
                 }).ToArray(),
-                items = held.OrderBy(id => id, StringComparer.Ordinal).Select(state.world.Item).Select(item => new PropertyItemView
+                items = held.OrderBy(id => id, StringComparer.Ordinal).Select(catalog.worldRules.Item).Select(item => new PropertyItemView
                 {
                     id = item.id,
-                    displayName = item.displayName,
+                    name = item.name,
                     category = item.category,
                     description = item.description,
-                    confiscated = item.confiscated
+                    combatPower = item.combatPower,
+                    tradeValue = item.tradeValue,
+                    detectionRisk = item.detectionRisk,
+                    space = item.space,
+                    equipped = item.id == state.room.equippedItemId
                 }).ToArray(),
-                recipes = !inmate ? Array.Empty<PropertyRecipeView>() : propertyCatalog.recipes.Select(recipe => new PropertyRecipeView
+                recipes = !inmate ? Array.Empty<PropertyRecipeView>() : propertyCatalog.recipes.Select(recipe =>
                 {
-                    id = recipe.id,
-                    produces = recipe.outputItemId,
-                    tools = recipe.requiredItemIds,
-                    consumes = recipe.consumedMaterialItemIds,
-                    minutes = recipe.durationMinutes,
-                    fatigue = recipe.fatigueCost,
-                    discovered = held.Contains(recipe.id)
+                    var weapon = catalog.worldRules.Item(recipe.outputItemId);
+                    return new PropertyRecipeView
+                    {
+                        id = recipe.id,
+                        name = recipe.name,
+                        description = recipe.description,
+                        weaponClass = recipe.weaponClass,
+                        weaponName = weapon.name,
+                        durationMinutes = recipe.durationMinutes,
+                        attentionRisk = recipe.attentionRisk,
+                        combatPower = weapon.combatPower,
+                        detectionRisk = weapon.detectionRisk,
+                        ready = recipe.requiredItemIds.All(held.Contains),
+                        requirements = recipe.requiredItemIds.Select(id => new PropertyRequirementView
+                        {
+                            itemId = id,
+                            name = catalog.worldRules.Item(id).name,
+                            held = held.Contains(id)
+                        }).ToArray()
+                    };
                 }).ToArray()
             };
         }

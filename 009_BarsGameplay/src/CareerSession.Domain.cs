@@ -41,6 +41,10 @@ public sealed partial class CareerSession
         OfflinePopulationResident[] roster = OrganizationRoster(catalog, state);
         ConflictResident[] people = Conflict(roster);
         var knowledge = System.Linq.Enumerable.ToDictionary(state.population.knowledge, k => k.residentId, StringComparer.Ordinal);
+        // The name a roster entry goes by to the player, as far as the player knows them.
+        string Public(OfflinePopulationResident r) => KnowledgeRules.View(catalog.knowledge, catalog.personas, r,
+            knowledge.GetValueOrDefault(r.id), state.locationId,
+            System.Linq.Enumerable.FirstOrDefault(state.social.relationships, x => x.residentId == r.id)).label;
         // The stamp mixes crew size and interaction count, so the chosen resident changes as
         // either grows. For example, 3 members and 7 interactions give 3 + 7 + 40 = 50.
         int stamp = crew.members.Length + state.social.interactions + 40;
@@ -59,6 +63,16 @@ public sealed partial class CareerSession
                 r => new CareerGreenLightTargetView { id = r.id, label = Public(r) }));
         }
         return view;
+        // A member's row, with whether the promote rule would take him one rank up now.
+        CareerOrganizationMemberView OrganizationMember(string name)
+        {
+            int rankIndex = System.Linq.Enumerable.FirstOrDefault(crew.memberRanks, r => r.id == name)?.value ?? 0;
+            int promoted = rankIndex + 1;
+            return new CareerOrganizationMemberView { name = name, rankIndex = rankIndex,
+                rank = OrganizationRules.Rank(rules, state.role, rankIndex),
+                promoteEnabled = crew.playerRankIndex >= 3 && promoted < crew.playerRankIndex && promoted < 4
+                    && crew.influence >= 8 + promoted * 6 };
+        }
     }
     /// <summary>
     /// The new ledger records the content digests of the current conflict, development and

@@ -275,12 +275,33 @@ namespace Bars.Gameplay
                 kinds = rules.kinds.Select(k => new AppointmentKindView
                 {
                     id = k.id,
-                    label = Label(k.id),
-                    category = k.category,
-                    lengthDays = k.lengthDays,
-                    credits = k.credits,
-                    day28 = AppointmentRules.Day28(k)
+                    name = k.name,
+                    roomName = AppointmentRules.NativeRoomName(catalog, catalog.Room(k.roomId)),
+                    summary = k.summary,
+                    meta = string.Join(" • ", new[] { k.staminaCost + " stamina" }
+                        .Concat(k.creditCost > 0 ? new[] { k.creditCost + " CR" } : Array.Empty<string>())
+                        .Append(string.Join(" or ", k.moments.Select(m => rules.momentTitles[m])))),
+                    reason = AppointmentRules.RequestReason(rules, k, a.queue, state.day, state.credits, segregated, state.role),
+                    approvalPercent = k.approvalPercent,
+                    visitation = k.visitation
                 }).ToArray()
+            };
+        }
+
+        /// <summary>The name the board gives an appointment kind; an id the catalog no longer holds is shown as it is.</summary>
+        string Label(string kindId) => catalog.appointments.Kind(kindId)?.name ?? kindId;
+
+        /// <summary>One open request on the board: what it is, when and where it is called, and its note.</summary>
+        AppointmentSlotView Open(AppointmentCatalog rules, CareerState s, AppointmentRecord r, bool segregated)
+        {
+            var kind = rules.Kind(r.kindId);
+            return new AppointmentSlotView
+            {
+                id = r.id,
+                name = Label(r.kindId),
+                detail = "Day " + r.day + " • " + (r.momentIndex >= 0 && r.momentIndex < rules.momentTitles.Length ? rules.momentTitles[r.momentIndex] : "later")
+                    + (kind == null ? "" : " • " + catalog.Room(kind.roomId).shortName),
+                note = segregated ? "Restricted housing cancels every appointment until the lock ends." : r.note
             };
         }
 

@@ -35,6 +35,15 @@ namespace Bars.Gameplay
         /// The name of whoever this resolution lands on. With no one in the
         /// location, a name is made up from the catalog's first and last names.
         /// </summary>
+        /// <summary>
+        /// Who a green light may be put on: an inmate in the population, other than the one this
+        /// location and stamp pick out as the crew's recruit.
+        /// </summary>
+        internal static bool CanMark(ConflictCatalog c, ConflictResident[] population, string id, string locationId, int stamp)
+        {
+            return population.Any(r => r.id == id && r.role == "Inmate") && ResidentAt(population, locationId, stamp)?.id != id;
+        }
+
         internal static string PersonAt(ConflictCatalog c, ConflictResident[] population, string locationId, int offset)
         {
             var resident = ResidentAt(population, locationId, offset);

@@ -27,7 +27,7 @@ namespace Bars.Gameplay
 		/// A body is lowercase letters, an underscore, f or m, and two digits, which keeps it safe
 		/// to use as one folder name.
 		/// </summary>
-		private static readonly Regex BodyModel = new Regex("^[a-z]+_[fm][0-9]{2}$", RegexOptions.CultureInvariant);
+		internal static readonly Regex BodyModel = new Regex("^[a-z]+_[fm][0-9]{2}$", RegexOptions.CultureInvariant);
 		/// <summary>
 		/// Digests are compared as strings, so only lowercase hex of 64 characters matches what
 		/// Sha256 produces.

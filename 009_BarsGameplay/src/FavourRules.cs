@@ -32,7 +32,7 @@ public LoanBook Copy()=>new LoanBook{loans=loans.Select(l=>l.Copy()).ToArray(),l
 [Serializable]public sealed class LoanOutcome{public bool applied;public LoanBook book;public string headline;public string notice;public int creditsDelta;public bool fight;public FavourChange[] changes=Array.Empty<FavourChange>();public RelationshipChangeRecord relationshipChange=new RelationshipChangeRecord();}
 [Serializable]public sealed class LoanAdvance{public LoanBook book;public LoanOutcome[] events=Array.Empty<LoanOutcome>();}
 [Serializable]public sealed class ConsumedEntry{public string residentId;public string[] itemIds=Array.Empty<string>();}
-[Serializable]public sealed class BumOption{public string requestId;public bool theyHaveIt;public string itemId="";public string itemName="";public int chancePercent;public string reason;}
+[Serializable]public sealed class BumOption{public string requestId;public string label;public string pitch;public int cost;public bool theyHaveIt;public string itemId="";public string itemName="";public int chancePercent;public string reason;}
 [Serializable]public sealed class BumOutcome{public bool applied;public bool given;public string headline;public string notice;public int staminaDelta;public int heatDelta;public string itemId="";public string itemName="";public FavourChange[] changes=Array.Empty<FavourChange>();public RelationshipDeltaRecord relationshipDelta=new RelationshipDeltaRecord();public ConsumedEntry[] consumedByResident=Array.Empty<ConsumedEntry>();}
 
 public static class FavourRules{

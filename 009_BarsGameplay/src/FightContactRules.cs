@@ -263,7 +263,7 @@ namespace Bars.Gameplay
                 var played = catalog.Move(move.moveId);
                 // Contact is heard at the clip's contact point, capped at the segment's length so
                 // it never falls past the segment. A projectile move is heard 0.15 s later still.
-                float at = segment.start + Math.Min(catalog.ContactSeconds(segment.clip), segment.seconds)
+                float at = segment.start + ExchangeTimelineRules.TakeSeconds(catalog, segment.clip, segment.seconds)
                     + (played is not null && played.projectile ? 0.15f : 0f);
                 string side = move.actor == "attacker" ? "defender" : "attacker";
                 if (ContactFor(map, move) is { } contact)
@@ -303,7 +303,7 @@ namespace Bars.Gameplay
                 string family = step is null ? null : ExtractionStep(map, step.kind);
                 if (family is null) continue;
                 // A clip length below 0.1 s is raised to 0.1 s before the take point is found.
-                float at = TeamTimelineRules.TakeSeconds(catalog, segment.clip, Math.Max(0.1f, clipSeconds(segment.clip)));
+                float at = ExchangeTimelineRules.TakeSeconds(catalog, segment.clip, Math.Max(0.1f, clipSeconds(segment.clip)));
                 // Team extraction sounds are always heard on the subject's side.
                 heard.Add(new Heard { seconds = segment.start + at, family = family, side = "subject", move = segment.move, kind = step.kind });
             }

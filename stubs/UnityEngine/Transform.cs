@@ -36,7 +36,7 @@ namespace UnityEngine
             localRotation = newParent == null ? turned : newParent.rotation.Inverse * turned;
         }
 
-        Vector3 InverseTransformPoint(Vector3 position)
+        public Vector3 InverseTransformPoint(Vector3 position)
         {
             var inParent = parent == null ? position : parent.InverseTransformPoint(position);
             var local = localRotation.Inverse * (inParent - localPosition);
