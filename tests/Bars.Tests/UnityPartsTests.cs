@@ -80,6 +80,51 @@ namespace Bars.Tests
         }
 
         [Fact]
+        public void HomeMarksReadInTheWorldAndTheSmallestRoomHoldsTheFeet()
+        {
+            var home = new GameObject();
+            home.transform.localPosition = new Vector3(10f, 0f, 0f);
+            var place = home.AddComponent<BarsHomePlace>();
+            place.wakeAt = new Vector3(1f, 0f, 2f);
+            place.wakeFacing = new Vector3(1f, 0.5f, 0f);
+            place.homeAt = new Vector3(-3f, 0f, 0f);
+            BarsReviewRoom Room(Vector3 at, Vector3 size)
+            {
+                var go = new GameObject();
+                go.transform.SetParent(home.transform, false);
+                go.transform.localPosition = at;
+                var room = go.AddComponent<BarsReviewRoom>();
+                room.interiorSize = size;
+                return room;
+            }
+            var house = Room(new Vector3(), new Vector3(10f, 3f, 10f));
+            var bedroom = Room(new Vector3(1f, 0f, 2f), new Vector3(4f, 3f, 4f));
+
+            var (at, facing) = place.Arrival(Gameplay.HomeWindow.Morning, true);
+            Assert.Equal(11f, at.x, 4);
+            var ahead = facing * Vector3.forward;
+            Assert.Equal(1f, ahead.x, 4);                 // flattened to the ground
+            Assert.Equal(0f, ahead.y, 4);
+            Assert.Equal(7f, place.Arrival(Gameplay.HomeWindow.Evening, true).at.x, 4);
+            Assert.Same(bedroom, place.AreaAt(new Vector3(11f, 0f, 2f)));
+            Assert.Same(house, place.AreaAt(new Vector3(14f, 0f, -4f)));
+            Assert.Null(place.AreaAt(new Vector3(30f, 0f, 0f)));
+        }
+
+        [Fact]
+        public void TheHomeLedgerKeepsTheLatestMorningLeftAndStartsEmptyFromADamagedFile()
+        {
+            var root = Directory.CreateTempSubdirectory("bars-home").FullName;
+            BarsHomeLedgerStore.MarkLeft(root, "c1", 7);
+            BarsHomeLedgerStore.MarkLeft(root, "c1", 5);
+            Assert.Equal(7, BarsHomeLedgerStore.Load(root, "c1").morningLeftDay);
+            Assert.Equal("{\"schemaVersion\":1,\"careerId\":\"c1\",\"morningLeftDay\":7}", File.ReadAllText(BarsHomeLedgerStore.PathFor(root, "c1")));
+            File.WriteAllText(BarsHomeLedgerStore.PathFor(root, "c1"), "{ not json");
+            Assert.Equal(0, BarsHomeLedgerStore.Load(root, "c1").morningLeftDay);
+            Assert.Equal(0, BarsHomeLedgerStore.Load(root, "another").morningLeftDay);
+        }
+
+        [Fact]
         public void LampIntensityIsOneUnitPerFourHundredLumens()
         {
             Assert.Equal(2f, BarsHomeLight.Intensity(BarsHomeLight.BulbLumens));
