@@ -1,16 +1,131 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using Bars.Gameplay;
+using UnityEngine;
 
 namespace Bars
 {
     /// <summary>
-    /// The program's start: a text front end that creates the game's own classes and sets them going.
+    /// The program's start: a text front end that loads the catalogs, opens the career slot, takes
+    /// a new player through intake or resumes the career there, and then runs typed commands
+    /// through the persistent career.
     /// </summary>
     public static class BarsProgram
     {
+        const string Usage = "usage: dotnet run --project . -- [--save DIR]";
+        const string IntakeHint = "intake: name <text> | sex Male|Female | age <18-85> | model <id> | skin <#rrggbb> | hair-colour <#rrggbb> | hair <style> | roll | add <1-4> | remove <1-4> | role Inmate|Officer | done";
+
         public static int Main(string[] args)
         {
-            Console.Error.WriteLine("usage: dotnet run --project . -- [--save DIR]  (the offline career is not in the build yet)");
-            return 2;
+            string save = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Bars", "career");
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--save" && i + 1 < args.Length) save = args[++i];
+                else { Console.Error.WriteLine(Usage); return 2; }
+            }
+            return Run(Console.In, Console.Out, save, Path.Combine(AppContext.BaseDirectory, "data"));
+        }
+
+        /// <summary>Everything the start does, reading commands from input and answering on output.</summary>
+        public static int Run(TextReader input, TextWriter output, string saveDirectory, string dataDirectory)
+        {
+            var catalog = LoadCatalog(dataDirectory);
+            var career = new PersistentCareer(catalog, new CareerSaveStore(saveDirectory, catalog,
+                new BarsSaveProtection(saveDirectory), new BarsCareerCodec()));
+            if (File.Exists(Path.Combine(saveDirectory, "career.save")) || File.Exists(Path.Combine(saveDirectory, "career.last-good")))
+            {
+                career.Resume();
+                var resumed = career.View();
+                output.WriteLine("Resumed " + resumed.name + " at revision " + resumed.revision + (career.RecoveredBackup ? " from the last good backup." : "."));
+            }
+            else if (!Intake(input, output, catalog, career)) return 1;
+            for (string line; (line = input.ReadLine()) != null;)
+            {
+                line = line.Trim();
+                if (line == "") continue;
+                if (line == "quit") break;
+                if (line == "view") { output.WriteLine(JsonSerializer.Serialize(career.View(), ViewJson)); continue; }
+                int space = line.IndexOf(' ');
+                string kind = space < 0 ? line : line[..space], argument = space < 0 ? "" : line[(space + 1)..].Trim();
+                var result = career.Execute(NewActionId(), career.View().revision, kind, argument, Now());
+                output.WriteLine(result.status + ": " + result.message);
+                if (result.sounds.Length > 0) output.WriteLine("sounds: " + string.Join(", ", result.sounds));
+                if (result.fight != null) output.WriteLine("fight: " + (result.fight.attackerWon ? "the attacker won" : "the defender held"));
+            }
+            return 0;
+        }
+
+        static readonly JsonSerializerOptions ViewJson = new JsonSerializerOptions { IncludeFields = true };
+
+        /// <summary>The gameplay catalog and every rule catalog shipped with it, validated and attached in the chain's order.</summary>
+        public static GameplayCatalog LoadCatalog(string dataDirectory)
+        {
+            var game = Read<GameplayCatalog>(dataDirectory);
+            game.Validate();
+            return game;
+        }
+
+        static T Read<T>(string dataDirectory)
+            => JsonUtility.FromJson<T>(File.ReadAllText(Path.Combine(dataDirectory, typeof(T).Name + ".json")));
+
+        /// <summary>The clock as a command carries it: now, the round now falls in, and the month it is in Denver.</summary>
+        static CareerCommandTime Now()
+        {
+            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            return new CareerCommandTime(now, FixedClock.At(now).roundId, BarsPlatformZones.Month("America/Denver", "Mountain Standard Time", now));
+        }
+
+        static string NewActionId() => "cmd-" + Guid.NewGuid().ToString("N");
+
+        /// <summary>Builds the new character a line at a time until done creates the career; false when the input ends first.</summary>
+        static bool Intake(TextReader input, TextWriter output, GameplayCatalog catalog, PersistentCareer career)
+        {
+            var draft = new IntakeDraft();
+            string role = "Inmate";
+            output.WriteLine(IntakeHint);
+            for (string line; (line = input.ReadLine()) != null;)
+            {
+                line = line.Trim();
+                int space = line.IndexOf(' ');
+                string word = space < 0 ? line : line[..space], value = space < 0 ? "" : line[(space + 1)..].Trim();
+                var profile = draft.Profile;
+                switch (word)
+                {
+                    case "name": draft.Name = value; break;
+                    case "sex": profile.sex = value; break;
+                    case "age": if (int.TryParse(value, out var age)) profile.intakeAge = IntakeDraft.NormalizeAge(age); break;
+                    case "model":
+                        var model = catalog.stockModels.FirstOrDefault(m => m.id == value);
+                        if (model == null) { output.WriteLine("Models: " + string.Join(", ", catalog.stockModels.Select(m => m.id))); continue; }
+                        draft.Apply(model); break;
+                    case "skin": profile.skinTone = value; break;
+                    case "hair-colour": profile.hairColor = value; break;
+                    case "hair": profile.hairStyle = value; break;
+                    case "roll": draft.Roll(() => Random.Shared.Next(1, 7)); break;
+                    case "add":
+                    case "remove":
+                        if (!int.TryParse(value, out var axis) || !draft.Allocate(axis - 1, word == "add" ? 1 : -1)) output.WriteLine("That point cannot move.");
+                        break;
+                    case "role": role = value; break;
+                    case "done":
+                        try
+                        {
+                            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                            career.Create(CareerSession.Create(catalog, draft, role, Guid.NewGuid().ToString("N"), now,
+                                BarsPlatformZones.Month("America/Denver", "Mountain Standard Time", now)));
+                            var view = career.View();
+                            output.WriteLine(view.name + " begins in " + catalog.Room(view.locationId).name + ".");
+                            return true;
+                        }
+                        catch (ArgumentException refused) { output.WriteLine(refused.Message); continue; }
+                    default: output.WriteLine(IntakeHint); continue;
+                }
+                output.WriteLine("Attributes " + string.Join(" ", profile.attributes ?? new int[0]) + ", " + draft.Remaining + " to spend; "
+                    + profile.sex + ", " + profile.intakeAge + ", " + profile.modelId + ", " + role + ".");
+            }
+            return false;
         }
     }
 }
