@@ -13,7 +13,7 @@ namespace Bars.Online
     /// True for an empty string as well, so an empty value counts as blank. A null value is not
     /// guarded and would throw.
     /// </summary>
-    private static bool Blank(string value)
+    internal static bool Blank(string value)
     {
       // Blank follows BarsOnlineContract.KotlinWhitespace rather than char.IsWhiteSpace.
       return value.All(new Func<char, bool>(BarsOnlineContract.KotlinWhitespace));
@@ -30,7 +30,7 @@ namespace Bars.Online
       return values == null
         ? Array.Empty<string>()
         : values.Items
-          .Select(item => item.kind == BarsJsonKind.Text
+          .Select(item => item.kind == BarsJsonKind.String
             ? item.AsString()
             : item.kind == BarsJsonKind.Number
             ? item.NumberText

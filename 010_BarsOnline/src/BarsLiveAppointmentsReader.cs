@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Bars.Gameplay;
 
 namespace Bars.Online;
 
@@ -84,7 +85,7 @@ public static class BarsLiveAppointmentsReader
                 moments = Ints(k.OptArray("moments")), approvalPercent = Int(k, "approvalPercent"), creditCost = Int(k, "creditCost"), staminaCost = Int(k, "staminaCost"),
                 visitation = Bool(k, "visitation"),
             }).Where(k => !string.IsNullOrWhiteSpace(k.id)).ToArray(),
-            queue = Objects(root.OptArray("queue")).Select(a => new BarsLiveAppointment
+            queue = Objects(root.OptArray("queue")).Select(a => new AppointmentRecord
             {
                 id = Text(a, "id"), kindId = Text(a, "kindId"), status = Text(a, "status"), day = Int(a, "day"), momentIndex = Int(a, "momentIndex"),
                 note = Text(a, "note"), contactId = Text(a, "contactId"),

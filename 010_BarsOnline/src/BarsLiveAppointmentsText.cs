@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Bars.Gameplay;
 
 namespace Bars.Online;
 
@@ -15,14 +16,14 @@ public static class BarsLiveAppointmentsText
     /// </summary>
     private static readonly string[] Open = ["REQUESTED", "APPROVED"];
 
-    public static BarsLiveAppointment[] OpenQueue(BarsLiveAppointments x, int day)
+    public static AppointmentRecord[] OpenQueue(BarsLiveAppointments x, int day)
     {
         // Past days are dropped even when still open, so a stale REQUESTED from day 3 does not
         // count on day 5.
         return x.queue.Where(a => Open.Contains(a.status) && a.day >= day).ToArray();
     }
 
-    public static BarsLiveAppointment? Callable(BarsLiveAppointments x, int day, int momentIndex)
+    public static AppointmentRecord? Callable(BarsLiveAppointments x, int day, int momentIndex)
     {
         // Only an APPROVED entry for exactly this day and moment is callable; if several match,
         // the first in queue order wins.
@@ -87,10 +88,10 @@ public static class BarsLiveAppointmentsText
         // kindId and with an empty room name.
         var calledKind = called is null ? null : FindKind(called.kindId);
         string[] closed = ["ATTENDED", "MISSED", "DENIED"];
-        bool IsClosed(BarsLiveAppointment a) => closed.Contains(a.status);
+        bool IsClosed(AppointmentRecord a) => closed.Contains(a.status);
         // Closed entries of any day are kept, in server queue order, for the recent list.
         var recentAll = x.queue.Where(IsClosed).ToArray();
-        BarsLiveQueueRow QueueRow(BarsLiveAppointment a) => new()
+        BarsLiveQueueRow QueueRow(AppointmentRecord a) => new()
         {
             id = a.id,
             title = FindKind(a.kindId)?.name ?? a.kindId,
@@ -98,7 +99,7 @@ public static class BarsLiveAppointmentsText
             note = a.note,
         };
         // The status is lowercased for display, e.g. "• Chapel — missed (day 4)".
-        string RecentLine(BarsLiveAppointment a) => "• " + (FindKind(a.kindId)?.name ?? a.kindId) + " — " + a.status.ToLowerInvariant() + " (day " + a.day + ")";
+        string RecentLine(AppointmentRecord a) => "• " + (FindKind(a.kindId)?.name ?? a.kindId) + " — " + a.status.ToLowerInvariant() + " (day " + a.day + ")";
         return new BarsLiveAppointmentsPage
         {
             visible = visible,

@@ -53,7 +53,7 @@ namespace Bars.Online
 
             // Only a real boolean or the string "true" in any case counts as true. The number 1
             // and "yes" are false.
-            return v.kind == BarsJsonKind.Bool
+            return v.kind == BarsJsonKind.Boolean
                 ? v.AsBoolean() == true
                 : v.kind == BarsJsonKind.String
                     && v.AsString().Equals("true", System.StringComparison.OrdinalIgnoreCase);

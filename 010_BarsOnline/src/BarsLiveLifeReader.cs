@@ -340,10 +340,10 @@ namespace Bars.Online
                 // both are blank.
                 if (preview == null) continue;
                 var goal = Text(preview, "goal");
-                if (Blank(goal)) continue;
+                if (BarsCareerReader.Blank(goal)) continue;
                 var key = Text(item, "key");
-                if (Blank(key)) key = Text(item, "action");
-                if (Blank(key)) continue;
+                if (BarsCareerReader.Blank(key)) key = Text(item, "action");
+                if (BarsCareerReader.Blank(key)) continue;
                 goals.Add(new BarsLiveGoalAction
                 {
                     key = key,
@@ -378,7 +378,7 @@ namespace Bars.Online
                         enabled = OrgBoolean(action, "enabled", false),
                         disabledReason = Text(action, "disabledReason"),
                         staminaCost = Number(action, "staminaCost") ?? 0,
-                        contactLabel = Blank(contactLabel) ? null : contactLabel,
+                        contactLabel = BarsCareerReader.Blank(contactLabel) ? null : contactLabel,
                         relationshipGain = Number(preview, "relationship") ?? 0,
                         supportChancePercent = Number(preview, "supportChancePercent") ?? 0,
                         possibleSupportCredits = Number(preview, "possibleSupportCredits") ?? 0,
@@ -402,12 +402,12 @@ namespace Bars.Online
             {
                 var id = Text(contact, "id");
                 // Contacts without a string id are dropped. A blank label falls back to the id.
-                if (Blank(id)) return null;
+                if (BarsCareerReader.Blank(id)) return null;
                 var label = Text(contact, "label");
                 return new BarsLiveFamilyContact
                 {
                     id = id,
-                    label = Blank(label) ? id : label,
+                    label = BarsCareerReader.Blank(label) ? id : label,
                     relationship = Number(contact, "relationship") ?? 0,
                     lastCallRound = Number(contact, "lastCallRound"),
                     lastSupportRound = Number(contact, "lastSupportRound"),
@@ -449,7 +449,7 @@ namespace Bars.Online
              let operationId = OrgString(entry, "operationId", "")
              let operationType = OrgString(entry, "operationType", "")
              let yours = entry.OptObject("yourConsequence")
-             where !Blank(operationId)
+             where !BarsCareerReader.Blank(operationId)
                 && (operationType == "room-fight" || operationType == "jump")
                 && yours != null
              let locationName = OrgString(entry, "locationName", "")
@@ -457,7 +457,7 @@ namespace Bars.Online
              {
                  operationId = operationId,
                  operationType = operationType,
-                 locationName = Blank(locationName) ? null : locationName,
+                 locationName = BarsCareerReader.Blank(locationName) ? null : locationName,
                  outcome = OrgString(yours, "outcome", ""),
                  disciplineDelta = yours.IsNullMember("disciplineDelta") ? null : (int?)OrgInt(yours, "disciplineDelta"),
                  heatDelta = yours.IsNullMember("heatDelta") ? null : (int?)OrgInt(yours, "heatDelta"),

@@ -305,8 +305,8 @@ namespace Bars.Online
         public static string GoalChip(BarsLiveGoalAction action)
         {
             // Chance band comes first, then risk, then the goal itself, each skipped when blank.
-            return Words(!BarsLiveLifeReader.Blank(action.chanceBand) ? action.chanceBand
-                : !BarsLiveLifeReader.Blank(action.risk) ? action.risk : action.goal);
+            return Words(!BarsCareerReader.Blank(action.chanceBand) ? action.chanceBand
+                : !BarsCareerReader.Blank(action.risk) ? action.risk : action.goal);
         }
 
         public static string GoalMeta(BarsLiveGoalAction action)

@@ -96,7 +96,7 @@ namespace Bars.Online
         static string TextOrNull(BarsJsonValue json, string key)
         {
             string text = Text(json, key);
-            return BarsLiveLifeReader.Blank(text) ? null : text;
+            return BarsCareerReader.Blank(text) ? null : text;
         }
 
         static int? Whole(BarsJsonValue value)
@@ -162,8 +162,8 @@ namespace Bars.Online
                 string key = Text(offer, "key");
                 // When key is blank, the action field is used. With neither, no overtime is
                 // offered at all, rather than an offer that has no key.
-                if (BarsLiveLifeReader.Blank(key)) key = Text(offer, "action");
-                if (!BarsLiveLifeReader.Blank(key))
+                if (BarsCareerReader.Blank(key)) key = Text(offer, "action");
+                if (!BarsCareerReader.Blank(key))
                 {
                     overtime = new BarsLiveOfficerOvertime
                     {
@@ -207,7 +207,7 @@ namespace Bars.Online
                     ? new BarsLiveOfficerAttendance()
                     : new BarsLiveOfficerAttendance
                     {
-                        step = BarsLiveLifeReader.Blank(step) ? "NONE" : step,
+                        step = BarsCareerReader.Blank(step) ? "NONE" : step,
                         stepLabel = Text(attendance, "stepLabel"),
                         line = Text(attendance, "line"),
                         suspendedToday = Flag(attendance, "suspendedToday"),

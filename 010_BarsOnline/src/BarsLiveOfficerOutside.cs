@@ -130,7 +130,7 @@ namespace Bars.Online
         /// Only a JSON true counts; a missing key, a false, or a non-boolean value all read as
         /// false.
         /// </summary>
-        static bool Flag(BarsJsonValue json, string key) { BarsJsonValue v; return json != null && json.TryGet(key, out v) && v.kind == BarsJsonKind.Bool && v.AsBoolean() == true; }
+        static bool Flag(BarsJsonValue json, string key) { BarsJsonValue v; return json != null && json.TryGet(key, out v) && v.kind == BarsJsonKind.Boolean && v.AsBoolean() == true; }
         static int Whole(BarsJsonValue json, string key)
         {
             // A missing key or a non-number reads as 0, so callers cannot tell 0 from absent.
@@ -193,8 +193,8 @@ namespace Bars.Online
                 evenings = Objects(o.OptArray("evenings")).Select(e => new BarsLiveOutsideEvening { id = Text(e, "id"), label = Text(e, "label"), detail = Text(e, "detail"), chosen = Flag(e, "chosen") }).Where(e => !string.IsNullOrWhiteSpace(e.id)).ToArray(),
                 drinkLines = Strings(o.OptArray("drinkLines")),
                 marriageLines = Strings(o.OptArray("marriageLines")),
-                together = Flag(o, "together"), householdChosen = !o.TryGet("householdChosen", out BarsJsonValue hc) || hc.kind != BarsJsonKind.Bool || hc.AsBoolean() == true, canDate = Flag(o, "canDate"), dateTonight = Flag(o, "dateTonight"), seeingSomeone = Flag(o, "seeingSomeone"),
-                householdChoices = Objects(o.OptArray("householdChoices")).Where(h => h.TryGet("married", out BarsJsonValue vf) && vf.kind == BarsJsonKind.Bool).Select(h => new BarsLiveOutsideHouseholdChoice { married = Flag(h, "married"), label = Text(h, "label"), detail = Text(h, "detail") }).ToArray(),
+                together = Flag(o, "together"), householdChosen = !o.TryGet("householdChosen", out BarsJsonValue hc) || hc.kind != BarsJsonKind.Boolean || hc.AsBoolean() == true, canDate = Flag(o, "canDate"), dateTonight = Flag(o, "dateTonight"), seeingSomeone = Flag(o, "seeingSomeone"),
+                householdChoices = Objects(o.OptArray("householdChoices")).Where(h => h.TryGet("married", out BarsJsonValue vf) && vf.kind == BarsJsonKind.Boolean).Select(h => new BarsLiveOutsideHouseholdChoice { married = Flag(h, "married"), label = Text(h, "label"), detail = Text(h, "detail") }).ToArray(),
                 lastNight = o.OptObject("lastNight") == null ? null : new BarsLiveOutsideNight { day = Whole(o.OptObject("lastNight"), "day"), lines = Strings(o.OptObject("lastNight").OptArray("lines")) },
                 asks = Objects(o.OptArray("asks")).Where(NumberId).Select(Deal).ToArray(), agreedDeals = Objects(o.OptArray("agreedDeals")).Where(NumberId).Select(Deal).ToArray(), dealHistory = Strings(o.OptArray("dealHistory")), termsLine = Text(o, "termsLine"), termItems = Objects(o.OptArray("termItems")).Select(Term).Where(t => !string.IsNullOrWhiteSpace(t.itemId)).ToArray(), termPrices = Objects(o.OptArray("termPrices")).Select(Term).Where(t => !string.IsNullOrWhiteSpace(t.price)).ToArray(),
                 reportLine = o.TryGet("reportLine", out BarsJsonValue rl) && rl.kind == BarsJsonKind.String ? rl.AsString() : null,

@@ -7,6 +7,7 @@ namespace Bars.Online
     /// </summary>
     public enum BarsOnlineStage
     {
+        Start,
         Disconnected,
         Joining,
         Naming,

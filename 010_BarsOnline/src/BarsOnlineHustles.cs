@@ -162,7 +162,7 @@ namespace Bars.Online
     /// </summary>
     static string OrgString(BarsJsonValue item)
     {
-      return item.kind == BarsJsonKind.Text
+      return item.kind == BarsJsonKind.String
         ? item.AsString()
         : item.kind == BarsJsonKind.Number
         ? item.NumberText

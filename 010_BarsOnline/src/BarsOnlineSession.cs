@@ -566,7 +566,7 @@ namespace Bars.Online {
                 var development = game.raw?.OptObject("latestDevelopmentReceipt") ??
                                   game.raw?.OptObject("development")?.OptObject("latestReceipt") ??
                                   game.raw?.OptObject("development")?.OptArray("receipts")?.Items
-                                      .FirstOrDefault(r => r.kind == BarsJsonKind.Document);
+                                      .FirstOrDefault(r => r.kind == BarsJsonKind.Object);
                 var receiptAction = development?.OptString("action", development.OptString("actionKey", ""))?.Trim();
                 // The development's narrative, or else its summary, is shown only when the receipt
                 // names this same action. Otherwise the plain "Filed" line is used, so an older

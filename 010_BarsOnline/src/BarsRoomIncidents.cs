@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Bars.Gameplay;
 
 namespace Bars.Online;
 
@@ -41,7 +42,7 @@ public sealed class BarsRoomEventConsequences
     public int roomTensionBefore;
     public int roomTensionDelta;
     public int roomTensionAfter;
-    public BarsRoomParticipantStatus[] participantStatuses;
+    public RoomParticipantStatus[] participantStatuses;
     public BarsRoomActorMovement[] actorMovements;
     public BarsRoomStaffResponse staffResponse;
     public BarsRoomReactionRecord[] reactions;
@@ -88,7 +89,7 @@ public sealed class BarsRoomLiveEvent
     public int secondsRemaining;
     public bool targetedAtYou;
     public string[] reasons;
-    public BarsRoomParticipantStatus[] participants;
+    public RoomParticipantStatus[] participants;
     public BarsRoomReactionReceipt yourReaction;
     public BarsRoomReactionOption[] options;
     public BarsRoomReactionRecord[] reactions;
@@ -252,14 +253,14 @@ public static partial class BarsRoomIncidentReader
     /// </summary>
     private static bool? NullableBoolean(BarsJsonValue json, string key) => json.IsNullMember(key) ? null : json.OptBoolean(key);
     private static int? NullableInt(BarsJsonValue json, string key) => json.IsNullMember(key) ? null : json.OptInt(key);
-    private static string NullableText(BarsJsonValue json, string key) => json.IsNullMember(key) ? null : BlankToNull(json.OptString(key));
+    private static string NullableText(BarsJsonValue json, string key) => json.IsNullMember(key) ? null : BarsOperationReader.BlankToNull(json.OptString(key));
     private static BarsRoomPoint Point(BarsJsonValue json) => new BarsRoomPoint { x = Coordinate(json, "x"), y = Coordinate(json, "y") };
     /// <summary>
     /// Entries without a resident id are dropped, so every status always names a resident.
     /// </summary>
-    private static BarsRoomParticipantStatus[] Statuses(BarsJsonValue array) =>
+    private static RoomParticipantStatus[] Statuses(BarsJsonValue array) =>
         Objects(array).Where(entry => !Blank(entry.OptString("residentId")))
-            .Select(entry => new BarsRoomParticipantStatus { residentId = entry.OptString("residentId"), status = entry.OptString("status") }).ToArray();
+            .Select(entry => new RoomParticipantStatus { residentId = entry.OptString("residentId"), status = entry.OptString("status") }).ToArray();
     private static BarsRoomReactionRecord[] Records(BarsJsonValue array) =>
         Objects(array).Where(entry => !Blank(entry.OptString("residentId")))
             .Select(entry => new BarsRoomReactionRecord
@@ -283,7 +284,7 @@ public static partial class BarsRoomIncidentReader
     {
         // A missing consequences object is replaced by an empty one, which gives zero tensions and
         // empty arrays rather than null.
-        var consequences = entry.OptObject("consequences") ?? BarsBoundedJson.Parse("{}");
+        var consequences = entry.OptObject("consequences") ?? BarsBoundedJson.Parse("{}", new BarsJsonLimits());
         var occurredAt = OptLong(entry, "occurredAt", 0);
         var staff = consequences.OptObject("staffResponse");
         return new BarsRoomEvent
@@ -354,7 +355,7 @@ public static partial class BarsRoomIncidentReader
     /// </summary>
     public static BarsRoomReactionReceipt Receipt(BarsJsonValue value)
     {
-        var empty = BarsBoundedJson.Parse("{}");
+        var empty = BarsBoundedJson.Parse("{}", new BarsJsonLimits());
         var vitals = value.OptObject("vitals") ?? empty;
         var meters = value.OptObject("meters") ?? empty;
         var duty = value.OptObject("duty");
@@ -373,14 +374,14 @@ public static partial class BarsRoomIncidentReader
         // Only the number of knowledge gains is kept, not their contents.
         receipt.knowledgeGainCount = value.OptArray("knowledgeGains")?.Count ?? 0;
         var rumor = value.OptObject("rumor");
-        receipt.rumorKind = rumor == null ? null : BlankToNull(rumor.OptString("kind"));
-        receipt.dutyLabel = duty == null ? null : BlankToNull(duty.OptString("label"));
+        receipt.rumorKind = rumor == null ? null : BarsOperationReader.BlankToNull(rumor.OptString("kind"));
+        receipt.dutyLabel = duty == null ? null : BarsOperationReader.BlankToNull(duty.OptString("label"));
         receipt.dutyPoints = duty?.OptInt("points") ?? 0;
         // Misconduct counts as observed whenever its object is present, whatever the object holds.
         receipt.misconductObserved = value.OptObject("misconduct") != null;
         receipt.gangStandingDelta = value.OptInt("gangStandingDelta");
         var staffOverride = value.OptObject("staffResponseOverride");
-        receipt.staffOutcomeOverride = staffOverride == null ? null : BlankToNull(staffOverride.OptString("outcome"));
+        receipt.staffOutcomeOverride = staffOverride == null ? null : BarsOperationReader.BlankToNull(staffOverride.OptString("outcome"));
         receipt.roomTensionDelta = value.OptInt("roomTensionDelta");
         receipt.searchRequested = value.OptBoolean("searchRequested");
         receipt.changes = Objects(value.OptArray("changes")).Select(e =>
@@ -411,10 +412,10 @@ public static partial class BarsRoomIncidentReader
         enforcement == null ? null : new BarsPropertyEnforcement
         {
             id = enforcement.OptString("id"), actionType = enforcement.OptString("actionType"), searched = enforcement.OptBoolean("searched"),
-            found = enforcement.OptBoolean("found"), confiscatedItemId = BlankToNull(enforcement.OptString("confiscatedItemId")),
-            confiscatedItemName = BlankToNull(enforcement.OptString("confiscatedItemName")),
+            found = enforcement.OptBoolean("found"), confiscatedItemId = BarsOperationReader.BlankToNull(enforcement.OptString("confiscatedItemId")),
+            confiscatedItemName = BarsOperationReader.BlankToNull(enforcement.OptString("confiscatedItemName")),
             confiscatedQuantity = Math.Max(0, enforcement.OptInt("confiscatedQuantity")), summary = enforcement.OptString("summary"),
-            duplicate = enforcement.OptBoolean("duplicate"), createdAt = BlankToNull(enforcement.OptString("createdAt"))
+            duplicate = enforcement.OptBoolean("duplicate"), createdAt = BarsOperationReader.BlankToNull(enforcement.OptString("createdAt"))
         };
 
     /// <summary>
@@ -425,7 +426,7 @@ public static partial class BarsRoomIncidentReader
     public static BarsRoomWalkReceipt Walk(BarsJsonValue value)
     {
         // A missing endpoint becomes the centre of the room through Point's defaults.
-        BarsRoomPoint NamedPoint(string name) => Point(value.OptObject(name) ?? BarsBoundedJson.Parse("{}"));
+        BarsRoomPoint NamedPoint(string name) => Point(value.OptObject(name) ?? BarsBoundedJson.Parse("{}", new BarsJsonLimits()));
         var eventValue = value.Object("event");
         var path = new List<BarsRoomJourneyPoint>();
         var pathValue = value.OptArray("path");

@@ -65,7 +65,7 @@ namespace Bars.Online
             residentId = json.OptString("residentId"),
             x = Coordinate(json, "x"),
             y = Coordinate(json, "y"),
-            activity = json.IsNullMember("activity") ? null : BlankToNull(json.OptString("activity")),
+            activity = json.IsNullMember("activity") ? null : BarsOperationReader.BlankToNull(json.OptString("activity")),
             updatedAt = json.IsNullMember("updatedAt") ? null : OptLong(json, "updatedAt", 0),
         };
 
@@ -115,7 +115,7 @@ namespace Bars.Online
                     startedAt = OptLong(journey, "startedAt", 0),
                     arrivesAt = OptLong(journey, "arrivesAt", 0),
                     durationMillis = Math.Max(0, OptLong(journey, "durationMillis", 0)),
-                    targetResidentId = journey.IsNullMember("targetResidentId") ? null : BlankToNull(journey.OptString("targetResidentId")),
+                    targetResidentId = journey.IsNullMember("targetResidentId") ? null : BarsOperationReader.BlankToNull(journey.OptString("targetResidentId")),
                 });
             }
             return new BarsRoomSimulation

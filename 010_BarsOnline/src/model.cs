@@ -146,7 +146,7 @@ namespace Bars.Online
         /// test. A null argument throws, because Enumerable.All needs a sequence.
         /// </summary>
         static bool Blank(string value) => System.Linq.Enumerable.All(value, BarsOnlineContract.KotlinWhitespace);
-        static string BlankToNull(string value) => Blank(value) ? null : value;
+        internal static string BlankToNull(string value) => Blank(value) ? null : value;
 
         public static readonly string[] CombatOperationTypes = { "room-fight", "jump" };
 
@@ -170,7 +170,7 @@ namespace Bars.Online
             BarsJsonValue member;
             double parsed;
             return json.TryGet(key, out member)
-                && member.kind == BarsJsonKind.NUMBER
+                && member.kind == BarsJsonKind.Number
                 && double.TryParse(member.NumberText, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out parsed)
                     ? parsed : double.NaN;
@@ -309,7 +309,7 @@ namespace Bars.Online
             var consequences = consequencesArray == null ? Array.Empty<BarsCombatConsequence>()
                 : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(
                     System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, consequencesArray.Count),
-                        i => consequencesArray[i].kind == BarsJsonKind.OBJECT
+                        i => consequencesArray[i].kind == BarsJsonKind.Object
                             ? Consequence(consequencesArray[i], i) : null),
                     c => c != null));
             return new BarsCombatResolution
@@ -336,7 +336,7 @@ namespace Bars.Online
                 : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
                     System.Linq.Enumerable.Where(
                         System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, movesArray.Count), i => movesArray[i]),
-                        m => m.kind == BarsJsonKind.OBJECT),
+                        m => m.kind == BarsJsonKind.Object),
                     m =>
                     {
                         var effectsArray = m.OptArray("effects");
@@ -345,7 +345,7 @@ namespace Bars.Online
                                 System.Linq.Enumerable.Where(
                                     System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, effectsArray.Count),
                                         k => effectsArray[k]),
-                                    e => e.kind == BarsJsonKind.STRING),
+                                    e => e.kind == BarsJsonKind.String),
                                 e => e.AsString()));
                         return new BarsExchangeMove
                         {
@@ -365,8 +365,8 @@ namespace Bars.Online
             // precision is lost in conversion. Any other kind of value, or a missing seed, gives
             // an empty string.
             seedText = json.TryGet("seed", out seedValue)
-                ? (seedValue.kind == BarsJsonKind.STRING ? seedValue.AsString()
-                    : seedValue.kind == BarsJsonKind.NUMBER ? seedValue.NumberText : "")
+                ? (seedValue.kind == BarsJsonKind.String ? seedValue.AsString()
+                    : seedValue.kind == BarsJsonKind.Number ? seedValue.NumberText : "")
                 : "";
             return new BarsExchange
             {

@@ -104,7 +104,7 @@ namespace Bars.Online
         {
             return json.OptArray(name)?.Items.Select(item =>
             {
-                if (item.kind != BarsJsonKind.OBJECT)
+                if (item.kind != BarsJsonKind.Object)
                     throw new BarsJsonException("invalid_member",
                         "\"" + name + "\" must hold objects.");
                 return parse(item);
