@@ -94,3 +94,36 @@ namespace Bars.Tests
         }
     }
 }
+
+namespace Bars.Tests
+{
+    /// <summary>The sign-in's redirect check and code exchange, against an identity server the test answers for.</summary>
+    public class SignInTests
+    {
+        sealed class IdentityServer : IBarsIdentityHttp
+        {
+            public string challenge;
+            public Task<(int status, string response)> PostForm(string url, string formBody, CancellationToken cancel)
+            {
+                var form = formBody.Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => Uri.UnescapeDataString(p[1]));
+                var hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(form["code_verifier"]));
+                bool proved = Convert.ToBase64String(hash).TrimEnd('=').Replace('+', '-').Replace('/', '_') == challenge && form["code"] == "the-code";
+                return Task.FromResult(proved
+                    ? (200, "{\"access_token\":\"" + new string('t', 40) + "\",\"expires_in\":300,\"scope\":\"openid\"}")
+                    : (400, "{\"error\":\"invalid_grant\",\"error_description\":\"Code verifier does not match.\"}"));
+            }
+        }
+
+        [Fact]
+        public async Task TheRedirectMustCarryTheStateAndTheCodeIsExchangedWithItsVerifier()
+        {
+            using var signIn = Bars.Online.BarsIdentitySignIn.StartForScheme();
+            Assert.Throws<Bars.Online.BarsIdentityException>(() => signIn.Complete(signIn.RedirectUri + "?state=forged&code=the-code"));
+            Assert.Equal("the-code", signIn.Complete(signIn.RedirectUri + "?state=" + Uri.EscapeDataString(signIn.State) + "&code=the-code"));
+            var tokens = await signIn.Exchange("the-code", new IdentityServer { challenge = signIn.CodeChallenge });
+            Assert.Equal(300, tokens.expiresInSeconds);
+            var refused = await Assert.ThrowsAsync<Bars.Online.BarsIdentityException>(() => signIn.Exchange("other-code", new IdentityServer { challenge = signIn.CodeChallenge }));
+            Assert.Contains("Code verifier does not match.", refused.Message);
+        }
+    }
+}
