@@ -99,6 +99,8 @@ namespace Bars.Tests
             }
             Assert.Equal("", lifecycle.records[0].segregationRoomId);
             Assert.Contains(sanction.state.records, r => r.segregationRoomId.EndsWith("-range"));
+            var duel = SanctionRules.ForPlayersFight(c, lifecycle, "dayroom", "duel-3", population[0], population, 3, 2);
+            Assert.StartsWith("Moss", Assert.Single(duel.notices));
             var unseen = SanctionRules.ForShove(c, lifecycle, "dayroom", fight, population[0], false, population, 3, 2);
             Assert.Empty(unseen.notices);
             Assert.Equal(18, SanctionRules.RoomFightInjury(0));

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Bars.Tests
 {
-    /// <summary>Fixtures inspected and tampered, a bum request, and names under the supplemented normalization.</summary>
+    /// <summary>Fixtures inspected and tampered, a bum request, names under the supplemented normalization, and face-off packs.</summary>
     public class PropertyAndFavourRulesTests
     {
         [Fact]
@@ -65,6 +65,20 @@ namespace Bars.Tests
             Assert.Equal("AB 12", CharacterNames.Normalized("\U0001CCD6\U0001CCD7 \U0001CCF1\U0001CCF2"));
             Assert.True(CharacterNames.IsValid("\U0001CCD6sh"));
             Assert.Equal("Ｊｏｈｎ Doe".Normalize(System.Text.NormalizationForm.FormKC), CharacterNames.Normalized("  Ｊｏｈｎ   Doe "));
+        }
+
+        [Fact]
+        public void AFaceOffPackIsKeptOnlyWhenItsEntryNamesTheSameGlbAndBody()
+        {
+            var cache = new FaceOffCache(Directory.CreateTempSubdirectory("bars-faceoff").FullName);
+            var glb = new byte[] { 1, 2, 3, 4 };
+            FaceOffPointer Pointer(string entry) => new FaceOffPointer { body = "balanced_m01", glbBytes = glb.Length, glbSha256 = FaceOffCache.Sha256(glb),
+                entryBytes = System.Text.Encoding.UTF8.GetByteCount(entry), entrySha256 = FaceOffCache.Sha256(System.Text.Encoding.UTF8.GetBytes(entry)) };
+            string Store(string entry) => cache.Store("chr_0123456789ab", 1, Pointer(entry), glb, System.Text.Encoding.UTF8.GetBytes(entry), UnityEngine.JsonUtility.FromJson<FaceOffEntry>);
+            string Entry(string body) => "{\"glb\":{\"bytes\":4,\"sha256\":\"" + FaceOffCache.Sha256(glb) + "\"},\"body\":{\"model\":\"" + body + "\"}}";
+            Assert.Null(Store(Entry("balanced_m01")));
+            Assert.Equal("the entry is for another body", Store(Entry("power_m02")));
+            Assert.Equal("the entry file does not read: the entry names no body model", Store(Entry("Balanced")));
         }
     }
 }
