@@ -1,13 +1,18 @@
+using System.Text.Json;
 using Bars.Gameplay;
-using UnityEngine;
 
 namespace Bars
 {
-    /// <summary>The career state as JSON, written and read by Unity's JsonUtility, for which the state is shaped.</summary>
+    /// <summary>
+    /// The career state as JSON: its public fields, with a null section or assignment kept as null,
+    /// since the state's checks tell an absent section from an empty one.
+    /// </summary>
     public sealed class BarsCareerCodec : ICareerCodec
     {
-        public string Encode(CareerState state) => JsonUtility.ToJson(state);
+        static readonly JsonSerializerOptions Fields = new JsonSerializerOptions { IncludeFields = true, IgnoreReadOnlyProperties = true };
 
-        public CareerState Decode(string json) => JsonUtility.FromJson<CareerState>(json);
+        public string Encode(CareerState state) => JsonSerializer.Serialize(state, Fields);
+
+        public CareerState Decode(string json) => JsonSerializer.Deserialize<CareerState>(json, Fields);
     }
 }

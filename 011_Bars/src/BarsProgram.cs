@@ -62,13 +62,42 @@ namespace Bars
         /// <summary>The gameplay catalog and every rule catalog shipped with it, validated and attached in the chain's order.</summary>
         public static GameplayCatalog LoadCatalog(string dataDirectory)
         {
-            var game = Read<GameplayCatalog>(dataDirectory);
+            T Read<T>() => JsonUtility.FromJson<T>(File.ReadAllText(Path.Combine(dataDirectory, typeof(T).Name + ".json")));
+            var game = Read<GameplayCatalog>();
             game.Validate();
+            game.AttachCareerRules(Read<ShiftCatalog>(), Read<EventCatalog>());
+            game.AttachRoutineRules(Read<RoutineCatalog>());
+            game.AttachWorldRules(Read<WorldCatalog>());
+            game.AttachPopulationRules(Read<PopulationCatalog>(), Read<PersonaCatalog>(), Read<KnowledgeCatalog>(), Read<LifecycleCatalog>());
+            game.AttachSocialRules(Read<SocialCatalog>());
+            game.AttachInstitutionRules(Read<InstitutionCatalog>());
+            game.AttachRoomRules(Read<RoomAuthorityCatalog>(), Read<RoomReactionCatalog>(), Read<RoomGeometryCatalog>());
+            game.AttachRoomExposure(Read<RoomExposureCatalog>());
+            game.AttachCombatMoves(Read<CombatMoveCatalog>());
+            game.AttachHealthRules(Read<ConditionCatalog>(), Read<HealthCatalog>());
+            game.AttachPersonRules(Read<ConflictCatalog>(), Read<DevelopmentCatalog>(), Read<DisciplineCatalog>());
+            game.AttachCommissaryRules(Read<CommissaryCatalog>());
+            game.AttachOrganizationRules(Read<OrganizationCatalog>());
+            game.AttachCellRules(Read<CellCatalog>());
+            game.AttachLongHorizonRules(Read<LongHorizonCatalog>());
+            game.AttachCrewDisciplineRules(Read<CrewDisciplineCatalog>());
+            game.AttachCrewLeadershipRules(Read<CrewLeadershipCatalog>());
+            game.AttachStaffConductRules(Read<StaffConductCatalog>());
+            game.AttachPropertyRules(Read<PropertyCatalog>());
+            game.AttachLifeRules(Read<LifeCatalog>());
+            game.AttachFavourRules(Read<FavourCatalog>());
+            game.AttachYardRules(Read<YardCatalog>());
+            game.AttachFamilyRules(Read<FamilyCatalog>());
+            game.AttachAppointmentRules(Read<AppointmentCatalog>());
+            game.AttachIntoxicantRules(Read<IntoxicantCatalog>());
+            game.AttachKinshipRules(Read<KinshipCatalog>());
+            game.AttachPregnancyRules(Read<PregnancyCatalog>());
+            game.AttachHobbyCraftRules(Read<HobbyCraftCatalog>());
+            game.AttachSideHustleRules(Read<SideHustleCatalog>());
+            game.AttachCosmeticRules(Read<CosmeticsCatalog>());
+            game.AttachSoundRules(Read<InstitutionSoundCatalog>());
             return game;
         }
-
-        static T Read<T>(string dataDirectory)
-            => JsonUtility.FromJson<T>(File.ReadAllText(Path.Combine(dataDirectory, typeof(T).Name + ".json")));
 
         /// <summary>The clock as a command carries it: now, the round now falls in, and the month it is in Denver.</summary>
         static CareerCommandTime Now()

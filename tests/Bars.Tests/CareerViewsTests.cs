@@ -1,0 +1,122 @@
+using Bars;
+using Bars.Gameplay;
+using Xunit;
+
+namespace Bars.Tests
+{
+    /// <summary>
+    /// The property, staff-conduct, appointment and hobby-craft views of a career built on every shipped catalog, as the
+    /// start loads them, driven through CareerSession with a fixed world and clock.
+    /// </summary>
+    public class CareerViewsTests
+    {
+        static readonly GameplayCatalog Catalog = BarsProgram.LoadCatalog(Path.Combine(AppContext.BaseDirectory, "data"));
+        const long Opening = 1_798_000_000_000;
+        int step;
+
+        static CareerSession NewCareer(string world)
+        {
+            var draft = new IntakeDraft { Name = "Ash Cole" };
+            draft.Roll(() => 3);
+            for (int i = 0; i < 6; i++) draft.Allocate(i % 4, 1);
+            return new CareerSession(Catalog, CareerSession.Create(Catalog, draft, "Inmate", world, Opening, 1));
+        }
+
+        /// <summary>One command in the given half-hour round.</summary>
+        CommandResult Run(CareerSession career, string kind, string argument, int round = 0)
+        {
+            long at = Opening + round * FixedClock.Duration;
+            return career.Execute("cmd-test-" + ++step, career.View().revision, kind, argument, new CareerCommandTime(at, FixedClock.At(at).roundId, 1));
+        }
+
+        void Applied(CareerSession career, string kind, string argument, int round = 0)
+        {
+            var result = Run(career, kind, argument, round);
+            Assert.True(result.status == CommandStatus.Applied, kind + " " + argument + ": " + result.message);
+        }
+
+        /// <summary>Walks room to room along the shortest path an inmate may take.</summary>
+        void Walk(CareerSession career, string to, int round)
+        {
+            var from = new Dictionary<string, string> { [career.View().locationId] = null };
+            for (var queue = new Queue<string>(from.Keys); queue.Count > 0;)
+            {
+                var room = Catalog.Room(queue.Dequeue());
+                foreach (var next in room.connectedLocationIds)
+                    if (Catalog.Room(next).accessibleTo.Contains("Inmate") && from.TryAdd(next, room.id)) queue.Enqueue(next);
+            }
+            var path = new List<string>();
+            for (var at = to; from[at] != null; at = from[at]) path.Insert(0, at);
+            foreach (var room in path) Applied(career, "move", room, round);
+        }
+
+        /// <summary>Chow and a steady choice through the morning, work call and yard, which brings the day to evening movement.</summary>
+        void ToEveningMovement(CareerSession career)
+        {
+            Applied(career, "meal", "chow");
+            Applied(career, "shift", "inmate-count-keep-steady");
+            Applied(career, "shift", "inmate-work-keep-steady", 1);
+            Applied(career, "meal", "chow", 2);
+            Applied(career, "shift", "inmate-yard-keep-steady", 2);
+            Assert.Equal(3, career.View().momentIndex);
+        }
+
+        [Fact]
+        public void AFixtureInspectedThenTamperedShowsBothInThePropertyView()
+        {
+            var career = NewCareer("world-0");
+            var room = career.View().locationId;
+            var bunk = Catalog.property.Fixtures(room)[0].id;
+            Applied(career, "property", "inspect|" + bunk);
+            Assert.Equal(CommandStatus.Forbidden, Run(career, "property", "tamper|no-such-fixture", 1).status);
+            Applied(career, "property", "tamper|" + bunk, 1);
+            var view = career.View();
+            Assert.Equal(room, view.locationId);
+            Assert.Equal(new[] { CareerSession.FixtureSearchedAndTampered, CareerSession.FixtureUntouched }, view.property.fixtures.Select(f => f.state));
+            Assert.Equal((1, 1), (view.property.fixtureInspections, view.property.fixtureTampering));
+        }
+
+        [Fact]
+        public void AnOfficerOnTheFloorIsOfferedTheApproachesAtTheTableOddsAndTakesASmallFavour()
+        {
+            var career = NewCareer("world-0");
+            Assert.Equal(CommandStatus.Forbidden, Run(career, "staff-conduct", "approach|SMALL_FAVOUR").status);
+            ToEveningMovement(career);
+            Walk(career, "health-triage-desk", 3);
+            var staff = career.View().staffConduct;
+            Assert.True(staff.officerPresent);
+            Assert.Equal(new[] { "SMALL_FAVOUR", "COMPROMISE", "CASH" }, staff.approaches.Select(a => a.id));
+            Assert.True(staff.approaches[0].odds > staff.approaches[1].odds && staff.approaches[1].odds > staff.approaches[2].odds);
+            Applied(career, "staff-conduct", "approach|SMALL_FAVOUR", 3);
+            Assert.Equal("1 officer(s) know you", career.View().staffConduct.summary);
+        }
+
+        [Fact]
+        public void AnAppointmentRequestJoinsTheBoardAndTheSameKindCannotBeQueuedTwice()
+        {
+            var career = NewCareer("world-0");
+            Assert.Equal(CommandStatus.Forbidden, Run(career, "appointment", "request|dental").status);   // 5 credits it does not have
+            Applied(career, "appointment", "request|law-library");
+            var board = career.View().appointments;
+            Assert.Equal("Law Library", Assert.Single(board.queue).name);
+            Assert.Equal(CommandStatus.Forbidden, Run(career, "appointment", "request|law-library").status);
+            Assert.Single(career.View().appointments.queue);
+        }
+
+        [Fact]
+        public void AHobbyPieceIsStartedAtTheBenchFromMaterialBoughtWithEarnedCredits()
+        {
+            var career = NewCareer("world-2");
+            Applied(career, "craft", "enroll");
+            Assert.Equal(CommandStatus.Forbidden, Run(career, "craft", "buy|leather-hide|1").status);   // no credits yet
+            ToEveningMovement(career);
+            Applied(career, "craft", "buy|leather-hide|1", 3);
+            Assert.Equal(CommandStatus.Forbidden, Run(career, "craft", "work|leather|", 3).status);     // not at the bench
+            Walk(career, "education-vocational-shop", 3);
+            Applied(career, "craft", "work|leather|", 3);
+            var leather = career.View().hobbyCraft.bench.Single(b => b.id == "leather");
+            Assert.Equal("On the bench: 1 of 2 sessions done. The awl is signed out to you.", leather.onTheBench);
+            Assert.Equal("Material held: 0 Leather Hide", leather.held);
+        }
+    }
+}
