@@ -5,8 +5,8 @@ using Xunit;
 namespace Bars.Tests
 {
     /// <summary>
-    /// The property, staff-conduct, appointment and hobby-craft views of a career built on every shipped catalog, as the
-    /// start loads them, driven through CareerSession with a fixed world and clock.
+    /// A career built on every shipped catalog, as the start loads them, driven through CareerSession with a fixed world and
+    /// clock: its property, staff-conduct, appointment and hobby-craft views, and a room fight.
     /// </summary>
     public class CareerViewsTests
     {
@@ -117,6 +117,21 @@ namespace Bars.Tests
             var leather = career.View().hobbyCraft.bench.Single(b => b.id == "leather");
             Assert.Equal("On the bench: 1 of 2 sessions done. The awl is signed out to you.", leather.onTheBench);
             Assert.Equal("Material held: 0 Leather Hide", leather.held);
+        }
+
+        [Fact]
+        public void ARoomFightIsFoughtOutFromTheCombatTableAndTheStarterGoesToSegregation()
+        {
+            var career = NewCareer("world-0");
+            Applied(career, "walk-room", "0.5|0.5");
+            var target = career.View().room.residents[0];
+            Applied(career, "walk-room", FormattableString.Invariant($"{target.point.x}|{target.point.y}"));
+            var result = Run(career, "person-action", target.residentId + "|room_fight");
+            Assert.Equal(CommandStatus.Applied, result.status);
+            var exchange = PrisonCombat.ForFight(Catalog.combatMoves, result.fight);
+            Assert.InRange(exchange.moves.Length, CombatExchangeRules.MinMoves, CombatExchangeRules.MaxMoves + 1);
+            Assert.All(exchange.moves, move => Assert.NotNull(Catalog.combatMoves.Move(move.moveId)));
+            Assert.Contains(career.View().locationId, Catalog.property.segregationRangeIds);
         }
     }
 }
