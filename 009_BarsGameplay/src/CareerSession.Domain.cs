@@ -348,13 +348,18 @@ public sealed partial class CareerSession
         s.person.discipline = outcome.record;
         if (outcome.segregationDays > 0)
         {
+            // The player is taken to a segregation range and returns to the room held before it
+            // once segregation ends; a player already held keeps the room held before.
+            if (s.loop.segregationTurns == 0)
+            {
+                s.loop.segregationReturnLocationId = s.locationId;
+                s.locationId = GameplayCatalog.SegregationRange(EnforcementRules.SegregationRanges, WorldRules.StableHash(report.id));
+            }
             s.loop.segregationTurns = outcome.segregationDays;
             // Release time is the authority clock plus a fixed duration. The checked add throws
             // OverflowException instead of wrapping to a past time. The clock was already required
             // to be positive.
             s.loop.segregationReleaseAtMillis = checked(time.now + SegregationDuration);
-            // The player returns to the room where the report was answered once segregation ends.
-            s.loop.segregationReturnLocationId = s.locationId;
         }
         // Losing the job puts the player back on the role's default assignment.
         if (outcome.lostJob) s.assignmentId = catalog.DefaultAssignment(s.role);

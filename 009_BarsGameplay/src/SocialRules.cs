@@ -10,8 +10,7 @@ namespace Bars.Gameplay
         public static string Rank(OrganizationCatalog c, string role, int index)
         { var ranks = role == "Officer" ? c.officerOrganizationRanks : c.inmateOrganizationRanks; return ranks[Math.Max(0, Math.Min(4, index))]; }
         /// <summary>
-        /// The hash is stable, so a given location and role always map to the same crew name; the
-        /// rival uses a different key.
+        /// The hash is stable, so a given location and role always map to the same crew name.
         /// </summary>
         public static string LocalCrewName(OrganizationCatalog c, string locationId, string role) { var names = role == "Inmate" ? c.inmateCrews : c.officerUnits; return names[(int)(WorldRules.StableHash(locationId + "|" + (role == "Inmate" ? "INMATE" : "OFFICER") + "|crew") % names.Length)]; }
         static readonly System.Text.RegularExpressions.Regex Whitespace = new(@"[ \t\n\x0B\f\r]+");
@@ -123,7 +122,9 @@ namespace Bars.Gameplay
                     if (!crew.Active || crew.members.Length < 2) return Com("Recruit at least two members before starting a group fight.");
                     if (w.recoveryTurns > 0) return Com("Medical has not cleared you for a group fight.");
                     if (w.segregationTurns > 0) return Com("You cannot assemble a group fight while isolated in segregation.");
-                    var rivalName = LocalCrewName(catalog, w.locationId + "|rival", role);
+                    // The rival is another crew of the same kind, never the player's own.
+                    var rivals = (role == "Inmate" ? catalog.inmateCrews : catalog.officerUnits).Where(n => n != crew.name).ToArray();
+                    var rivalName = rivals[(int)(WorldRules.StableHash(w.locationId + "|rival") % rivals.Length)];
                     // Victory compares crew strength (influence, four per member, resolve, level,
                     // a fifth of fight technique) against 18 plus a 0–34 roll. Because the roll
                     // hashes location, action sequence and crew name, repeating the same clash

@@ -6,7 +6,8 @@ namespace Bars.Tests
 {
     /// <summary>
     /// A career built on every shipped catalog, as the start loads them, driven through CareerSession with a fixed world and
-    /// clock: its property, staff-conduct, appointment and hobby-craft views, and a room fight.
+    /// clock: its property, staff-conduct, appointment and hobby-craft views, a room fight and the report that follows it,
+    /// and the commands that read catalog entries by id (a tool for use, a bum ask, a letter) and a crew clash.
     /// </summary>
     public class CareerViewsTests
     {
@@ -14,13 +15,15 @@ namespace Bars.Tests
         const long Opening = 1_798_000_000_000;
         int step;
 
-        static CareerSession NewCareer(string world)
+        static CareerState NewState(string world)
         {
             var draft = new IntakeDraft { Name = "Ash Cole" };
             draft.Roll(() => 3);
             for (int i = 0; i < 6; i++) draft.Allocate(i % 4, 1);
-            return new CareerSession(Catalog, CareerSession.Create(Catalog, draft, "Inmate", world, Opening, 1));
+            return CareerSession.Create(Catalog, draft, "Inmate", world, Opening, 1);
         }
+
+        static CareerSession NewCareer(string world) => new CareerSession(Catalog, NewState(world));
 
         /// <summary>One command in the given half-hour round.</summary>
         CommandResult Run(CareerSession career, string kind, string argument, int round = 0)
@@ -59,6 +62,15 @@ namespace Bars.Tests
             Applied(career, "meal", "chow", 2);
             Applied(career, "shift", "inmate-yard-keep-steady", 2);
             Assert.Equal(3, career.View().momentIndex);
+        }
+
+        /// <summary>Walks up to the first resident in the room and starts a fight.</summary>
+        CommandResult RoomFight(CareerSession career)
+        {
+            Applied(career, "walk-room", "0.5|0.5");
+            var target = career.View().room.residents[0];
+            Applied(career, "walk-room", FormattableString.Invariant($"{target.point.x}|{target.point.y}"));
+            return Run(career, "person-action", target.residentId + "|room_fight");
         }
 
         [Fact]
@@ -123,15 +135,76 @@ namespace Bars.Tests
         public void ARoomFightIsFoughtOutFromTheCombatTableAndTheStarterGoesToSegregation()
         {
             var career = NewCareer("world-0");
-            Applied(career, "walk-room", "0.5|0.5");
-            var target = career.View().room.residents[0];
-            Applied(career, "walk-room", FormattableString.Invariant($"{target.point.x}|{target.point.y}"));
-            var result = Run(career, "person-action", target.residentId + "|room_fight");
+            var result = RoomFight(career);
             Assert.Equal(CommandStatus.Applied, result.status);
             var exchange = PrisonCombat.ForFight(Catalog.combatMoves, result.fight);
             Assert.InRange(exchange.moves.Length, CombatExchangeRules.MinMoves, CombatExchangeRules.MaxMoves + 1);
             Assert.All(exchange.moves, move => Assert.NotNull(Catalog.combatMoves.Move(move.moveId)));
             Assert.Contains(career.View().locationId, Catalog.property.segregationRangeIds);
+        }
+
+        [Fact]
+        public void AToolGotForUseIsKeptInPropertyAcrossASaveAndResume()
+        {
+            var save = Directory.CreateTempSubdirectory("bars-career").FullName;
+            PersistentCareer Open() => new PersistentCareer(Catalog, new CareerSaveStore(save, Catalog, new BarsSaveProtection(save), new BarsCareerCodec()));
+            var career = Open();
+            career.Create(NewState("world-0"));
+            var time = new CareerCommandTime(Opening, FixedClock.At(Opening).roundId, 1);
+            foreach (var (kind, argument) in new[] { ("meal", "chow"), ("shift", "inmate-count-keep-steady"), ("intoxicant", "get|foil-pipe") })
+                Assert.Equal(CommandStatus.Applied, career.Execute("cmd-test-" + ++step, career.View().revision, kind, argument, time).status);
+            var resumed = Open();
+            resumed.Resume();
+            Assert.Equal(new[] { "foil-pipe" }, resumed.View().world.inventoryItemIds);
+        }
+
+        [Fact]
+        public void AResidentHandsOverWhatTheLockerHoldsOrTurnsTheAskDown()
+        {
+            var career = NewCareer("world-0");
+            var asks = career.View().favour.bum.people
+                .SelectMany(p => p.options.Where(o => o.theyHaveIt && Catalog.favour.Item(o.itemId).food).Select(o => p.id + "|" + o.requestId)).Take(8)
+                .Select(ask => Run(career, "bum", "ask|" + ask)).ToList();
+            Assert.All(asks, result => Assert.Equal(CommandStatus.Applied, result.status));
+            Assert.Contains(asks, result => result.message.StartsWith("Turned down."));
+            var given = asks.First(result => result.message.Contains(" given."));
+            Assert.Contains(career.View().routine.food, stack => given.message.StartsWith(Catalog.routines.Food(stack.id).name + " given."));
+        }
+
+        [Fact]
+        public void ALetterGoesOutOnceWritingSuppliesAreBought()
+        {
+            var career = NewCareer("world-0");
+            var contact = career.View().family.contacts[0].id;
+            Assert.Equal("Not sent. You need writing supplies from the store.", Run(career, "family", "write|" + contact + "|All well here.").message);
+            Applied(career, "meal", "chow");
+            Applied(career, "shift", "inmate-count-keep-steady");
+            Applied(career, "buy-property", "writing-supplies");
+            Applied(career, "family", "write|" + contact + "|All well here.");
+        }
+
+        [Fact]
+        public void AClashIsFoughtAgainstAnotherCrew()
+        {
+            var room = "east-housing-lower-tier";
+            var own = OrganizationRules.LocalCrewName(Catalog.organization, room, "Inmate");
+            var world = new ConflictWorld { locationId = room, crew = new ConflictCrew { name = own, members = new[] { "Recognized inmate 001", "Recognized inmate 002" } } };
+            var outcome = OrganizationRules.Resolve(Catalog, Catalog.organization, Catalog.conflict, OrganizationRules.Clash, world, "Inmate", new CareerMeters(), new ShiftProgress(),
+                ShiftRules.NormalizeVitals("Inmate", 90, 90, 0), Array.Empty<ConflictResident>());
+            Assert.Single(Catalog.organization.inmateCrews, crew => crew != own && outcome.notice.Contains(crew));
+        }
+
+        [Fact]
+        public void AReportAnsweredWhileHeldEndsWithThePlayerBackInTheRoomHeldBeforeTheFight()
+        {
+            var career = NewCareer("world-0");
+            var before = career.View().locationId;
+            Assert.Equal(CommandStatus.Applied, RoomFight(career).status);
+            var report = career.View().person.reports.First(r => r.stage == "WRITTEN");
+            Applied(career, "report-answer", report.id + "|accept");
+            Assert.Contains(career.View().locationId, Catalog.property.segregationRangeIds);
+            Applied(career, "refresh-clock", "", 2);
+            Assert.Equal(before, career.View().locationId);
         }
     }
 }
