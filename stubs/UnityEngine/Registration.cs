@@ -12,6 +12,8 @@ namespace UnityEngine
 
         public static IReadOnlyDictionary<string, Type> Types => types;
 
+        public static IReadOnlyCollection<string> Factories => factories.Keys;
+
         public static void RegisterType(RuntimeTypeHandle type, string name, int flags) => types[name] = Type.GetTypeFromHandle(type);
 
         public static void RegisterFactory(RuntimeTypeHandle type, string name, IntPtr factory, int flags)
