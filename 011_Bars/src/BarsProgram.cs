@@ -14,12 +14,13 @@ namespace Bars
     /// </summary>
     public static class BarsProgram
     {
-        const string Usage = "usage: dotnet run --project . -- [--save DIR]";
+        const string Usage = "usage: dotnet run --project . -- [--save DIR] | verify DIR";
         const string IntakeHint = "intake: name <text> | sex Male|Female | age <18-85> | model <id> | skin <#rrggbb> | hair-colour <#rrggbb> | hair <style> | roll | add <1-4> | remove <1-4> | role Inmate|Officer | done";
 
         public static int Main(string[] args)
         {
             string save = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Bars", "career");
+            if (args.Length == 2 && args[0] == "verify") return Verify(args[1], Console.Out, Path.Combine(AppContext.BaseDirectory, "data"));
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--save" && i + 1 < args.Length) save = args[++i];
@@ -32,15 +33,32 @@ namespace Bars
         public static int Run(TextReader input, TextWriter output, string saveDirectory, string dataDirectory)
         {
             var catalog = LoadCatalog(dataDirectory);
+            var help = LoadHelp(dataDirectory);
             var career = new PersistentCareer(catalog, new CareerSaveStore(saveDirectory, catalog,
                 new BarsSaveProtection(saveDirectory), new BarsCareerCodec()));
             if (File.Exists(Path.Combine(saveDirectory, "career.save")) || File.Exists(Path.Combine(saveDirectory, "career.last-good")))
             {
-                career.Resume();
+                try { career.Resume(); }
+                catch (InvalidDataException refused) { output.WriteLine(refused.Message); return 1; }
                 var resumed = career.View();
                 output.WriteLine("Resumed " + resumed.name + " at revision " + resumed.revision + (career.RecoveredBackup ? " from the last good backup." : "."));
             }
             else if (!Intake(input, output, catalog, career)) return 1;
+            // The cutscenes this career has seen, kept beside the save so a scene seen once plays short after a restart too.
+            string ledgerPath = Path.Combine(saveDirectory, "cutscenes.json");
+            var ledger = File.Exists(ledgerPath) ? JsonUtility.FromJson<CutsceneLedger>(File.ReadAllText(ledgerPath)) : null;
+            if (ledger?.careerId != career.CareerId) ledger = new CutsceneLedger { careerId = career.CareerId };
+            void Play(CutsceneTrigger[] triggers)
+            {
+                foreach (var trigger in triggers)
+                {
+                    var cut = CutsceneRules.Cut(trigger, ledger);
+                    output.WriteLine("cutscene: " + trigger.Describe() + ", " + cut);
+                    ledger = CutsceneRules.Record(ledger, trigger, cut);
+                }
+                if (triggers.Length > 0) File.WriteAllText(ledgerPath, JsonUtility.ToJson(ledger));
+            }
+            Play(career.StartCutscenes());
             for (string line; (line = input.ReadLine()) != null;)
             {
                 line = line.Trim();
@@ -49,12 +67,72 @@ namespace Bars
                 if (line == "view") { output.WriteLine(JsonSerializer.Serialize(career.View(), ViewJson)); continue; }
                 int space = line.IndexOf(' ');
                 string kind = space < 0 ? line : line[..space], argument = space < 0 ? "" : line[(space + 1)..].Trim();
-                var result = career.Execute(NewActionId(), career.View().revision, kind, argument, Now());
+                switch (kind)
+                {
+                    case "choices": foreach (var choice in career.Choices(Now())) output.WriteLine(choice.key + ": " + choice.label); continue;
+                    case "room-choices":
+                        foreach (var choice in career.RoomChoices(Now()))
+                            output.WriteLine(choice.id + ": " + choice.label + (choice.enabled ? "" : " (" + choice.disabledReason + ")"));
+                        continue;
+                    case "room-events": foreach (var happening in career.RoomEvents()) output.WriteLine(happening.id + ": " + happening.summary); continue;
+                    case "officers": foreach (var officer in career.ShiftOfficers(argument)) output.WriteLine(officer.id + ": " + officer.name); continue;
+                    case "preview":
+                        int split = argument.IndexOf(' ');
+                        var preview = career.Preview(split < 0 ? argument : argument[..split], split < 0 ? "" : argument[(split + 1)..].Trim());
+                        output.WriteLine("preview " + preview.status + ": " + preview.message);
+                        continue;
+                    case "help":
+                        var topics = HelpRules.Visible(help, argument);
+                        if (topics.Length == 0) output.WriteLine(HelpRules.NoMatch(argument));
+                        foreach (var topic in topics) output.WriteLine(topic.title + ": " + topic.summary + "\n  - " + string.Join("\n  - ", topic.details));
+                        continue;
+                    case "tutorial":
+                        foreach (var step in HelpRules.Steps(help, career.View().role))
+                            output.WriteLine(step.title + ": " + step.body + "\n  [ ] " + string.Join("\n  [ ] ", step.checklist));
+                        continue;
+                }
+                var time = Now();
+                var prepared = career.Prepare(NewActionId(), career.View().revision, kind, argument, time);
+                var result = career.Commit(prepared, time.now);
                 output.WriteLine(result.status + ": " + result.message);
                 if (result.sounds.Length > 0) output.WriteLine("sounds: " + string.Join(", ", result.sounds));
                 if (result.fight != null) output.WriteLine("fight: " + (result.fight.attackerWon ? "the attacker won" : "the defender held"));
+                if (result.status != CommandStatus.Applied) continue;
+                if (prepared.Standoff != null) output.WriteLine("standoff: " + prepared.Standoff.subjectName + ", " + prepared.Standoff.reason + ", " + prepared.Standoff.fromRoomId + " to " + prepared.Standoff.toRoomId);
+                Play(prepared.Cutscenes);
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Runs the three checks of the rules against the cases recorded from the native game, read from DIR; a missing case
+        /// file is named and its check skipped. Non-zero when a check fails.
+        /// </summary>
+        public static int Verify(string casesDirectory, TextWriter output, string dataDirectory)
+        {
+            var catalog = LoadCatalog(dataDirectory);
+            int failed = 0;
+            void Check<T>(string file, Func<T, int> validate)
+            {
+                string path = Path.Combine(casesDirectory, file);
+                if (!File.Exists(path)) { output.WriteLine(file + ": missing, skipped"); return; }
+                try { output.WriteLine(file + ": " + validate(JsonUtility.FromJson<T>(File.ReadAllText(path))) + " checks passed"); }
+                catch (InvalidOperationException mismatch) { output.WriteLine(file + ": " + mismatch.Message); failed++; }
+            }
+            Check<HelpNativeCases>("HelpNativeCases.json", cases => BarsHelpVerification.Validate(LoadHelp(dataDirectory), cases, output.WriteLine));
+            Check<CrewLeadershipNativeCases>("CrewLeadershipNativeCases.json", cases =>
+                BarsCrewLeadershipVerification.Validate(catalog.crewLeadership, cases, JsonUtility.ToJson, output.WriteLine));
+            Check<HobbyCraftNativeCases>("HobbyCraftNativeCases.json", cases =>
+                BarsHobbyCraftVerification.Validate(catalog, catalog.discipline, catalog.hobbyCraft, cases, JsonUtility.ToJson, output.WriteLine));
+            return failed == 0 ? 0 : 1;
+        }
+
+        /// <summary>The help topics and the tutorial, validated.</summary>
+        public static HelpCatalog LoadHelp(string dataDirectory)
+        {
+            var help = JsonUtility.FromJson<HelpCatalog>(File.ReadAllText(Path.Combine(dataDirectory, "HelpCatalog.json")));
+            help.Validate();
+            return help;
         }
 
         static readonly JsonSerializerOptions ViewJson = new JsonSerializerOptions { IncludeFields = true };

@@ -41,16 +41,7 @@ namespace Bars.Tests
         /// <summary>Walks room to room along the shortest path an inmate may take.</summary>
         void Walk(CareerSession career, string to, int round)
         {
-            var from = new Dictionary<string, string> { [career.View().locationId] = null };
-            for (var queue = new Queue<string>(from.Keys); queue.Count > 0;)
-            {
-                var room = Catalog.Room(queue.Dequeue());
-                foreach (var next in room.connectedLocationIds)
-                    if (Catalog.Room(next).accessibleTo.Contains("Inmate") && from.TryAdd(next, room.id)) queue.Enqueue(next);
-            }
-            var path = new List<string>();
-            for (var at = to; from[at] != null; at = from[at]) path.Insert(0, at);
-            foreach (var room in path) Applied(career, "move", room, round);
+            foreach (var room in StartTests.Route(Catalog, career.View().locationId, to)) Applied(career, "move", room, round);
         }
 
         /// <summary>Chow and a steady choice through the morning, work call and yard, which brings the day to evening movement.</summary>

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Bars;
 using Bars.Gameplay;
+using UnityEngine;
 using Xunit;
 
 namespace Bars.Tests
@@ -71,6 +72,57 @@ namespace Bars.Tests
             bytes[^1] ^= 1;
             File.WriteAllBytes(primary, bytes);
             Assert.Contains("Resumed Ash Cole at revision 0 from the last good backup.", Start(save, "quit\n"));
+        }
+
+        /// <summary>The rooms an inmate walks through, one move each, on the shortest way between two rooms.</summary>
+        internal static List<string> Route(GameplayCatalog catalog, string from, string to)
+        {
+            var back = new Dictionary<string, string> { [from] = null };
+            for (var queue = new Queue<string>(back.Keys); queue.Count > 0;)
+            {
+                var room = catalog.Room(queue.Dequeue());
+                foreach (var next in room.connectedLocationIds)
+                    if (catalog.Room(next).accessibleTo.Contains("Inmate") && back.TryAdd(next, room.id)) queue.Enqueue(next);
+            }
+            var path = new List<string>();
+            for (var at = to; back[at] != null; at = back[at]) path.Insert(0, at);
+            return path;
+        }
+
+        [Fact]
+        public void ASearchOnTheTierPlaysItsCutsceneInFullOnceAndShortAfterARestart()
+        {
+            var save = NewCareer(out var start);
+            var catalog = BarsProgram.LoadCatalog(Data);
+            var tier = catalog.cells.tierIds.First(id => catalog.Room(id).zoneId == catalog.Room(start).zoneId);
+            var moves = string.Concat(Route(catalog, start, tier).Select(room => "move " + room + "\n"));
+            Assert.Matches("cutscene: shakedown in " + tier + @" cell \d+ \(neutral\), Full", Start(save, moves + "property inspect|bunk\nquit\n"));
+            Assert.Matches("cutscene: shakedown in " + tier + @" cell \d+ \(neutral\), Short", Start(save, "property inspect|table\nquit\n"));
+        }
+
+        [Fact]
+        public void HelpShowsTheTopicsThatMatchOrSaysNothingDoes()
+        {
+            var said = Start(NewCareer(out _), "help fight\nhelp xyzzy\nquit\n");
+            Assert.Contains("Fights: A fight is fought out move by move", said);
+            Assert.DoesNotContain("Food: ", said);
+            Assert.Contains(HelpRules.NoMatch("xyzzy"), said);
+        }
+
+        [Fact]
+        public void VerifyRefusesACaseFileThatDisagreesAndSkipsAMissingOne()
+        {
+            var cases = Directory.CreateTempSubdirectory("bars-cases").FullName;
+            var help = BarsProgram.LoadHelp(Data);
+            File.WriteAllText(Path.Combine(cases, "HelpNativeCases.json"), JsonUtility.ToJson(new HelpNativeCases { schemaVersion = 1, sources = help.sources,
+                searches = new[] { new HelpSearchCase { query = "fight", expectedTopics = new[] { 0 } } } }));
+            File.WriteAllText(Path.Combine(cases, "CrewLeadershipNativeCases.json"), JsonUtility.ToJson(new CrewLeadershipNativeCases { schemaVersion = 1 }));
+            var output = new StringWriter();
+            Assert.Equal(1, BarsProgram.Verify(cases, output, Data));
+            var said = output.ToString();
+            Assert.Contains("HelpNativeCases.json: Native help mismatch: fixture shape", said);
+            Assert.Contains("CrewLeadershipNativeCases.json: Native crew leadership mismatch: fixture shape", said);   // the shipped catalog starts a crew as the code does
+            Assert.Contains("HobbyCraftNativeCases.json: missing, skipped", said);
         }
     }
 }
