@@ -15,7 +15,7 @@ namespace Bars
     public static class BarsProgram
     {
         const string Usage = "usage: dotnet run --project . -- [--save DIR] | verify DIR";
-        const string IntakeHint = "intake: name <text> | sex Male|Female | age <18-85> | model <id> | skin <#rrggbb> | hair-colour <#rrggbb> | hair <style> | roll | add <1-4> | remove <1-4> | role Inmate|Officer | done";
+        const string IntakeHint = "intake: name <text> | sex Male|Female | age <18-85> | model <id> | skin <#rrggbb> | hair-colour <#rrggbb> | hair <style> | roll | add <1-4> | remove <1-4> | role Inmate|Officer | import DIR | done";
 
         public static int Main(string[] args)
         {
@@ -43,7 +43,7 @@ namespace Bars
                 var resumed = career.View();
                 output.WriteLine("Resumed " + resumed.name + " at revision " + resumed.revision + (career.RecoveredBackup ? " from the last good backup." : "."));
             }
-            else if (!Intake(input, output, catalog, career)) return 1;
+            else if (!Intake(input, output, catalog, career, saveDirectory)) return 1;
             // The cutscenes this career has seen, kept beside the save so a scene seen once plays short after a restart too.
             string ledgerPath = Path.Combine(saveDirectory, "cutscenes.json");
             var ledger = File.Exists(ledgerPath) ? JsonUtility.FromJson<CutsceneLedger>(File.ReadAllText(ledgerPath)) : null;
@@ -186,8 +186,42 @@ namespace Bars
 
         static string NewActionId() => "cmd-" + Guid.NewGuid().ToString("N");
 
+        /// <summary>
+        /// Fills the draft from the character creator's document in the folder (character.json), checked with its content
+        /// rules, and keeps the face-off pack beside it (faceoff.entry.json and faceoff.glb) in the cache under the save
+        /// folder, reading back what was kept.
+        /// </summary>
+        static void Import(string folder, TextWriter output, GameplayCatalog catalog, IntakeDraft draft, string faceOffRoot)
+        {
+            var document = JsonUtility.FromJson<CharacterDocument>(File.ReadAllText(Path.Combine(folder, "character.json")));
+            draft.Profile = PrisonCharacterProjections.PrisonIntake(document, catalog);
+            draft.Name = document.identity.name.display;
+            output.WriteLine("Imported " + draft.Name + " from the character creator.");
+            string glbPath = Path.Combine(folder, "faceoff.glb"), entryPath = Path.Combine(folder, "faceoff.entry.json");
+            if (!File.Exists(glbPath) || !File.Exists(entryPath)) return;
+            byte[] glb = File.ReadAllBytes(glbPath), entry = File.ReadAllBytes(entryPath);
+            var named = JsonUtility.FromJson<FaceOffEntry>(System.Text.Encoding.UTF8.GetString(entry));
+            var cache = new FaceOffCache(faceOffRoot);
+            string refused = cache.Store(document.identity.id, 1, new FaceOffPointer { body = named.body?.model, glbBytes = named.glb?.bytes ?? 0,
+                glbSha256 = named.glb?.sha256, entryBytes = entry.Length, entrySha256 = FaceOffCache.Sha256(entry) }, glb, entry, JsonUtility.FromJson<FaceOffEntry>);
+            var kept = refused == null ? cache.Load(document.identity.id, named.body.model, out refused) : null;
+            if (kept == null) { output.WriteLine("Face-off pack refused: " + refused); return; }
+            var model = new FaceOffGlb(kept.glb, JsonUtility.FromJson<GltfDocument>);
+            var attached = new[] { FaceOffAttachNames.Head, FaceOffAttachNames.Eyes, FaceOffAttachNames.Mouth, FaceOffAttachNames.Lashes, FaceOffAttachNames.Hair,
+                FaceOffAttachNames.HairCards, FaceOffAttachNames.EyeLeft, FaceOffAttachNames.EyeRight }.Where(name => model.MeshNamed(name) >= 0).ToArray();
+            output.WriteLine("Face-off head kept for " + kept.body + ", revision " + kept.revision + ": " + string.Join(", ", attached) + "; joints " + string.Join(", ", model.JointNames()));
+            int head = model.MeshNamed(FaceOffAttachNames.Head), body = Array.FindIndex(model.doc.meshes, mesh => !attached.Contains(mesh.name));
+            if (head < 0 || body < 0) return;
+            // The body is cut where the head sits: at the head's lowest point, over the vertices its joints move.
+            var headMesh = model.MeshData(head); var bodyMesh = model.MeshData(body);
+            double bottom = Enumerable.Range(0, headMesh.VertexCount).Min(i => headMesh.positions[i * 3 + 1]);
+            var neck = FaceOffSeam.Region(bodyMesh, headMesh.joints.Distinct().ToArray(), 0.5);
+            var cut = FaceOffSeam.Clip(bodyMesh, new bool[bodyMesh.VertexCount], neck, new[] { 0.0, bottom, 0.0 }, new[] { 0.0, 1.0, 0.0 }).counts;
+            output.WriteLine("Seam under the head: " + cut.kept + " triangles kept, " + cut.removedAbove + " removed above, " + cut.cut + " cut, " + cut.newVertices + " new vertices.");
+        }
+
         /// <summary>Builds the new character a line at a time until done creates the career; false when the input ends first.</summary>
-        static bool Intake(TextReader input, TextWriter output, GameplayCatalog catalog, PersistentCareer career)
+        static bool Intake(TextReader input, TextWriter output, GameplayCatalog catalog, PersistentCareer career, string saveDirectory)
         {
             var draft = new IntakeDraft();
             string role = "Inmate";
@@ -216,6 +250,10 @@ namespace Bars
                         if (!int.TryParse(value, out var axis) || !draft.Allocate(axis - 1, word == "add" ? 1 : -1)) output.WriteLine("That point cannot move.");
                         break;
                     case "role": role = value; break;
+                    case "import":
+                        try { Import(value, output, catalog, draft, Path.Combine(saveDirectory, "faceoff")); profile = draft.Profile; }
+                        catch (Exception refused) when (refused is ArgumentException || refused is IOException || refused is InvalidOperationException) { output.WriteLine(refused.Message); continue; }
+                        break;
                     case "done":
                         try
                         {

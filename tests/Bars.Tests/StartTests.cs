@@ -124,5 +124,41 @@ namespace Bars.Tests
             Assert.Contains("CrewLeadershipNativeCases.json: Native crew leadership mismatch: fixture shape", said);   // the shipped catalog starts a crew as the code does
             Assert.Contains("HobbyCraftNativeCases.json: missing, skipped", said);
         }
+
+        /// <summary>A folder holding the character creator's document, as the start's import reads it.</summary>
+        static string Creator()
+        {
+            var folder = Directory.CreateTempSubdirectory("bars-creator").FullName;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "import", "character.json"), Path.Combine(folder, "character.json"));
+            return folder;
+        }
+
+        [Fact]
+        public void AnImportedFaceOffPackWhoseGlbIsNotTheOneItsEntryNamesIsRefusedAndIntakeGoesOn()
+        {
+            var creator = Creator();
+            File.WriteAllBytes(Path.Combine(creator, "faceoff.glb"), System.Text.Encoding.ASCII.GetBytes("glTF-not-this-one"));
+            File.WriteAllText(Path.Combine(creator, "faceoff.entry.json"), "{\"glb\":{\"bytes\":17,\"sha256\":\"" + new string('0', 64) + "\"},\"body\":{\"model\":\"athletic_m01\"}}");
+            var save = Directory.CreateTempSubdirectory("bars-career").FullName;
+            var said = Start(save, "import " + creator + "\nroll\n" + Allocate + "done\nquit\n");
+            Assert.Contains("Imported Dale Morrow from the character creator.", said);
+            Assert.Contains("Face-off pack refused: the GLB is not the one the server named", said);
+            Assert.Contains("Dale Morrow begins in ", said);
+            Assert.False(Directory.Exists(Path.Combine(save, "faceoff", "chr_0123456789ab")));
+        }
+
+        [Fact]
+        public void AnImportedDocumentWhoseNoteNamesAForbiddenNameIsRefused()
+        {
+            var forbidden = Path.Combine(Creator(), "forbidden.txt");
+            File.WriteAllText(forbidden, "# names the content rules refuse\nashwood\n");
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet", "Bars.dll --save " + Directory.CreateTempSubdirectory("bars-career").FullName)
+                { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.Environment["BARS_FORBIDDEN_NAME_FILE"] = forbidden;   // read once per process, so the start runs in its own
+            using var program = System.Diagnostics.Process.Start(start);
+            program.StandardInput.Write("import " + Path.GetDirectoryName(forbidden) + "\n");
+            program.StandardInput.Close();
+            Assert.Contains("Character document: event note content: no-forbidden-names", program.StandardOutput.ReadToEnd());
+        }
     }
 }
