@@ -5,5 +5,7 @@ namespace Bars.Online
     {
         /// <summary>How the character died; null while alive.</summary>
         public string deceased;
+
+        public bool Alive => deceased == null;
     }
 }

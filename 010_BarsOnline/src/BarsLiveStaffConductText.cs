@@ -203,4 +203,70 @@ namespace Bars.Online
             };
         }
     }
+
+    /// <summary>
+    /// The staff page built from the section as read: answers while a proposition waits, the
+    /// approaches to the officer in the room otherwise, and what usable officers will carry.
+    /// </summary>
+    public static class BarsLiveStaffConductText
+    {
+        public const string Officer = "Dealing with staff this way is inmate business.";
+
+        static readonly (string answer, string label)[] Answers =
+        {
+            ("REFUSE", "Refuse"), ("REPORT", "Report it"), ("COMPLY", "Go along with it"),
+        };
+
+        /// <summary>
+        /// Staff, and a section the server keeps hidden, get one text line and no actions. A
+        /// delivery is offered only when the officer will carry the item and the credits cover
+        /// it; otherwise its line says why not.
+        /// </summary>
+        public static BarsLiveStaffConductPage Page(BarsLiveStaffConduct staff, int credits, bool inmate)
+        {
+            var lines = new List<BarsLiveStaffLine>();
+            void Line(string text, string kind, BarsLiveStaffAction action = null)
+                => lines.Add(new BarsLiveStaffLine { text = text, kind = kind, action = action });
+            var visible = inmate && staff.visible;
+            var proposition = visible && !string.IsNullOrWhiteSpace(staff.propositionOfficerId);
+            if (!visible)
+            {
+                Line(inmate ? staff.summary : Officer, "blocked");
+                return new BarsLiveStaffConductPage { lines = lines.ToArray() };
+            }
+            Line(staff.summary, "title");
+            if (!string.IsNullOrWhiteSpace(staff.lastNotice)) Line(staff.lastNotice, "meta");
+            if (staff.reportOpen) Line("The PREA review is open: " + staff.reportDaysLeft + " of " + staff.reportDays + " days left.", "meta");
+            if (proposition)
+            {
+                Line(staff.propositionOfficerName + " is waiting on your answer.", "kicker");
+                foreach (var (answer, label) in Answers)
+                {
+                    Line(label, "choose", new BarsLiveStaffAction { label = label, action = "answer", officerId = staff.propositionOfficerId, answer = answer });
+                }
+            }
+            else if (!staff.reportOpen && staff.presence != null && !staff.presence.burned)
+            {
+                Line(staff.presence.officerName + " is in the room.", "kicker");
+                foreach (var a in staff.presence.approaches)
+                {
+                    var label = a.label + " (" + a.odds + "%)";
+                    Line(label, "choose", new BarsLiveStaffAction { label = label, action = "approach", officerId = staff.presence.officerId, approach = a.approach });
+                }
+            }
+            foreach (var officer in proposition ? Array.Empty<BarsLiveStaffUsable>() : staff.usable)
+            {
+                Line(officer.officerName + (officer.allTheWay ? " will carry anything" : " will carry ordinary items"), "kicker");
+                foreach (var item in officer.items)
+                {
+                    var label = item.name + " (" + item.price + " cr)";
+                    if (!item.available) Line(label + ": needs more compromise (" + item.needed + ")", "meta");
+                    else if (item.price > credits) Line(label + ": you cannot cover it", "meta");
+                    else Line(label, "choose", new BarsLiveStaffAction { label = "Ask for " + label, action = "deliver", officerId = officer.officerId, itemId = item.itemId });
+                }
+            }
+            foreach (var entry in staff.log) Line(entry, "log");
+            return new BarsLiveStaffConductPage { visible = true, proposition = proposition, lines = lines.ToArray() };
+        }
+    }
 }
