@@ -13,9 +13,9 @@ namespace Bars.Online
 {
     public sealed class BarsIdentitySignIn : IDisposable
     {
-        public const string Issuer = "https://auth.identity.example/id/realms/zendador";
-        public const string AuthorizationEndpoint = Issuer + "/protocol/openid-connect/auth";
-        public const string TokenEndpoint = Issuer + "/protocol/openid-connect/token";
+        public static string Issuer => Environment.GetEnvironmentVariable("BARS_IDENTITY_ISSUER") ?? "https://auth.identity.example/id/realms/zendador";
+        public static string AuthorizationEndpoint => Issuer + "/protocol/openid-connect/auth";
+        public static string TokenEndpoint => Issuer + "/protocol/openid-connect/token";
         public const string ClientId = "YOUR_CLIENT_ID";
         // The redirect a phone uses: the app's own scheme, which Android hands
         // back to the running app.

@@ -38,7 +38,7 @@ namespace Bars.Online
     public static class BarsServerList
     {
         /// <summary>Our list.</summary>
-        public const string OurList = "https://games.example/api/games/match";
+        public static string OurList => Environment.GetEnvironmentVariable("BARS_SERVER_LIST") ?? "https://games.example/api/games/match";
 
         public const int MaxServers = 100;
         private const int MaxHidden = 200;
