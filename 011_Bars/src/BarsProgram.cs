@@ -1,8 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using Bars.Gameplay;
+using Bars.Online;
 using UnityEngine;
 
 namespace Bars
@@ -14,13 +21,15 @@ namespace Bars
     /// </summary>
     public static class BarsProgram
     {
-        const string Usage = "usage: dotnet run --project . -- [--save DIR] | verify DIR";
+        const string Usage = "usage: dotnet run --project . -- [--save DIR] | verify DIR | online [--server URL] [--password TEXT] [--device-token TEXT] [--record FILE] [--save DIR]";
+        const string CallUsage = "a line calls the session by method name with its arguments (\"quoted text\", numbers, true/false, a JSON object; Walk X Y [RESIDENT]), or life | view | quit";
         const string IntakeHint = "intake: name <text> | sex Male|Female | age <18-85> | model <id> | skin <#rrggbb> | hair-colour <#rrggbb> | hair <style> | roll | add <1-4> | remove <1-4> | role Inmate|Officer | import DIR | done";
 
         public static int Main(string[] args)
         {
             string save = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Bars", "career");
             if (args.Length == 2 && args[0] == "verify") return Verify(args[1], Console.Out, Path.Combine(AppContext.BaseDirectory, "data"));
+            if (args.Length > 0 && args[0] == "online") return Online(args[1..], Console.In, Console.Out, save).GetAwaiter().GetResult();
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--save" && i + 1 < args.Length) save = args[++i];
@@ -126,6 +135,181 @@ namespace Bars
                 BarsHobbyCraftVerification.Validate(catalog, catalog.discipline, catalog.hobbyCraft, cases, JsonUtility.ToJson, output.WriteLine));
             return failed == 0 ? 0 : 1;
         }
+
+        /// <summary>
+        /// The online mode: signs in through the loopback redirect, joins the world server (or one picked from the list,
+        /// self-hosted when it is not the world's) and then calls the session's public methods by name, one line each.
+        /// </summary>
+        public static async Task<int> Online(string[] args, TextReader input, TextWriter output, string saveDirectory)
+        {
+            string server = null, password = "", deviceToken = null, record = null;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (i + 1 >= args.Length) { output.WriteLine(Usage); return 2; }
+                switch (args[i])
+                {
+                    case "--server": server = args[++i]; break;
+                    case "--password": password = args[++i]; break;
+                    case "--device-token": deviceToken = args[++i]; break;
+                    case "--record": record = args[++i]; break;
+                    case "--save": saveDirectory = args[++i]; break;
+                    default: output.WriteLine(Usage); return 2;
+                }
+            }
+            using var transport = new BarsHttpClientTransport();
+            var recording = record == null ? null : new BarsRecordingHttp(transport);
+            IBarsOnlineHttp http = recording == null ? transport : recording;
+            string world, url, token;
+            try
+            {
+                // The world server is the one named, or the one that keeps the list.
+                world = url = BarsOnlineContract.NormalizeServerUrl(server ?? new Uri(BarsServerList.OurList).GetLeftPart(UriPartial.Authority), true, false);
+                using (var signIn = BarsIdentitySignIn.StartLoopback())
+                {
+                    output.WriteLine("Sign in at " + signIn.AuthorizationUrl);
+                    token = (await signIn.Exchange(signIn.Complete(await signIn.WaitForLoopbackRedirect()))).accessToken;
+                }
+                if (server == null && (url = await PickServer(transport, input, output, Path.Combine(saveDirectory, "servers.hidden"))) == null) return 1;
+            }
+            catch (Exception refused) when (refused is BarsIdentityException || refused is ArgumentException || refused is IOException || refused is BarsJsonException)
+            {
+                output.WriteLine(refused.Message);
+                return 1;
+            }
+            var session = new BarsOnlineSession(new BarsOnlineClient(url, http, true), () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) { ServerPassword = password };
+            if (deviceToken != null) BarsOnlineSession.DeviceToken = () => deviceToken;
+            output.WriteLine("role Inmate|Officer");
+            string line;
+            while ((line = input.ReadLine()?.Trim()) != null && !line.StartsWith("role ")) output.WriteLine("role Inmate|Officer");
+            if (line == null) return 1;
+            if (url == world) await session.JoinWithAccount(token, "windows", line[5..].Trim());
+            else await session.JoinSelfHosted(new BarsOnlineClient(world, http, true), token, "windows", line[5..].Trim());
+            Say(session, output);
+            while ((line = input.ReadLine()?.Trim()) != null && line != "quit")
+            {
+                if (line == "") continue;
+                if (line == "view") { if (session.Game != null) output.WriteLine(Json(session.Game.raw)); continue; }
+                if (line == "life") { Life(session.Game, output); continue; }
+                try
+                {
+                    if (line.StartsWith("name ") && session.Stage == BarsOnlineStage.Naming) await session.SetCharacterName(line[5..].Trim());
+                    else if (!await Call(session, line, output)) { output.WriteLine(CallUsage); continue; }
+                }
+                catch (InvalidOperationException refused) { output.WriteLine(refused.Message); }
+                Say(session, output);
+            }
+            if (recording != null) File.WriteAllText(record, BarsOnlineTranscript.Write(recording.Exchanges));
+            return 0;
+        }
+
+        /// <summary>The visible servers on the list, numbered, until one is joined; hiding one is kept in the save folder.</summary>
+        static async Task<string> PickServer(IBarsOnlineHttp transport, TextReader input, TextWriter output, string hiddenPath)
+        {
+            var listed = await transport.SendAsync("GET", BarsServerList.OurList, null, null, BarsOnlineContract.ConnectTimeoutMillis, BarsOnlineContract.ReadTimeoutMillis, CancellationToken.None);
+            var document = BarsBoundedJson.Parse(listed.response, new BarsJsonLimits());
+            var hidden = BarsServerList.LoadHidden(File.Exists(hiddenPath) ? File.ReadAllText(hiddenPath) : "");
+            var visible = BarsServerList.Visible(BarsServerList.Servers(document), hidden);
+            for (int n = 0; n < visible.Count; n++) output.WriteLine((n + 1) + ". " + visible[n].Summary);
+            output.WriteLine("hide N | report | join N");
+            for (string line; (line = input.ReadLine()) != null;)
+            {
+                string[] words = line.Trim().Split(' ', 2);
+                int pick = 0;
+                bool numbered = words.Length == 2 && int.TryParse(words[1], out pick) && pick >= 1 && pick <= visible.Count;
+                if (words[0] == "join" && numbered) return visible[pick - 1].url;
+                if (words[0] == "report") foreach (var reason in BarsServerList.Reasons(document)) output.WriteLine(reason.id + ": " + reason.says);
+                else if (words[0] == "hide" && numbered)
+                {
+                    hidden.Add(visible[pick - 1].Key);
+                    Directory.CreateDirectory(Path.GetDirectoryName(hiddenPath));
+                    File.WriteAllText(hiddenPath, BarsServerList.SaveHidden(hidden));
+                    visible = BarsServerList.Visible(visible, hidden);
+                    for (int n = 0; n < visible.Count; n++) output.WriteLine((n + 1) + ". " + visible[n].Summary);
+                }
+                else output.WriteLine("hide N | report | join N");
+            }
+            return null;
+        }
+
+        static readonly Regex Argument = new Regex("\"[^\"]*\"|\\{.*\\}|\\S+");
+
+        /// <summary>Calls the session's public method named first on the line with the arguments after it; false when none takes them.</summary>
+        static async Task<bool> Call(BarsOnlineSession session, string line, TextWriter output)
+        {
+            var words = Argument.Matches(line).Select(m => m.Value.StartsWith('"') ? m.Value[1..^1] : m.Value).ToList();
+            foreach (var method in typeof(BarsOnlineSession).GetMethods(BindingFlags.Public | BindingFlags.Instance).Where(m => m.Name == words[0]))
+            {
+                var values = Arguments(method.GetParameters(), words.Skip(1).ToList());
+                if (values == null) continue;
+                object result;
+                try { result = method.Invoke(session, values); }
+                catch (TargetInvocationException failure) { throw failure.InnerException; }
+                if (result is Task task) await task;
+                else if (result != null) output.WriteLine(JsonSerializer.Serialize(result, ViewJson));
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>The words as the parameters' values: text, numbers and true/false as written, a point as two numbers, a list
+        /// as comma-separated words, anything else as JSON; null when they don't fit.</summary>
+        static object[] Arguments(ParameterInfo[] parameters, List<string> words)
+        {
+            var values = new List<object>();
+            int at = 0;
+            foreach (var parameter in parameters)
+            {
+                var type = parameter.ParameterType;
+                if (type == typeof(CancellationToken)) values.Add(CancellationToken.None);
+                else if (at >= words.Count && parameter.HasDefaultValue) values.Add(parameter.DefaultValue);
+                else if (at >= words.Count || type == typeof(BarsRoomPoint) && at + 1 >= words.Count) return null;
+                else try
+                {
+                    values.Add(type == typeof(string) ? words[at++]
+                        : type == typeof(BarsRoomPoint) ? new BarsRoomPoint { x = float.Parse(words[at++], CultureInfo.InvariantCulture), y = float.Parse(words[at++], CultureInfo.InvariantCulture) }
+                        : type.IsPrimitive ? Convert.ChangeType(words[at++], type, CultureInfo.InvariantCulture)
+                        : typeof(IEnumerable<string>).IsAssignableFrom(type) ? words[at++].Split(',')
+                        : JsonSerializer.Deserialize(words[at++], type, ViewJson));
+                }
+                catch (Exception wrong) when (wrong is FormatException || wrong is JsonException || wrong is OverflowException) { return null; }
+            }
+            return at == words.Count ? values.ToArray() : null;
+        }
+
+        /// <summary>The stage, the receipt and the error code the session holds, and one line of the game.</summary>
+        static void Say(BarsOnlineSession session, TextWriter output)
+        {
+            output.WriteLine("stage " + session.Stage + (session.Receipt != "" ? "; " + session.Receipt : "") + (session.ErrorCode != "" ? "; error " + session.ErrorCode : ""));
+            var game = session.Game;
+            if (game != null) output.WriteLine("at " + game.yourLocationId + ", round " + game.round + ", version " + game.version
+                + (session.Countdown != null ? ", " + session.Countdown.clockText + " " + session.Countdown.statusText : ""));
+        }
+
+        /// <summary>The life and officer texts and the open cell write-ups, as their tiles show them.</summary>
+        static void Life(BarsLiveGameSummary game, TextWriter output)
+        {
+            if (game == null) return;
+            var life = BarsLiveLifeReader.Read(game);
+            output.WriteLine(BarsLiveLifeText.RecordTileTitle(life) + ": " + BarsLiveLifeText.RecordTileLine(life));
+            output.WriteLine(BarsLiveLifeText.ReleaseTileTitle(life) + ": " + BarsLiveLifeText.ReleaseTileLine(life));
+            output.WriteLine(BarsLiveLifeText.FamilyTileLine(life));
+            var home = BarsLiveOfficerHomeReader.Read(game);
+            if (home.window != BarsLiveHomeWindow.None) output.WriteLine(BarsLiveOfficerHomeText.Heading(home.window) + ": " + BarsLiveOfficerHomeText.Line(home.window));
+            var officer = BarsLiveOfficerLifeReader.Read(game);
+            if (officer != null) output.WriteLine(BarsLiveOfficerLifeText.Kicker(officer) + ": " + BarsLiveOfficerLifeText.TileLine(officer));
+            foreach (var writeUp in game.cellWriteUps.open) output.WriteLine(BarsCellWriteUpText.Title(writeUp) + ": " + BarsCellWriteUpText.Stakes(writeUp));
+        }
+
+        /// <summary>A document read with the bounded reader, written back as JSON.</summary>
+        static string Json(BarsJsonValue value) => value.kind switch
+        {
+            BarsJsonKind.Object => "{" + string.Join(",", value.Keys.Select(key => BarsBoundedJson.Quote(key) + ":" + Json(value.Get(key)))) + "}",
+            BarsJsonKind.Array => "[" + string.Join(",", value.Items.Select(Json)) + "]",
+            BarsJsonKind.String => BarsBoundedJson.Quote(value.AsString()),
+            BarsJsonKind.Number => value.NumberText,
+            BarsJsonKind.Boolean => value.AsBoolean() == true ? "true" : "false",
+            _ => "null",
+        };
 
         /// <summary>The help topics and the tutorial, validated.</summary>
         public static HelpCatalog LoadHelp(string dataDirectory)

@@ -271,5 +271,31 @@ namespace Bars.Tests
             await session.Refresh();
             Assert.Equal(BarsOnlineGame.ConnectionLostMessage, session.ConnectionError);
         }
+
+        /// <summary>The player at the start's text front end: opens the sign-in address it prints, as a browser would.</summary>
+        sealed class Player : StringWriter
+        {
+            public override void WriteLine(string value)
+            {
+                base.WriteLine(value);
+                if (value.StartsWith("Sign in at ")) _ = Browser.GetAsync(value["Sign in at ".Length..]);
+            }
+        }
+
+        [Fact]
+        public async Task TheStartsOnlineModeSignsInJoinsFromTheListNamesAndFilesATurn()
+        {
+            var save = Directory.CreateTempSubdirectory("bars-online").FullName;
+            var said = new Player();
+            var typed = new StringReader("join 1\nrole Inmate\nname Ann Reed\nFileAction work\nFileAction rest\nNoSuchCall\nquit\n");
+            Assert.Equal(0, await BarsProgram.Online(new[] { "--record", Path.Combine(save, "transcript.json") }, typed, said, save));
+            var lines = said.ToString().Split('\n');
+            Assert.Contains(lines, line => line.StartsWith("1. ") && line.EndsWith(world.BaseUrl));
+            Assert.Contains("stage Naming; " + BarsOnlineSession.NamingPrompt, lines);
+            Assert.Contains("stage Playing; You are in the institution.", lines);
+            Assert.Contains(lines, line => line.StartsWith("stage Playing; ") && line.EndsWith("; error action_window_already_used"));
+            Assert.Contains(lines, line => line.StartsWith("a line calls the session by method name"));
+            Assert.Contains(BarsOnlineTranscript.Read(File.ReadAllText(Path.Combine(save, "transcript.json"))), exchange => exchange.path.EndsWith("/answers"));
+        }
     }
 }
