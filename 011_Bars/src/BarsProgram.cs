@@ -12,7 +12,7 @@ namespace Bars
     /// a new player through intake or resumes the career there, and then runs typed commands
     /// through the persistent career.
     /// </summary>
-    public static class BarsProgram
+    public static partial class BarsProgram
     {
         const string Usage = "usage: dotnet run --project . -- [--save DIR] | verify DIR";
         const string IntakeHint = "intake: name <text> | sex Male|Female | age <18-85> | model <id> | skin <#rrggbb> | hair-colour <#rrggbb> | hair <style> | roll | add <1-4> | remove <1-4> | role Inmate|Officer | done";
@@ -34,6 +34,7 @@ namespace Bars
         {
             var catalog = LoadCatalog(dataDirectory);
             var help = LoadHelp(dataDirectory);
+            var stage = LoadStage(dataDirectory, catalog);
             var career = new PersistentCareer(catalog, new CareerSaveStore(saveDirectory, catalog,
                 new BarsSaveProtection(saveDirectory), new BarsCareerCodec()));
             if (File.Exists(Path.Combine(saveDirectory, "career.save")) || File.Exists(Path.Combine(saveDirectory, "career.last-good")))
@@ -48,12 +49,16 @@ namespace Bars
             string ledgerPath = Path.Combine(saveDirectory, "cutscenes.json");
             var ledger = File.Exists(ledgerPath) ? JsonUtility.FromJson<CutsceneLedger>(File.ReadAllText(ledgerPath)) : null;
             if (ledger?.careerId != career.CareerId) ledger = new CutsceneLedger { careerId = career.CareerId };
+            // The makeup worn today, kept beside the save as the look encodes itself.
+            string lookPath = Path.Combine(saveDirectory, "makeup.txt");
+            var look = MakeupLook.Decode(File.Exists(lookPath) ? File.ReadAllText(lookPath) : null, catalog.cosmetics);
             void Play(CutsceneTrigger[] triggers)
             {
                 foreach (var trigger in triggers)
                 {
                     var cut = CutsceneRules.Cut(trigger, ledger);
                     output.WriteLine("cutscene: " + trigger.Describe() + ", " + cut);
+                    Shots(output, stage, trigger, cut);
                     ledger = CutsceneRules.Record(ledger, trigger, cut);
                 }
                 if (triggers.Length > 0) File.WriteAllText(ledgerPath, JsonUtility.ToJson(ledger));
@@ -90,16 +95,20 @@ namespace Bars
                         foreach (var step in HelpRules.Steps(help, career.View().role))
                             output.WriteLine(step.title + ": " + step.body + "\n  [ ] " + string.Join("\n  [ ] ", step.checklist));
                         continue;
+                    case "scene": Scene(output, catalog, stage, career.View(), look, career.Weather, Now().denverMonth); continue;
+                    case "mirror": look = Mirror(output, catalog, career.View(), look, argument, lookPath); continue;
                 }
                 var time = Now();
+                var before = career.View();
                 var prepared = career.Prepare(NewActionId(), career.View().revision, kind, argument, time);
                 var result = career.Commit(prepared, time.now);
                 output.WriteLine(result.status + ": " + result.message);
-                if (result.sounds.Length > 0) output.WriteLine("sounds: " + string.Join(", ", result.sounds));
+                if (result.sounds.Length > 0) output.WriteLine("sounds: " + string.Join(", ", result.sounds.Select(sound => sound + " at " + N(LoudnessRules.LevelFor(sound)))));
                 if (result.fight != null) output.WriteLine("fight: " + (result.fight.attackerWon ? "the attacker won" : "the defender held"));
                 if (result.status != CommandStatus.Applied) continue;
                 if (prepared.Standoff != null) output.WriteLine("standoff: " + prepared.Standoff.subjectName + ", " + prepared.Standoff.reason + ", " + prepared.Standoff.fromRoomId + " to " + prepared.Standoff.toRoomId);
                 Play(prepared.Cutscenes);
+                Played(output, catalog, stage, career, before, result, prepared.Standoff, time.now);
             }
             return 0;
         }

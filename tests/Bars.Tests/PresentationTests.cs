@@ -1,0 +1,61 @@
+using Bars;
+using Bars.Gameplay;
+using Xunit;
+
+namespace Bars.Tests
+{
+    /// <summary>What the presentation rules hand the engine, on the shipped catalogs: the music cue after a fight, the mirror and a thrown line.</summary>
+    public class PresentationTests
+    {
+        static readonly string Data = Path.Combine(AppContext.BaseDirectory, "data");
+        static readonly GameplayCatalog Catalog = BarsProgram.LoadCatalog(Data);
+
+        [Fact]
+        public void AFightThatSendsThePlayerToSegregationCuesTheSegregationMusic()
+        {
+            var draft = new IntakeDraft { Name = "Ash Cole" };
+            draft.Roll(() => 3);
+            for (int i = 0; i < 6; i++) draft.Allocate(i % 4, 1);
+            const long at = 1_798_000_000_000;
+            var career = new CareerSession(Catalog, CareerSession.Create(Catalog, draft, "Inmate", "world-0", at, 1));
+            int step = 0;
+            CommandResult Run(string kind, string argument) =>
+                career.Execute("cmd-test-" + ++step, career.View().revision, kind, argument, new CareerCommandTime(at, FixedClock.At(at).roundId, 1));
+            Run("walk-room", "0.5|0.5");
+            var target = career.View().room.residents[0];
+            Run("walk-room", FormattableString.Invariant($"{target.point.x}|{target.point.y}"));
+            var before = career.View();
+            Assert.NotNull(Run("person-action", target.residentId + "|room_fight").fight);
+            var heard = EventAudioRules.Heard(EventAudioRules.Of(before), EventAudioRules.Of(career.View()), Catalog.shifts.moments.Select(m => m.id).ToArray());
+            Assert.Equal("cue:segregation", heard.Last());
+        }
+
+        [Fact]
+        public void TheMirrorRefusesAManAndKeepsNoLook()
+        {
+            var save = Directory.CreateTempSubdirectory("bars-career").FullName;
+            var output = new StringWriter();
+            var input = "name Ash Cole\nroll\n" + string.Concat(Enumerable.Repeat("add 1\nadd 2\nadd 3\nadd 4\n", 6)) + "done\nmirror more makeup-blush\nquit\n";
+            Assert.Equal(0, BarsProgram.Run(new StringReader(input), output, save, Data));
+            Assert.Contains(MakeupRules.NotAWomensCounter, output.ToString());
+            Assert.False(File.Exists(Path.Combine(save, "makeup.txt")));
+        }
+
+        [Fact]
+        public void AThrownLineStopsAtTheNearestBodyOnIt()
+        {
+            var room = Catalog.roomGeometry.rooms[0];
+            var bodies = new[]
+            {
+                new RoomResidentPosition { residentId = "target", point = new RoomPoint(0.8f, 0.5f) },
+                new RoomResidentPosition { residentId = "beside", point = new RoomPoint(0.5f, 0.9f) },
+                new RoomResidentPosition { residentId = "far", point = new RoomPoint(0.7f, 0.5f) },
+                new RoomResidentPosition { residentId = "near", point = new RoomPoint(0.4f, 0.51f) },
+            };
+            var line = ThrownLineRules.Between(room, Catalog.roomGeometry.bodyRadius, new RoomPoint(0.2f, 0.5f), bodies[0].point, bodies, "you", "target");
+            Assert.False(line.clear);
+            Assert.Equal("near", line.stoppedBy);
+            Assert.Equal(0.2f * room.width, line.metresFlown, 3);
+        }
+    }
+}
