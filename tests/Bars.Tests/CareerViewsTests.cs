@@ -6,7 +6,7 @@ namespace Bars.Tests
 {
     /// <summary>
     /// A career built on every shipped catalog, as the start loads them, driven through CareerSession with a fixed world and
-    /// clock: its property, staff-conduct, appointment and hobby-craft views, a room fight and the report that follows it,
+    /// clock: its property, staff-conduct, appointment and hobby-craft views, a room fight, its music cue and the report that follows it,
     /// and the commands that read catalog entries by id (a tool for use, a bum ask, a letter) and a crew clash.
     /// </summary>
     public class CareerViewsTests
@@ -183,6 +183,16 @@ namespace Bars.Tests
             var outcome = OrganizationRules.Resolve(Catalog, Catalog.organization, Catalog.conflict, OrganizationRules.Clash, world, "Inmate", new CareerMeters(), new ShiftProgress(),
                 ShiftRules.NormalizeVitals("Inmate", 90, 90, 0), Array.Empty<ConflictResident>());
             Assert.Single(Catalog.organization.inmateCrews, crew => crew != own && outcome.notice.Contains(crew));
+        }
+
+        [Fact]
+        public void AFightThatSendsThePlayerToSegregationCuesTheSegregationMusic()
+        {
+            var career = NewCareer("world-0");
+            var before = career.View();
+            Assert.NotNull(RoomFight(career).fight);
+            var heard = EventAudioRules.Heard(EventAudioRules.Of(before), EventAudioRules.Of(career.View()), Catalog.shifts.moments.Select(m => m.id).ToArray());
+            Assert.Equal("cue:segregation", heard.Last());
         }
 
         [Fact]

@@ -4,31 +4,11 @@ using Xunit;
 
 namespace Bars.Tests
 {
-    /// <summary>What the presentation rules hand the engine, on the shipped catalogs: the music cue after a fight, the mirror and a thrown line.</summary>
+    /// <summary>What the presentation rules hand the engine, on the shipped catalogs: the mirror and a thrown line (the music cue after a fight is with the room fight in CareerViewsTests).</summary>
     public class PresentationTests
     {
         static readonly string Data = Path.Combine(AppContext.BaseDirectory, "data");
         static readonly GameplayCatalog Catalog = BarsProgram.LoadCatalog(Data);
-
-        [Fact]
-        public void AFightThatSendsThePlayerToSegregationCuesTheSegregationMusic()
-        {
-            var draft = new IntakeDraft { Name = "Ash Cole" };
-            draft.Roll(() => 3);
-            for (int i = 0; i < 6; i++) draft.Allocate(i % 4, 1);
-            const long at = 1_798_000_000_000;
-            var career = new CareerSession(Catalog, CareerSession.Create(Catalog, draft, "Inmate", "world-0", at, 1));
-            int step = 0;
-            CommandResult Run(string kind, string argument) =>
-                career.Execute("cmd-test-" + ++step, career.View().revision, kind, argument, new CareerCommandTime(at, FixedClock.At(at).roundId, 1));
-            Run("walk-room", "0.5|0.5");
-            var target = career.View().room.residents[0];
-            Run("walk-room", FormattableString.Invariant($"{target.point.x}|{target.point.y}"));
-            var before = career.View();
-            Assert.NotNull(Run("person-action", target.residentId + "|room_fight").fight);
-            var heard = EventAudioRules.Heard(EventAudioRules.Of(before), EventAudioRules.Of(career.View()), Catalog.shifts.moments.Select(m => m.id).ToArray());
-            Assert.Equal("cue:segregation", heard.Last());
-        }
 
         [Fact]
         public void TheMirrorRefusesAManAndKeepsNoLook()
