@@ -354,6 +354,7 @@ public sealed partial class CareerSession
             {
                 s.loop.segregationReturnLocationId = s.locationId;
                 s.locationId = GameplayCatalog.SegregationRange(EnforcementRules.SegregationRanges, WorldRules.StableHash(report.id));
+                s.discoveredRooms = s.discoveredRooms.Concat(new[] { s.locationId }).Distinct().ToArray();
             }
             s.loop.segregationTurns = outcome.segregationDays;
             // Release time is the authority clock plus a fixed duration. The checked add throws

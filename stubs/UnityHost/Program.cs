@@ -15,6 +15,8 @@ for (int i = 0; i < args.Length; i++)
     else { Console.Error.WriteLine(Usage); return 2; }
 }
 if (save == null) { Console.Error.WriteLine(Usage); return 2; }
+if (!File.Exists(Path.Combine(save, "career.save")) && !File.Exists(Path.Combine(save, "career.last-good")))
+{ Console.Error.WriteLine("No career in " + save + ". Make one with the program's start first."); return 1; }
 
 // 1. The career in the save folder, the home ledger beside it, and the home window they give.
 var catalog = BarsProgram.LoadCatalog(Path.Combine(AppContext.BaseDirectory, "data"));

@@ -195,12 +195,16 @@ namespace Bars.Tests
             Assert.Equal("cue:segregation", heard.Last());
         }
 
-        [Fact]
-        public void AReportAnsweredWhileHeldEndsWithThePlayerBackInTheRoomHeldBeforeTheFight()
+        [Theory]
+        [InlineData(0)]   // the fight sent the player to segregation already
+        [InlineData(4)]   // the fight left the player on the tier
+        public void AnAcceptedFightReportHoldsThePlayerInSegregationThenReturnsThemToTheRoomHeldBeforeTheFight(int stepsBefore)
         {
             var career = NewCareer("world-0");
             var before = career.View().locationId;
+            for (int step = 0; step < stepsBefore; step++) Applied(career, "walk-room", step % 2 == 0 ? "0.4|0.4" : "0.5|0.5");
             Assert.Equal(CommandStatus.Applied, RoomFight(career).status);
+            Assert.Equal(stepsBefore == 0, Catalog.property.segregationRangeIds.Contains(career.View().locationId));
             var report = career.View().person.reports.First(r => r.stage == "WRITTEN");
             Applied(career, "report-answer", report.id + "|accept");
             Assert.Contains(career.View().locationId, Catalog.property.segregationRangeIds);

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Bars.Tests
 {
-    /// <summary>What the presentation rules hand the engine, on the shipped catalogs: the mirror and a thrown line (the music cue after a fight is with the room fight in CareerViewsTests).</summary>
+    /// <summary>What the presentation rules hand the engine, on the shipped catalogs: the mirror, a thrown line and the rooms' floors (the music cue after a fight is with the room fight in CareerViewsTests).</summary>
     public class PresentationTests
     {
         static readonly string Data = Path.Combine(AppContext.BaseDirectory, "data");
@@ -36,6 +36,13 @@ namespace Bars.Tests
             Assert.False(line.clear);
             Assert.Equal("near", line.stoppedBy);
             Assert.Equal(0.2f * room.width, line.metresFlown, 3);
+        }
+
+        [Fact]
+        public void EveryRoomTheFootstepTableNamesIsAShippedRoomAndGetsItsFloor()
+        {
+            Assert.All(FootstepRules.RoomFloors, entry =>
+                Assert.Contains(Catalog.rooms, room => room.shortName == entry.room && FootstepRules.FloorFor(room.shortName, room.zoneId) == entry.floor));
         }
     }
 }
