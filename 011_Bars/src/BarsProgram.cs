@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -189,23 +191,20 @@ namespace Bars
             if (deviceToken != null) BarsOnlineSession.DeviceToken = () => deviceToken;
             output.WriteLine("role Inmate|Officer");
             string line;
-            while ((line = input.ReadLine()?.Trim()) != null && !line.StartsWith("role ")) output.WriteLine("role Inmate|Officer");
+            while ((line = input.ReadLine()?.Trim()) != null)
+            {
+                if (line.StartsWith("role ") && await Said(session, output, () => url == world ? session.JoinWithAccount(token, "windows", line[5..].Trim())
+                    : session.JoinSelfHosted(new BarsOnlineClient(world, http, true), token, "windows", line[5..].Trim()))) break;
+                output.WriteLine("role Inmate|Officer");
+            }
             if (line == null) return 1;
-            if (url == world) await session.JoinWithAccount(token, "windows", line[5..].Trim());
-            else await session.JoinSelfHosted(new BarsOnlineClient(world, http, true), token, "windows", line[5..].Trim());
-            Say(session, output);
             while ((line = input.ReadLine()?.Trim()) != null && line != "quit")
             {
                 if (line == "") continue;
-                if (line == "view") { if (session.Game != null) output.WriteLine(Json(session.Game.raw)); continue; }
+                if (line == "view") { if (session.Game != null) output.WriteLine(JsonSerializer.Serialize(session.Game, ViewJson)); continue; }
                 if (line == "life") { Life(session.Game, output); continue; }
-                try
-                {
-                    if (line.StartsWith("name ") && session.Stage == BarsOnlineStage.Naming) await session.SetCharacterName(line[5..].Trim());
-                    else if (!await Call(session, line, output)) { output.WriteLine(CallUsage); continue; }
-                }
-                catch (InvalidOperationException refused) { output.WriteLine(refused.Message); }
-                Say(session, output);
+                if (line.StartsWith("name ") && session.Stage == BarsOnlineStage.Naming) await Said(session, output, () => session.SetCharacterName(line[5..].Trim()));
+                else if (!await Call(session, line, output)) output.WriteLine(CallUsage);
             }
             if (recording != null) File.WriteAllText(record, BarsOnlineTranscript.Write(recording.Exchanges));
             return 0;
@@ -250,11 +249,14 @@ namespace Bars
             {
                 var values = Arguments(method.GetParameters(), words.Skip(1).ToList());
                 if (values == null) continue;
-                object result;
-                try { result = method.Invoke(session, values); }
-                catch (TargetInvocationException failure) { throw failure.InnerException; }
-                if (result is Task task) await task;
-                else if (result != null) output.WriteLine(JsonSerializer.Serialize(result, ViewJson));
+                await Said(session, output, async () =>
+                {
+                    object result;
+                    try { result = method.Invoke(session, values); }
+                    catch (TargetInvocationException failure) { throw failure.InnerException; }
+                    if (result is Task task) await task;
+                    else if (result != null) output.WriteLine(JsonSerializer.Serialize(result, ViewJson));
+                });
                 return true;
             }
             return false;
@@ -277,7 +279,7 @@ namespace Bars
                     values.Add(type == typeof(string) ? words[at++]
                         : type == typeof(BarsRoomPoint) ? new BarsRoomPoint { x = float.Parse(words[at++], CultureInfo.InvariantCulture), y = float.Parse(words[at++], CultureInfo.InvariantCulture) }
                         : type.IsPrimitive ? Convert.ChangeType(words[at++], type, CultureInfo.InvariantCulture)
-                        : typeof(IEnumerable<string>).IsAssignableFrom(type) ? words[at++].Split(',')
+                        : typeof(IEnumerable<string>).IsAssignableFrom(type) ? words[at++].Split(',', StringSplitOptions.RemoveEmptyEntries)
                         : JsonSerializer.Deserialize(words[at++], type, ViewJson));
                 }
                 catch (Exception wrong) when (wrong is FormatException || wrong is JsonException || wrong is OverflowException) { return null; }
@@ -285,13 +287,40 @@ namespace Bars
             return at == words.Count ? values.ToArray() : null;
         }
 
-        /// <summary>The stage, the receipt and the error code the session holds, and one line of the game.</summary>
-        static void Say(BarsOnlineSession session, TextWriter output)
+        // The session's messages (the receipt, the error code, the friends, reminder and load notices) and what it keeps from
+        // a call (the documents a load fetched, the last walk, operation or purchase); the game, the player and the ticket
+        // are shown by the line about the game and by view.
+        static readonly PropertyInfo[] Messages = typeof(BarsOnlineSession).GetProperties()
+            .Where(p => p.PropertyType == typeof(string) && p.SetMethod?.IsPublic == false && p.Name != nameof(BarsOnlineSession.CharacterDocumentJson)).ToArray();
+        static readonly PropertyInfo[] Kept = typeof(BarsOnlineSession).GetProperties()
+            .Where(p => !p.PropertyType.IsValueType && p.PropertyType != typeof(string) && p.SetMethod != null
+                && p.Name != nameof(BarsOnlineSession.Game) && p.Name != nameof(BarsOnlineSession.Player) && p.Name != nameof(BarsOnlineSession.Ticket)).ToArray();
+
+        /// <summary>Runs one call on the session and prints what that call set: the stage with the messages it wrote, each thing
+        /// it fetched or kept, and one line of the game; a refused call prints its refusal and returns false.</summary>
+        static async Task<bool> Said(BarsOnlineSession session, TextWriter output, Func<Task> call)
         {
-            output.WriteLine("stage " + session.Stage + (session.Receipt != "" ? "; " + session.Receipt : "") + (session.ErrorCode != "" ? "; error " + session.ErrorCode : ""));
+            // The messages are blanked to null while the call runs, so a message it writes shows even when an earlier call
+            // wrote the same text; those it leaves are put back as they were.
+            var earlier = Messages.Select(p => p.GetValue(session)).ToArray();
+            var kept = Kept.Select(p => p.GetValue(session)).ToArray();
+            var written = new List<string>();
+            foreach (var message in Messages) message.SetValue(session, null);
+            try { await call(); }
+            catch (Exception refused) when (refused is InvalidOperationException || refused is ArgumentException) { output.WriteLine(refused.Message); return false; }
+            finally
+            {
+                for (int i = 0; i < Messages.Length; i++)
+                    if (Messages[i].GetValue(session) is not string text) Messages[i].SetValue(session, earlier[i]);
+                    else if (text != "") written.Add((Messages[i].Name == nameof(BarsOnlineSession.ErrorCode) ? "error " : "") + text);
+            }
+            output.WriteLine(string.Join("; ", written.Prepend("stage " + session.Stage)));
+            for (int i = 0; i < Kept.Length; i++)
+                if (Kept[i].GetValue(session) is { } now && !ReferenceEquals(now, kept[i])) output.WriteLine(Kept[i].Name + " " + JsonSerializer.Serialize(now, ViewJson));
             var game = session.Game;
             if (game != null) output.WriteLine("at " + game.yourLocationId + ", round " + game.round + ", version " + game.version
                 + (session.Countdown != null ? ", " + session.Countdown.clockText + " " + session.Countdown.statusText : ""));
+            return true;
         }
 
         /// <summary>The life and officer texts and the open cell write-ups, as their tiles show them.</summary>
@@ -328,7 +357,23 @@ namespace Bars
             return help;
         }
 
-        static readonly JsonSerializerOptions ViewJson = new JsonSerializerOptions { IncludeFields = true };
+        // A document the bounded reader keeps is written through Json; the live game is written as the session holds it now,
+        // without the document it was first read from.
+        static readonly JsonSerializerOptions ViewJson = new JsonSerializerOptions
+        {
+            IncludeFields = true,
+            Converters = { new BoundedJsonWriter() },
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver
+            {
+                Modifiers = { info => { if (info.Type == typeof(BarsLiveGameSummary)) info.Properties.Remove(info.Properties.Single(p => p.Name == "raw")); } },
+            },
+        };
+
+        sealed class BoundedJsonWriter : JsonConverter<BarsJsonValue>
+        {
+            public override BarsJsonValue Read(ref Utf8JsonReader reader, Type type, JsonSerializerOptions options) => throw new NotSupportedException();
+            public override void Write(Utf8JsonWriter writer, BarsJsonValue value, JsonSerializerOptions options) => writer.WriteRawValue(Json(value));
+        }
 
         /// <summary>The gameplay catalog and every rule catalog shipped with it, validated and attached in the chain's order.</summary>
         public static GameplayCatalog LoadCatalog(string dataDirectory)

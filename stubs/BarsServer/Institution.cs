@@ -19,7 +19,7 @@ public sealed class Player
     public readonly Dictionary<int, string[]> Routines = new();
     public readonly Dictionary<int, string> Defaults = new();
     public JsonObject Appearance = new JsonObject(), IncidentDefaults;
-    public readonly List<JsonObject> Incoming = new(), Pieces = new(), Appointments = new(), Fixtures = new();
+    public readonly List<JsonObject> Incoming = new(), Pieces = new(), Appointments = new(), Fixtures = new(), WriteUps = new();
     /// <summary>How often this player has dealt with each other player, by their id.</summary>
     public readonly Dictionary<string, int> Met = new();
     public readonly List<string> StaffLog = new(), IntoxicantLog = new();
@@ -69,7 +69,7 @@ public sealed partial class Institution
 
     readonly GameServer server;
     public readonly string Id = Ids.New("match"), Name, Security;
-    public readonly long Started = Clock.Now;
+    public long Started = Clock.Now;
     public int Version = 1;
     public readonly List<Player> Players = new();
     readonly Dictionary<string, int> roomRevisions = new();
@@ -151,7 +151,7 @@ public sealed partial class Institution
             },
             ["vitals"] = new JsonObject
             {
-                ["health"] = me.Health, ["stamina"] = 100, ["discipline"] = 100, ["role"] = me.Role,
+                ["health"] = me.Health, ["stamina"] = 100, ["discipline"] = 0, ["role"] = me.Role,
                 ["condition"] = me.Deceased != null ? "Deceased" : "Ready",
             },
             ["movementOptions"] = Json.Array(Room(me.Location).exits.Select(Room).Select(r => new JsonObject
@@ -170,6 +170,15 @@ public sealed partial class Institution
             },
             ["interactionIncidents"] = new JsonObject { ["incoming"] = Json.Array(me.Incoming.Select(i => i.DeepClone())) },
             ["interactionDefaults"] = me.IncidentDefaults?.DeepClone(),
+            ["cellWriteUps"] = new JsonObject
+            {
+                ["open"] = Json.Array(me.WriteUps.Select(w =>
+                {
+                    var open = (JsonObject)w.DeepClone();
+                    open["momentsLeft"] = Math.Max(0, (int)w["day"] * Moments.Length - round + 1);
+                    return open;
+                })),
+            },
             ["residentDirectory"] = Json.Array(here.Select(p => Resident(me, p))),
             ["health"] = new JsonObject
             {
@@ -418,7 +427,7 @@ public sealed partial class Institution
 
     static JsonObject OfficerOutside(Player me) => new JsonObject
     {
-        ["householdChosen"] = me.HouseholdChosen, ["together"] = me.Together, ["canDriveIn"] = true,
+        ["householdChosen"] = me.HouseholdChosen, ["together"] = me.Together, ["canDriveIn"] = me.Departure == "",
         ["householdChoices"] = new JsonArray(
             new JsonObject { ["married"] = true, ["label"] = "Somebody is at home", ["detail"] = "A partner waits for you after shifts." },
             new JsonObject { ["married"] = false, ["label"] = "Nobody is at home", ["detail"] = "You go home to an empty house." }),

@@ -37,6 +37,10 @@ public sealed partial class Institution
     {
         var route = call.Route[(call.Method + " matches/*").Length..];
         var id = call.Ids.Length > 1 ? call.Ids[1] : null;
+        // A request is called in a later decision window than the one it was made in: the first the player is heard from in.
+        foreach (var a in me.Appointments.Where(a => (string)a["status"] == "REQUESTED"
+                     && (int)a["day"] * Moments.Length + (int)a["momentIndex"] < Day * Moments.Length + Moment))
+            (a["status"], a["day"], a["momentIndex"]) = ("APPROVED", Day, Moment);
         if (call.Method == "GET" && route == "") return Document(me);
         if (call.Method != "POST") return null;
         switch (route)
@@ -178,7 +182,10 @@ public sealed partial class Institution
                 incident["summary"] = "You answered " + incident["actorName"] + ": " + response + ".";
                 return new JsonObject { ["game"] = Applied(me), ["incident"] = incident.DeepClone() };
             case "/write-ups/*":
-                throw No("write_up_not_open", "No write-up with that id is open for you.", 404);
+                var writeUp = me.WriteUps.FirstOrDefault(w => (string)w["id"] == id) ?? throw No("write_up_not_open", "No write-up with that id is open for you.", 404);
+                if (!writeUp["responses"].AsArray().Any(r => (string)r == call.Str("response"))) throw No("response_not_offered", "That answer is not open.");
+                writeUp["yourResponse"] = call.Str("response");
+                return Applied(me);
             case "/incident-defaults":
                 me.IncidentDefaults = new JsonObject
                 {
@@ -322,6 +329,13 @@ public sealed partial class Institution
         {
             var fixture = me.Fixtures.FirstOrDefault(f => (string)f["fixtureId"] == call.Str("fixtureId") && (string)f["locationId"] == me.Location);
             if (fixture == null) me.Fixtures.Add(fixture = new JsonObject { ["locationId"] = me.Location, ["fixtureId"] = call.Need("fixtureId") });
+            // The marks tampering leaves are found: a write-up opens on the player, answerable until that day is out.
+            if (type == "tamper-fixture" && fixture["tampered"] == null) me.WriteUps.Add(new JsonObject
+            {
+                ["id"] = Ids.New("writeup"), ["kind"] = "cell-inspection", ["day"] = Day, ["serious"] = false, ["canSnitch"] = false,
+                ["fixtures"] = new JsonArray(new JsonObject { ["label"] = call.Str("fixtureLabel"), ["damage"] = 1, ["broken"] = false }),
+                ["responses"] = Json.Strings(new[] { "own-up", "silent" }), ["yourResponse"] = null,
+            });
             fixture[type == "inspect-fixture" ? "searched" : "tampered"] = true;
             summary = (type == "inspect-fixture" ? "You searched " : "You tampered with ") + call.Str("fixtureLabel") + ".";
         }
@@ -421,10 +435,18 @@ public sealed partial class Institution
         return Outcome(me, action, "Hobby craft", me.CraftNotice);
     }
 
-    /// <summary>Requests wait in the queue; nothing approves them here, so none is called to attend.</summary>
+    /// <summary>Requests wait in the queue until a later window calls them (see Handle); one called now may be attended.</summary>
     JsonObject Appointment(Call call, Player me)
     {
-        if (call.Str("action") != "request") throw No("appointment_not_called", "No appointment of yours has been called.");
+        if (call.Str("action") == "attend")
+        {
+            var called = me.Appointments.FirstOrDefault(a => (string)a["id"] == call.Str("appointmentId") && (string)a["status"] == "APPROVED"
+                && (int)a["day"] == Day && (int)a["momentIndex"] == Moment) ?? throw No("appointment_not_called", "That appointment is not being called now.");
+            called["status"] = "ATTENDED";
+            var attended = AppointmentKinds.First(k => k.id == (string)called["kindId"]);
+            return Outcome(me, "attend", attended.name, "You went to the " + attended.room.ToLowerInvariant() + " when your name was called.");
+        }
+        if (call.Str("action") != "request") throw No("appointment_not_offered", "Appointments are requested or attended.", 400);
         var kind = AppointmentKinds.FirstOrDefault(k => k.id == call.Str("kindId"));
         if (kind.id == null) throw No("appointment_not_offered", "There is no such appointment.", 400);
         me.Appointments.Add(new JsonObject

@@ -115,6 +115,12 @@ public sealed class StandIn : IDisposable
         ? "Self-hosted game server on " + BaseUrl + (game.PasswordRequired ? " (password required)" : "") + ", listed on " + worldList
         : "Game server on " + BaseUrl + "; sign-in issuer " + BaseUrl + "/id; server list " + BaseUrl + "/servers";
 
+    /// <summary>For a test, which cannot wait out a window: every institution's clock runs one decision window on.</summary>
+    public void NextWindow()
+    {
+        foreach (var at in game.Institutions) at.Started -= Institution.WindowSeconds * 1000L;
+    }
+
     public void Dispose() => listener.Close();
 
     async Task Serve()

@@ -212,6 +212,23 @@ namespace Bars.Tests
         }
 
         [Fact]
+        public async Task AWriteUpForTamperingIsAnsweredAndARequestedAppointmentIsAttendedWhenALaterWindowCallsIt()
+        {
+            var inmate = await Join();
+            await inmate.FixtureAction(BarsOnlineSession.TamperFixture, "dayroom-bench", "Bench", "furniture");
+            var life = BarsLiveLifeReader.Read(inmate.Game);
+            Assert.Equal(("Record - 1 write-up open", "Discipline 0 of 10"), (BarsLiveLifeText.RecordTileTitle(life), BarsLiveLifeText.RecordTileLine(life)));
+            await inmate.AnswerCellWriteUp(life.cellWriteUps.open.Single().id, "own-up");
+            Assert.Equal("own-up", inmate.Game.cellWriteUps.open.Single().yourResponse);
+            await inmate.AppointmentAction("request", "medical");
+            Assert.Equal("", inmate.AppointmentsPage().calledId);
+            world.NextWindow();
+            await inmate.Refresh();
+            await inmate.AppointmentAction("attend", inmate.AppointmentsPage().calledId);
+            Assert.Equal("Medical. You went to the clinic when your name was called.", inmate.Receipt);
+        }
+
+        [Fact]
         public async Task FriendsExchangeMailWithAMoneyRequestAndRemindersAreTestedAndForgotten()
         {
             var ann = await Join();
@@ -296,6 +313,22 @@ namespace Bars.Tests
             Assert.Contains(lines, line => line.StartsWith("stage Playing; ") && line.EndsWith("; error action_window_already_used"));
             Assert.Contains(lines, line => line.StartsWith("a line calls the session by method name"));
             Assert.Contains(BarsOnlineTranscript.Read(File.ReadAllText(Path.Combine(save, "transcript.json"))), exchange => exchange.path.EndsWith("/answers"));
+        }
+
+        [Fact]
+        public async Task TheStartsOnlineModePrintsWhatEachCallSetAndWhatALoadFetched()
+        {
+            await Join("Bo Kent", token: await SignIn("bo@bars.test"));
+            var said = new Player();
+            var typed = new StringReader("join 1\nrole Warden\nrole Inmate\nname Ann Reed\nRequestFriendByEmail bad\nRequestFriendByEmail bo@bars.test\nLoadQuiz\n"
+                + "AnswerQuiz {\"cell-search\":\"comply\",\"yard-debt\":\"stall\"}\nquit\n");
+            Assert.Equal(0, await BarsProgram.Online(Array.Empty<string>(), typed, said, Directory.CreateTempSubdirectory("bars-online").FullName));
+            var lines = said.ToString().Split('\n').Select(line => line.TrimEnd('\r')).ToList();
+            Assert.Contains("Choose Inmate or Officer.", lines);
+            Assert.Contains("stage Playing; Your friend request to Bo Kent is waiting on them.", lines);
+            var quiz = lines.Single(line => line.StartsWith("Quiz "));
+            Assert.All(new[] { "cell-search", "comply", "yard-debt", "stall" }, id => Assert.Contains("\"" + id + "\"", quiz));
+            Assert.Contains("stage Playing; Your personality is made from your answers.", lines);
         }
     }
 }
