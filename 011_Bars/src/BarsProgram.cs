@@ -46,9 +46,9 @@ namespace Bars
             var catalog = LoadCatalog(dataDirectory);
             var help = LoadHelp(dataDirectory);
             var stage = LoadStage(dataDirectory, catalog);
-            var career = new PersistentCareer(catalog, new CareerSaveStore(saveDirectory, catalog,
-                new BarsSaveProtection(saveDirectory), new BarsCareerCodec()));
-            if (File.Exists(Path.Combine(saveDirectory, "career.save")) || File.Exists(Path.Combine(saveDirectory, "career.last-good")))
+            var store = new CareerSaveStore(saveDirectory, catalog, new BarsSaveProtection(saveDirectory), new BarsCareerCodec());
+            var career = new PersistentCareer(catalog, store);
+            if (store.Exists)
             {
                 try { career.Resume(); }
                 catch (InvalidDataException refused) { output.WriteLine(refused.Message); return 1; }
