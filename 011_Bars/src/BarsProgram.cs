@@ -249,7 +249,9 @@ namespace Bars
             {
                 var values = Arguments(method.GetParameters(), words.Skip(1).ToList());
                 if (values == null) continue;
-                await Said(session, output, async () =>
+                // A getter reads what the session holds, so it is not run where the messages are blanked.
+                if (method.Name.StartsWith("get_")) output.WriteLine(JsonSerializer.Serialize(method.Invoke(session, values), ViewJson));
+                else await Said(session, output, async () =>
                 {
                     object result;
                     try { result = method.Invoke(session, values); }

@@ -45,7 +45,7 @@ public sealed partial class Institution
         ("services-main-chow-hall", "Main chow hall", "Chow hall", "services", "chow-hall", new[] { "housing-dayroom", "yard-main" }),
         ("yard-main", "Main yard", "Yard", "yard", "yard", new[] { "housing-dayroom", "services-main-chow-hall" }),
     };
-    static readonly string[] Moments = { "Morning", "Afternoon", "Evening" };
+    static readonly string[] Moments = { "Morning Count", "Work Call", "Yard Time", "Evening Movement", "Night Review" };
     static readonly (string key, string label)[] Actions = { ("work", "Work your assignment"), ("rest", "Rest in your cell"), ("exercise", "Exercise on the yard") };
     static readonly (string id, string name, string category, int price)[] Catalog =
     {

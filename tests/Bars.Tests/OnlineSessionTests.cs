@@ -209,6 +209,11 @@ namespace Bars.Tests
             Assert.True(BarsLiveHobbyCraftReader.Read(inmate.Game.raw).enrolled);
             await inmate.AppointmentAction("request", "medical");
             Assert.Equal("Medical", inmate.AppointmentsPage().queue.Single().title);
+            await officer.OfficerLifeAction(officer.OfficerOutsidePage("on-time", new string[0]).lines.First(l => l.action?.label == "Drive in").action);
+            for (int moment = 0; moment < BarsLiveOfficerHomeReader.LastMoment; moment++) world.NextWindow();
+            await officer.Refresh();
+            await officer.FileAction("work");
+            Assert.Equal(BarsLiveHomeWindow.Evening, BarsLiveOfficerHomeReader.Read(officer.Game).window);
         }
 
         [Fact]
