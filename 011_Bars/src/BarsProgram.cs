@@ -332,11 +332,22 @@ namespace Bars
             var life = BarsLiveLifeReader.Read(game);
             output.WriteLine(BarsLiveLifeText.RecordTileTitle(life) + ": " + BarsLiveLifeText.RecordTileLine(life));
             output.WriteLine(BarsLiveLifeText.ReleaseTileTitle(life) + ": " + BarsLiveLifeText.ReleaseTileLine(life));
+            foreach (var goal in life.goalsAndFamily.goalActions)
+                output.WriteLine("  " + goal.key + ": " + goal.label + " - " + BarsLiveLifeText.GoalChip(goal) + " - " + BarsLiveLifeText.GoalMeta(goal) + (goal.enabled ? "" : " - " + goal.disabledReason));
             output.WriteLine(BarsLiveLifeText.FamilyTileLine(life));
+            foreach (var call in life.goalsAndFamily.familyActions) output.WriteLine("  " + call.key + ": " + call.label + " - " + BarsLiveLifeText.FamilyActionMeta(call));
+            foreach (var contact in life.goalsAndFamily.familyContacts)
+                output.WriteLine("  " + contact.label + " " + contact.relationship + " - " + BarsLiveLifeText.ContactMeta(contact));
             var home = BarsLiveOfficerHomeReader.Read(game);
             if (home.window != BarsLiveHomeWindow.None) output.WriteLine(BarsLiveOfficerHomeText.Heading(home.window) + ": " + BarsLiveOfficerHomeText.Line(home.window));
             var officer = BarsLiveOfficerLifeReader.Read(game);
-            if (officer != null) output.WriteLine(BarsLiveOfficerLifeText.Kicker(officer) + ": " + BarsLiveOfficerLifeText.TileLine(officer));
+            if (officer != null)
+            {
+                output.WriteLine(BarsLiveOfficerLifeText.Kicker(officer) + ": " + BarsLiveOfficerLifeText.TileLine(officer));
+                output.WriteLine("  " + BarsLiveOfficerLifeText.TodayTitle(officer) + "; " + string.Join(", ", BarsLiveOfficerLifeText.WeekRows(officer).Select(row => row.day + " " + row.shift)));
+                output.WriteLine("  " + BarsLiveOfficerLifeText.AttendanceMeta(officer.attendance) + "; " + BarsLiveOfficerLifeText.Tally(officer));
+                if (officer.overtime != null) output.WriteLine("  " + officer.overtime.key + ": " + officer.overtime.label);
+            }
             foreach (var writeUp in game.cellWriteUps.open) output.WriteLine(BarsCellWriteUpText.Title(writeUp) + ": " + BarsCellWriteUpText.Stakes(writeUp));
         }
 

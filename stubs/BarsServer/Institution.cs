@@ -1,12 +1,13 @@
 // A stand-in for one institution on the game server: its rooms, the players held there and what they
 // hold, and the live game document each of them reads. The calls that change it are in
-// InstitutionCalls.cs. Nothing here is a game rule: the state moves the way each request says.
+// InstitutionCalls.cs, and the long-term slices, which follow the game's own rules, in InstitutionLife.cs.
+// Nothing here is a game rule: the state moves the way each request says.
 using System.Text.Json.Nodes;
 
 namespace BarsServer;
 
 /// <summary>One player's character in one institution.</summary>
-public sealed class Player
+public sealed partial class Player
 {
     public readonly string Id = Ids.New("player");
     public Account Account;
@@ -95,7 +96,7 @@ public sealed partial class Institution
     {
         var player = Players.FirstOrDefault(p => p.Account == account);
         if (player != null) return player;
-        player = new Player { Account = account, Role = role };
+        player = new Player { Account = account, Role = role, TurnedDay = Day };
         Players.Add(player);
         account.Remember("Arrived at " + Name + " as " + (role == "Inmate" ? "an inmate" : "an officer") + ".");
         return player;
@@ -266,6 +267,10 @@ public sealed partial class Institution
                 },
             },
             ["officerOutside"] = me.Role != "Officer" ? null : OfficerOutside(me),
+            ["longHorizon"] = LongHorizon(me),
+            ["developmentActions"] = DevelopmentActions(me),
+            ["development"] = Development(me),
+            ["officerLife"] = me.Role != "Officer" ? null : OfficerWeek(me),
         };
     }
 

@@ -1,8 +1,9 @@
 // A stand-in for the game server's calls under /matches/{id}/: each moves the institution's state the
 // way its request says and answers in the shapes the game client reads. The only checks are the ones
 // a request cannot do without (the thing named must be there, the price must be covered) and these:
-// a stale expectedVersion is refused with version_conflict (stale_version for side hustles), and a
-// second answer in one decision window with action_window_already_used.
+// a stale expectedVersion is refused with version_conflict (stale_version for side hustles), a
+// second answer in one decision window with action_window_already_used, and a development action
+// that is not offered open (InstitutionLife.cs) with action_not_offered.
 using System.Text.Json.Nodes;
 
 namespace BarsServer;
@@ -37,6 +38,7 @@ public sealed partial class Institution
     {
         var route = call.Route[(call.Method + " matches/*").Length..];
         var id = call.Ids.Length > 1 ? call.Ids[1] : null;
+        Turn(me);
         // A request is called in a later decision window than the one it was made in: the first the player is heard from in.
         foreach (var a in me.Appointments.Where(a => (string)a["status"] == "REQUESTED"
                      && (int)a["day"] * Moments.Length + (int)a["momentIndex"] < Day * Moments.Length + Moment))
@@ -56,10 +58,15 @@ public sealed partial class Institution
             case "/answers":
                 if (me.ActedRound == Round) throw No("action_window_already_used", "You already acted in this decision window.");
                 Expect(call);
-                if (!Actions.Any(a => a.key == call.Str("action"))) throw No("action_not_offered", "That action is not offered.", 400);
+                var developed = Offered(me, call.Str("action"));
+                if (!Actions.Any(a => a.key == call.Str("action")) && developed == null) throw No("action_not_offered", "That action is not offered.", 400);
                 me.ActedRound = Round;
                 me.ActionsTaken++;
-                return Applied(me);
+                if (developed == null) return Applied(me);
+                var receipt = new JsonObject { ["action"] = developed, ["narrative"] = Develop(me, developed) };
+                var game = Applied(me);
+                game["latestDevelopmentReceipt"] = receipt;
+                return game;
             case "/travel":
                 Expect(call);
                 var exit = Room(me.Location).exits.FirstOrDefault(x => "route-" + x == call.Str("routeToken"))

@@ -217,6 +217,46 @@ namespace Bars.Tests
         }
 
         [Fact]
+        public async Task ResearchRaisesTheCourtReleaseShareAFilingTooEarlyIsRefusedAndACallBringsTheContactCloser()
+        {
+            var inmate = await Join();
+            var before = BarsLiveLifeReader.Read(inmate.Game);
+            await inmate.FileLifeAction("file-judicial-review");
+            Assert.Equal(("The legal case is not complete.", "life_action_not_offered"), (inmate.Receipt, inmate.ErrorCode));
+            await inmate.FileLifeAction("law-library-research");
+            Assert.True(BarsLiveLifeReader.Read(inmate.Game).longHorizon.legalReleaseProgress > before.longHorizon.legalReleaseProgress);
+            world.NextWindow();
+            await inmate.Refresh();
+            var contact = before.goalsAndFamily.familyActions.Single(a => a.key == "family-call").contactLabel;
+            await inmate.FileLifeAction("family-call");
+            Assert.True(BarsLiveLifeReader.Read(inmate.Game).goalsAndFamily.familyContacts.Single(c => c.label == contact).relationship
+                        > before.goalsAndFamily.familyContacts.Single(c => c.label == contact).relationship);
+        }
+
+        [Fact]
+        public async Task AnOfficerWorksOvertimeOnARosteredDayOffAndAWorkingDayWithoutADriveInIsANoCallNoShow()
+        {
+            var officer = await Join("Dee Hart", "Officer");
+            await officer.OfficerLifeAction(officer.OfficerOutsidePage(null, null).lines.First(l => l.action?.action == "household").action);
+            async Task NextDay()
+            {
+                for (int moment = 0; moment <= BarsLiveOfficerHomeReader.LastMoment; moment++) world.NextWindow();
+                await officer.Refresh();
+            }
+            BarsLiveOfficerLife week;
+            while (!(week = BarsLiveOfficerLifeReader.Read(officer.Game)).rosteredOffToday)
+            {
+                await officer.OfficerLifeAction(officer.OfficerOutsidePage("on-time", new string[0]).lines.First(l => l.action?.label == "Drive in").action);
+                await NextDay();
+            }
+            await officer.FileLifeAction(week.overtime.key);
+            Assert.StartsWith("Overtime today", BarsLiveOfficerLifeText.TileLine(BarsLiveOfficerLifeReader.Read(officer.Game)));
+            while (BarsLiveOfficerLifeReader.Read(officer.Game).rosteredOffToday) await NextDay();
+            await NextDay();
+            Assert.Equal(1, BarsLiveOfficerLifeReader.Read(officer.Game).attendance.noCallNoShows);
+        }
+
+        [Fact]
         public async Task AWriteUpForTamperingIsAnsweredAndARequestedAppointmentIsAttendedWhenALaterWindowCallsIt()
         {
             var inmate = await Join();
