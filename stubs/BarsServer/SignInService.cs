@@ -4,6 +4,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using static Bars.Online.BarsIdentitySignIn;
 
 namespace BarsServer;
 
@@ -29,12 +30,10 @@ public sealed class SignInService
     public Identity Holder(string accessToken) =>
         accessToken != null && tokens.TryGetValue(accessToken, out var who) && who.ExpiresAt > Clock.Now ? who : null;
 
-    static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
     public Reply Handle(Call call) => call.Route switch
     {
         "GET id/protocol/openid-connect/auth" => Authorize(call.Query),
-        "POST id/protocol/openid-connect/token" => Token(Call.Pairs(call.Text)),
+        "POST id/protocol/openid-connect/token" => Token(Query("?" + call.Text)),
         _ => null,
     };
 

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using Bars.Online;
 
 namespace BarsServer;
 
@@ -33,19 +34,6 @@ public sealed class Call
     public bool Bool(string key) => Body?[key] is JsonValue v && v.TryGetValue(out bool b) && b;
     public string Need(string key) =>
         string.IsNullOrWhiteSpace(Str(key)) ? throw new Refusal(400, "invalid_request", "The request needs \"" + key + "\".") : Str(key);
-
-    /// <summary>Form and query text: pairs split on "&" and "=", "+" read as a space.</summary>
-    public static Dictionary<string, string> Pairs(string text)
-    {
-        var pairs = new Dictionary<string, string>();
-        foreach (var pair in (text ?? "").Split('&', StringSplitOptions.RemoveEmptyEntries))
-        {
-            var cut = pair.IndexOf('=');
-            string Read(string s) => Uri.UnescapeDataString(s.Replace('+', ' '));
-            pairs.TryAdd(Read(cut < 0 ? pair : pair[..cut]), cut < 0 ? "" : Read(pair[(cut + 1)..]));
-        }
-        return pairs;
-    }
 }
 
 /// <summary>An answer: a JSON body, or a redirect when Location is set.</summary>
@@ -148,7 +136,7 @@ public sealed class StandIn : IDisposable
                 Method = request.HttpMethod,
                 Route = request.HttpMethod + " " + string.Join("/", segments.Select(s => s.Contains('_') ? "*" : s)),
                 Ids = segments.Where(s => s.Contains('_')).ToArray(),
-                Query = Call.Pairs(request.Url.Query.TrimStart('?')),
+                Query = BarsIdentitySignIn.Query(request.Url.Query),
                 Bearer = auth.StartsWith("Bearer ") ? auth[7..] : null,
                 Text = text,
             };
