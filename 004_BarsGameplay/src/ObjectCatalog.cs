@@ -70,6 +70,7 @@ namespace Bars.Gameplay
             // materials.
             if (byId == null)
                 byId = (objects ?? new WorldObject[0])
+                    .Where(o => o.id != null)
                     .GroupBy(o => o.id)
                     .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
             WorldObject o;
