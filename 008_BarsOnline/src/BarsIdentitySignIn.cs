@@ -160,7 +160,27 @@ namespace Bars.Online
                 using (client)
                 using (var stream = client.GetStream())
                 {
-                    var head = await ReadHead(stream, cancel).ConfigureAwait(false);
+                    string head;
+                    // A connection that sends no request in time is closed so the next one in the
+                    // backlog can be read.
+                    using (var idle = CancellationTokenSource.CreateLinkedTokenSource(cancel))
+                    using (idle.Token.Register(() => client.Close()))
+                    {
+                        idle.CancelAfter(ExchangeTimeoutMillis);
+                        try
+                        {
+                            head = await ReadHead(stream, idle.Token).ConfigureAwait(false);
+                        }
+                        catch (Exception) when (idle.IsCancellationRequested && !cancel.IsCancellationRequested)
+                        {
+                            continue;
+                        }
+                        catch (Exception) when (cancel.IsCancellationRequested)
+                        {
+                            cancel.ThrowIfCancellationRequested();
+                            throw;
+                        }
+                    }
                     var target = RequestTarget(head);
                     // Only the exact path, alone or followed by a query, counts; a prefix such as
                     // "/oauth2redirectX" does not.

@@ -55,6 +55,8 @@ namespace Bars.Tests
         {
             using var signIn = BarsIdentitySignIn.StartLoopback();
             var redirect = signIn.WaitForLoopbackRedirect();
+            using var preconnect = new System.Net.Sockets.TcpClient();   // a browser's connection that never sends a request
+            await preconnect.ConnectAsync("127.0.0.1", signIn.LoopbackPort);
             await Browser.GetAsync(signIn.AuthorizationUrl);
             var code = signIn.Complete(await redirect);
             Assert.True((await signIn.Exchange(code)).accessToken.Length >= 32);
