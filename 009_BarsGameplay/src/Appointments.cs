@@ -129,7 +129,7 @@ public static class AppointmentRules
         var moment = kind.moments[FamilyRules.Hash(worldSeed, kindId, day, "moment") % kind.moments.Length];
         var appointment = new AppointmentRecord
         {
-            id = "appt_" + N(day) + "_" + kindId + "_" + N(FamilyRules.Hash(worldSeed, kindId, day, "id") % 100000),
+            id = "appt_" + N(day) + "_" + kindId + "_" + N(FamilyRules.Hash(worldSeed, kindId, day, contactId, "id") % 100000),
             kindId = kindId, status = approved ? Approved : Denied, day = callDay, momentIndex = moment,
             note = approved ? "Approved for day " + N(callDay) + "." : "Denied. You can file again tomorrow.",
             contactId = contactId
