@@ -447,6 +447,11 @@ namespace Bars.Gameplay
                         CommandStatus.Forbidden,
                         "Request treatment at Observation Bay or an authorized emergency medical staging area.");
                 }
+                if (loop.recoveryTurns <= 0) {
+                    return Result(
+                        CommandStatus.Forbidden,
+                        "You are not under a medical observation hold.");
+                }
                 loop.recoveryTurns = Math.Max(0, loop.recoveryTurns - 1);
                 s.health = Math.Min(100, s.health + (loop.recoveryTurns == 0 ? 18 : 14));
                 s.stamina = Math.Min(100, s.stamina + (loop.recoveryTurns == 0 ? 12 : 10));

@@ -6,7 +6,7 @@ namespace Bars.Tests
 {
     /// <summary>
     /// A career built on every shipped catalog, as the start loads them, driven through CareerSession with a fixed world and
-    /// clock: its property, staff-conduct, appointment and hobby-craft views, a room fight, its music cue and the report that follows it,
+    /// clock: its property, staff-conduct, appointment and hobby-craft views, treatment, a room fight, its music cue and the report that follows it,
     /// and the commands that read catalog entries by id (a tool for use, a bum ask, a letter) and a crew clash.
     /// </summary>
     public class CareerViewsTests
@@ -104,6 +104,16 @@ namespace Bars.Tests
             Assert.Equal("Law Library", Assert.Single(board.queue).name);
             Assert.Equal(CommandStatus.Forbidden, Run(career, "appointment", "request|law-library").status);
             Assert.Single(career.View().appointments.queue);
+        }
+
+        [Fact]
+        public void TreatmentIsRefusedWithoutAMedicalHoldAndChangesNothing()
+        {
+            var career = NewCareer("world-0");
+            Walk(career, CareerSession.HospitalRoom, 0);
+            var before = career.View();
+            Assert.Equal(CommandStatus.Forbidden, Run(career, "treatment", "").status);
+            Assert.Equal((before.health, before.stamina, before.discipline), (career.View().health, career.View().stamina, career.View().discipline));
         }
 
         [Fact]
