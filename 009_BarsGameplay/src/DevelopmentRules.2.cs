@@ -104,7 +104,7 @@ public static class DevelopmentRules
         r.revisionAfter = Math.Max(1, r.revisionAfter);
         r.moment = Math.Max(0, r.moment);
         r.skillDeltas = r.skillDeltas.Select(v => new DevelopmentValue { id = v.id, value = Clamp(v.value, 0, c.Skill(v.id).cap) }).Where(v => v.value > 0).OrderBy(v => v.id, StringComparer.Ordinal).ToArray();
-        r.staminaDelta = Clamp(r.staminaDelta, -100, 0);
+        r.staminaDelta = Clamp(r.staminaDelta, -100, 100);
         r.creditCost = Clamp(r.creditCost, 0, 100);
         r.supportCredits = Clamp(r.supportCredits, 0, 5);
         r.relationshipDelta = Clamp(r.relationshipDelta, 0, 3);
@@ -466,8 +466,8 @@ public static class DevelopmentRules
                 // A visit adds up to 4 and stops at 95. A call adds 3 below 40, 2 below 70, 1
                 // below 90, and nothing at 90 or above.
                 var relationshipGain = visit ? Math.Max(0, Math.Min(4, 95 - old)) : old < 40 ? 3 : old < 70 ? 2 : old < 90 ? 1 : 0;
-                // Calls cap the result at 90 and visits at 95.
-                var now = Math.Min(visit ? 95 : 90, old + relationshipGain);
+                // Calls cap the result at 90 and visits at 95; a value already above the cap is kept.
+                var now = Math.Max(old, Math.Min(visit ? 95 : 90, old + relationshipGain));
                 next.familyRelationships = Set(next.familyRelationships, family, now);
                 Cooldown(next, action, context.moment + (visit ? 4 : 3));
                 if (visit) return Applied(next, "Family visit completed",
