@@ -93,7 +93,7 @@ namespace Bars.Gameplay
             if (score.hits > score.roundsFired)
                 return false;
             // A course is the whole course: a score sheet short of it says the officer did not finish.
-            return score.roundsIssued == weapon.courseRounds;
+            return score.roundsFired == weapon.courseRounds;
         }
 
         public static bool Passed(FirearmsCatalog catalog, FirearmScore score)
