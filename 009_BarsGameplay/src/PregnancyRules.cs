@@ -137,7 +137,7 @@ namespace Bars.Gameplay
         public static PregnancyOutcome AssessNursery(PregnancyCatalog c, PregnancyState p, int day,
             int recentGuiltyShots, int daysLeftOnSentence, bool segregationHistory)
         {
-            if (!p.active) return Refused(p, "Nothing to assess", "There is no pregnancy on file.");
+            if (!p.active || p.delivered) return Refused(p, "Nothing to assess", "There is no pregnancy on file.");
             var against = new List<string>();
             // Every failing criterion is collected rather than stopping at the first, so the
             // notice can name them all.
