@@ -90,13 +90,13 @@ namespace Bars.Gameplay
             int days = DaysUntilContraband(origin, itemId, today);
             if (rule.shape == "CURRENT") return "On the current property list. Nothing to write.";
             if (rule.shape == "PROHIBITED") return "Prohibited whatever the receipt says. Seized.";
-            // This branch is reached only when the origin is missing. An origin recorded under
-            // another rule falls through to the day-count messages below.
-            if (!IsLegitimate(origin, itemId, today) && origin == null) return rule.label + ", and there is no acquisition record for it. Without the record it is not property, it is contraband.";
+            // This branch is reached for every item that is not legitimate, except one whose term
+            // ran out after a qualifying acquisition, which falls through to the day-count message below.
+            if (!IsLegitimate(origin, itemId, today) && (days != 0 || origin.day > rule.withdrawnDay)) return rule.label + (origin == null ? ", and there is no acquisition record for it. Without the record it is not property, it is contraband." : ", and its acquisition record does not meet the grandfather terms. It is contraband.");
             if (days == 0) return "The grandfather term ran out. Legal when it was bought and subject to seizure now.";
             if (days > 0) return "Grandfathered property with " + days + " days left on the term. Legal today.";
-            // This is reached for a permanent grandfather, and also for a sunset rule whose origin
-            // was recorded under a different rule, because the day count is then -1.
+            // This is reached only for a legitimate permanent grandfather, because the day count
+            // is then -1.
             return "Grandfathered property, permanently exempt. Legal, and nothing is broken until it is sharpened.";
         }
 
