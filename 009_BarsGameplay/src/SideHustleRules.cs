@@ -994,9 +994,11 @@ namespace Bars.Gameplay
             var hustle = c.Hustle("broker");
             if (hustle != null)
             {
-                var caught = Detect(c, state, hustle, context, "sell");
+                var caught = Detect(c, state, hustle, context, "sell", lines[0].id);
                 if (caught != null)
                 {
+                    caught.state.products = caught.state.products.Where(p => lines.All(l => l.id != p.id)).ToArray();
+                    caught.inventoryItemIds = caught.inventoryItemIds.Where(id => lines.All(l => l.id != id)).ToArray();
                     return caught;
                 }
             }
