@@ -2603,7 +2603,9 @@ namespace Bars.Online {
             } finally {
                 Interlocked.Increment(ref commandEdges);
             }
-            await Refresh(cancel).ConfigureAwait(false);
+            if (Stage == BarsOnlineStage.Playing && Game != null) {
+                await Refresh(cancel).ConfigureAwait(false);
+            }
         }
 
         /// <summary>
@@ -2641,6 +2643,10 @@ namespace Bars.Online {
                     }
                     if (profile.appearanceSet)
                     {
+                        if (Game.characters.yours == null) {
+                            ConnectionError = "Your account-held character is waiting to sync.";
+                            return;
+                        }
                         SavedCharacter = Game.characters.yours.Copy();
                         SavedCharacter.characterName = profile.characterName;
                     }
