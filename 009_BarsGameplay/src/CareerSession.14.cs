@@ -1,7 +1,0 @@
-namespace Bars.Gameplay
-{
-
-    public sealed partial class CareerSession
-    {
-    }
-}
