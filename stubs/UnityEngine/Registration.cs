@@ -1,5 +1,5 @@
 // Stands in for the Unity runtime's type registration and assembly lifecycle, which the engine's generated module
-// code (012_UnityEngine, compiled into this assembly) calls. What is registered is recorded; a factory can be run.
+// code (UnityEngine/ at the root, compiled into this assembly) calls. What is registered is recorded; a factory can be run.
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
